@@ -1,6 +1,5 @@
 using print_helper.Api.Bean;
 using print_helper.api;
-using print_helper.config;
 using print_helper.page.MainPage;
 using print_helper.page.MainPage.Omit;
 using print_helper.page.Pojo;
@@ -163,7 +162,7 @@ namespace print_helper
         }
         public static LogList logList = new LogList();//日志查看
         public static ProblemDialog problemDialog = new ProblemDialog();
-        public static AllDetection allDetection = new AllDetection();
+        public static SystemDetection allDetection = new SystemDetection();
         public static PlatformHelperMain platformHelper = new PlatformHelperMain();
         public static Equipment equipment = new Equipment();
         public static void NotificationBtn_Click(ReceiveMessage sendMessage)

@@ -445,68 +445,12 @@ public class PrintServer
 
                         //开启预览
                         case "startPreview":
-                        {
-                            try
-                            {
-                                var requestID = request["requestID"]?.ToString();
-                                var watermarkText = request["watermarkText"]?.ToString();
-                                var respPreview =
-                                    GetResponseV2(requestID, command);
-                                var floatOpen = DBUtil.GetValue("floatOpen", "floatOpenSetting");
-                                if ("floatOpen".Equals(floatOpen))
-                                {
-                                    Application.Current.Dispatcher.Invoke(() =>
-                                    {
-                                        App.floatingBallWindow.ChildWindowDisplay();
-                                    });
-                                    Application.Current.Dispatcher.Invoke(() =>
-                                    {
-                                        RecordParam recordParam = new RecordParam();
-                                        recordParam.RecordType = RecordType.FloatBallPreview;
-                                        recordParam.VideoSourcePlayer = FloatingBall.FloatingBallWindow.childWindow.VideoSourcePlayerChild;
-                                        VedioDeviceManager.StartRecord(recordParam, ref respPreview);
-                                    });
-                                }
-                                else
-                                {
-                                    respPreview["message"] = "未开启悬浮球功能,无法打开预览窗";
-                                    respPreview["status"] = "failed";
-                                }
-
-                                connection.Send(JsonConvert.SerializeObject(respPreview));
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.Log("开启视频预览失败" + ex.Message);
-                            }
-
+                            StartPreview(request, command, connection);
                             break;
-                        }
                         
                         //关闭预览
                         case "stopPreview":
-                            try
-                            {
-                                var respStopPreview =
-                                    GetResponseV2(request["requestID"]?.ToString(), command);
-                                if (App.floatingBallWindow != null)
-                                {
-                                    Application.Current.Dispatcher.Invoke(() =>
-                                    {
-                                        App.floatingBallWindow.ChildWindowNoDisplay();
-                                    });
-                                    RecordParam recordParam = new RecordParam();
-                                    recordParam.RecordType = RecordType.FloatBallPreview;
-                                    VedioDeviceManager.StopRecord(recordParam,
-                                        ref respStopPreview);
-
-                                    connection.Send(JsonConvert.SerializeObject(respStopPreview));
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.Log("关闭视频预览失败" + ex.Message);
-                            }
+                            StopPreview(request, command, connection);
                             break;
 
                         case "setWatermark":
@@ -608,7 +552,6 @@ public class PrintServer
                             PrintV1Handle(request, connection);
                             break;
                         case "login":
-                            string pid = request?["product"]?.ToString() ?? string.Empty;
                             sid = request?["sid"]?.ToString() ?? string.Empty;
                             pid = request?["product"]?.ToString() ?? string.Empty;
                             DBUtil.SetValue(sid, "loginSid");
@@ -634,6 +577,69 @@ public class PrintServer
                 ResponseV1(connection, "print", 1, "报文格式不正确");
             }
         }; });
+    }
+
+    private void StartPreview(JObject request, string command, AbstractConnection connection)
+    {
+        try
+        {
+            var requestID = request["requestID"]?.ToString();
+            var watermarkText = request["watermarkText"]?.ToString();
+            var respPreview =
+                GetResponseV2(requestID, command);
+            var floatOpen = DBUtil.GetValue("floatOpen", "floatOpenSetting");
+            if ("floatOpen".Equals(floatOpen))
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    App.floatingBallWindow.ChildWindowDisplay();
+                });
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    RecordParam recordParam = new RecordParam();
+                    recordParam.RecordType = RecordType.FloatBallPreview;
+                    recordParam.VideoSourcePlayer = FloatingBall.FloatingBallWindow.childWindow.VideoSourcePlayerChild;
+                    VedioDeviceManager.StartRecord(recordParam, ref respPreview);
+                });
+            }
+            else
+            {
+                respPreview["message"] = "未开启悬浮球功能,无法打开预览窗";
+                respPreview["status"] = "failed";
+            }
+
+            connection.Send(JsonConvert.SerializeObject(respPreview));
+        }
+        catch (Exception ex)
+        {
+            Logger.Log("开启视频预览失败" + ex.Message);
+        }
+    }
+
+    private void StopPreview(JObject request, string command, AbstractConnection connection)
+    {
+        try
+        {
+            var respStopPreview =
+                GetResponseV2(request["requestID"]?.ToString(), command);
+            if (App.floatingBallWindow != null)
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    App.floatingBallWindow.ChildWindowNoDisplay();
+                });
+                RecordParam recordParam = new RecordParam();
+                recordParam.RecordType = RecordType.FloatBallPreview;
+                VedioDeviceManager.StopRecord(recordParam,
+                    ref respStopPreview);
+
+                connection.Send(JsonConvert.SerializeObject(respStopPreview));
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.Log("关闭视频预览失败" + ex.Message);
+        }
     }
 
     private void GetBartenderTemplate(JToken json, AbstractConnection connection)

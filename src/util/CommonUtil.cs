@@ -9,7 +9,6 @@ using System.Text;
 using print_helper.page.MainPage;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography.X509Certificates;
-using print_helper.uc.@base;
 
 namespace print_helper.util
 {

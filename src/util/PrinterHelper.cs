@@ -1,4 +1,5 @@
 using System;
+using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 
 namespace print_helper.util;
@@ -23,4 +24,23 @@ internal class PrinterHelper
 
     [DllImport("kernel32.dll", ExactSpelling = true)]
     public static extern IntPtr GlobalUnlock(IntPtr handle);
+
+    /// <summary>
+    /// Shows the printer driver's preferences dialog and keeps what the user chose in the
+    /// settings.
+    /// </summary>
+    public static void OpenPrinterPropertiesDialog(PrinterSettings printerSettings)
+    {
+        IntPtr hDevMode = printerSettings.GetHdevmode(printerSettings.DefaultPageSettings);
+        IntPtr pDevMode = GlobalLock(hDevMode);
+        int sizeNeeded = DocumentProperties(IntPtr.Zero, IntPtr.Zero, printerSettings.PrinterName, IntPtr.Zero, pDevMode, 0);
+        IntPtr devModeData = Marshal.AllocHGlobal(sizeNeeded);
+        // DM_IN_BUFFER | DM_IN_PROMPT | DM_OUT_BUFFER: start from the current mode, prompt, write back.
+        DocumentProperties(IntPtr.Zero, IntPtr.Zero, printerSettings.PrinterName, devModeData, pDevMode, 14);
+        GlobalUnlock(hDevMode);
+        printerSettings.SetHdevmode(devModeData);
+        printerSettings.DefaultPageSettings.SetHdevmode(devModeData);
+        GlobalFree(hDevMode);
+        Marshal.FreeHGlobal(devModeData);
+    }
 }

@@ -2,7 +2,6 @@ using AForge.Controls;
 using AForge.Video;
 using AForge.Video.DirectShow;
 using Emgu.CV;
-using print_helper.uc.@base;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,10 +3,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using print_helper.Api.Bean;
 using print_helper.api;
-using print_helper.api.request;
 using print_helper.page.MainPage.Vedio;
 using print_helper.util;
-using print_helper.util.permission;
 using print_helper.widget;
 using System;
 using System.Collections.Generic;
@@ -254,7 +252,7 @@ namespace print_helper.page.MainPage
                     SaveAuthInfo.Text = DBUtil.GetValue("", "localVideoPath");
                     // The first character of the saved path is taken as the drive letter, for
                     // example "D" from "D:\videos\". An empty path throws here.
-                    LocalDriverInfo localDriverInfo = AllDetection.GetDriveInfo(SaveAuthInfo.Text.Substring(0, 1));
+                    LocalDriverInfo localDriverInfo = SystemDetection.GetDriveInfo(SaveAuthInfo.Text.Substring(0, 1));
                     storageSpace.Text = localDriverInfo.used + "/" + localDriverInfo.total + "G";
                 }
                 else if ("3".Equals(saveTypeValue))
@@ -632,7 +630,7 @@ namespace print_helper.page.MainPage
                             m.ShowDialog();
                             //设置目录路径
                             SaveAuthInfo.Text = m.SelectedPath + "\\";
-                            LocalDriverInfo localDriverInfo = AllDetection.GetDriveInfo(SaveAuthInfo.Text.Substring(0, 1));
+                            LocalDriverInfo localDriverInfo = SystemDetection.GetDriveInfo(SaveAuthInfo.Text.Substring(0, 1));
                             storageSpace.Text = localDriverInfo.used + "/" + localDriverInfo.total + "G";
                         }
                     }

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using print_helper.util;
-using print_helper.windows;
 using print_helper.widget;
-using print_helper.entity;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -336,6 +336,20 @@ public partial class SystemDetection : Window
         }
     }
 
+    /// <summary>
+    /// The used and total space of a drive, in GB with two decimals.
+    /// </summary>
+    public static LocalDriverInfo GetDriveInfo(string driveLetter)
+    {
+        DriveInfo drive = new DriveInfo(driveLetter);
+        double gb = 1024.0 * 1024.0 * 1024.0;
+        return new LocalDriverInfo
+        {
+            used = ((drive.TotalSize - drive.AvailableFreeSpace) / gb).ToString("F2"),
+            total = (drive.TotalSize / gb).ToString("F2")
+        };
+    }
+
     private string GetDriveInfo()
     {
         Thread.Sleep(1000);

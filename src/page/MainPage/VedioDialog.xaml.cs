@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using static print_helper.util.CommandUtil;
 using static print_helper.util.DBUtil;
 using static print_helper.util.VedioUtil;
 

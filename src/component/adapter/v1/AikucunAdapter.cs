@@ -3,7 +3,7 @@ using print_helper.component.utils;
 using print_helper.util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PrintServer;
+using static print_helper.PrintServer;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

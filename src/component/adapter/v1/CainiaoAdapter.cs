@@ -2,7 +2,7 @@ using print_helper.component.backend.bases;
 using print_helper.component.utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PrintServer;
+using static print_helper.PrintServer;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

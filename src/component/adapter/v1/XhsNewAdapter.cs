@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 using print_helper.component.utils;
 using print_helper.component.backend.bases;
 using print_helper.util;
-using PrintServer;
+using static print_helper.PrintServer;
 
 namespace print_helper.component.adapter.v1
 {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using print_helper.component.utils;
-using print_helper.model;
 using print_helper.util;
 using Stylet;
 

@@ -1,10 +1,8 @@
 using print_helper.component.backend.bases;
-using print_helper.model;
 using print_helper.util;
 using Rubyer;
 using XAct;
 using System.Threading;
-using UserControls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

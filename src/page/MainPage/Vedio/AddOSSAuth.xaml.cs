@@ -54,7 +54,7 @@ namespace print_helper.page.MainPage.Vedio
             var bucketName = BucketName.Text;
             if (string.IsNullOrEmpty(accessKeyId) || string.IsNullOrEmpty(accessKeySecret) || string.IsNullOrEmpty(bucketName) || string.IsNullOrEmpty(endpoint))
             {
-                new CustomerMessageBox(this, "提示", "参数不能为空").ShowDialog();
+                new CustomerMessageBox(this, "提示", "参数不能为空", MessageBoxButton.OK).ShowDialog();
                 return;
             }
             try
@@ -71,7 +71,7 @@ namespace print_helper.page.MainPage.Vedio
                     _configDialog.SaveAuthInfo.Text = "阿里云用户:" + info.Bucket.Owner.DisplayName;
                     _configDialog.storageSpace.Text = info.Bucket.Location;
                 }
-                new CustomerMessageBox(this, "授权成功", "阿里云授权保存成功").ShowDialog();
+                new CustomerMessageBox(this, "授权成功", "阿里云授权保存成功", MessageBoxButton.OK).ShowDialog();
                 this.Close();
             }
             catch (OssException oex)

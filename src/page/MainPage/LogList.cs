@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace print_helper.page.MainPage;
+
+public class LogList : Window
+{
+}
