@@ -26,7 +26,7 @@ namespace AForge.Video.DirectShow
     public class FilterInfoCollection : ReadOnlyCollection<FilterInfo>
     {
         private const string VirtualCameraName = "Virtual Camera";
-        private const string VirtualCameraMoniker = @"@device:pnp:\\?\virtual#camera#0#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
+        private const string VirtualCameraMoniker = "@device:pnp:virtual-camera-0";
 
         public FilterInfoCollection(Guid category) : base(Devices(category)) { }
 
