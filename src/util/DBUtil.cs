@@ -1484,6 +1484,35 @@ namespace print_helper.util
         }
 
         /// <summary>
+        /// One scale model's row from cfg_escale with what reading it needs, or null when the model
+        /// is not there.
+        /// </summary>
+        public static WeighVo GetWeighConfig(string name)
+        {
+            InitConnection();
+            using (SqliteCommand command = new SqliteCommand("SELECT name,bandrate,pattern,capture_id,ratio,reversed from cfg_escale where name = @name", connection))
+            {
+                command.Parameters.AddWithValue("@name", name ?? string.Empty);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        return new WeighVo
+                        {
+                            name = reader.GetString(0),
+                            bandrate = reader.GetInt32(1),
+                            pattern = reader.GetString(2),
+                            capture_id = reader.GetInt32(3),
+                            ratio = reader.GetDecimal(4),
+                            reversed = reader.GetInt32(5) != 0
+                        };
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Like GetValue, the calling property's name becomes the config key.
         /// </summary>
         public static void SetValue(string value, [CallerMemberName] string name = "")

@@ -25,6 +25,12 @@ internal class SerialPortBean
 
     }
 
+    public void Close()
+    {
+        keepReading = false;
+        serialPort.Close();
+    }
+
     private void SerialPortRead()
     {
         while (keepReading)
