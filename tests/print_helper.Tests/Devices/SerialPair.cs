@@ -14,6 +14,7 @@ internal sealed class SerialPair : IDisposable
     private readonly Process socat;
     private readonly SerialPort device;
     private readonly string terminal;
+    private readonly string devicePath;
     private volatile string line;
     private volatile bool running = true;
 
@@ -21,16 +22,17 @@ internal sealed class SerialPair : IDisposable
     {
         string name = $"/tmp/ph-dev-{Environment.ProcessId}-{Interlocked.Increment(ref next)}";
         Port = name + "-app";
-        socat = Process.Start(new ProcessStartInfo("timeout", $"120 socat -d -d pty,raw,echo=0,link={Port} pty,raw,echo=0,link={name}-dev")
+        devicePath = name + "-dev";
+        socat = Process.Start(new ProcessStartInfo("timeout", $"120 socat -d -d pty,raw,echo=0,link={Port} pty,raw,echo=0,link={devicePath}")
         {
             RedirectStandardError = true,
             RedirectStandardOutput = true
         })!;
         socat.BeginErrorReadLine();
         socat.BeginOutputReadLine();
-        TestEnv.WaitUntil(() => File.Exists(Port) && File.Exists(name + "-dev"), 5000, "socat");
+        TestEnv.WaitUntil(() => File.Exists(Port) && File.Exists(devicePath), 5000, "socat");
         terminal = new FileInfo(Port).ResolveLinkTarget(true)!.FullName;
-        device = new SerialPort(name + "-dev", 9600);
+        device = new SerialPort(devicePath, 9600);
         device.Open();
         Task.Run(() =>
         {
@@ -81,5 +83,8 @@ internal sealed class SerialPair : IDisposable
         device.Close();
         socat.Kill(true);
         socat.WaitForExit(2000);
+        // A killed socat leaves its links behind.
+        File.Delete(Port);
+        File.Delete(devicePath);
     }
 }

@@ -42,6 +42,28 @@ public class WeightTests
         }
     }
 
+    [Fact]
+    public void APortBeingReadIsTakenOverOnlyWithIsOverride()
+    {
+        using var scale = new SerialPair();
+        Configure(scale.Port, "湘平");
+        scale.Feed("  3.000 kg\r\n");
+        using var page = new PageClient();
+        page.Send(new { version = "2.0.0", cmd = "weight", requestID = "w-first", port = scale.Port });
+        try
+        {
+            page.Next(m => m["requestID"]?.ToString() == "w-first");
+            page.Send(new { version = "2.0.0", cmd = "weight", requestID = "w-second", port = scale.Port });
+            Assert.Equal("failed", page.Next(m => m["requestID"]?.ToString() == "w-second")["status"]!.ToString());
+            page.Send(new { version = "2.0.0", cmd = "weight", requestID = "w-third", port = scale.Port, isOverride = true });
+            Assert.Equal("3.000", page.Next(m => m["requestID"]?.ToString() == "w-third")["data"]!["weight"]!.ToString());
+        }
+        finally
+        {
+            SerialPortHelper.CloseSerialPort(scale.Port);
+        }
+    }
+
     [Theory]
     [InlineData("友声(TCS-150A)", "ST,GS,  2.345 kg\r\n")]
     [InlineData("耀华3(XK3190A1+)(R)", "=543.200")]
