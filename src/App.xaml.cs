@@ -230,7 +230,7 @@ public partial class App : Application
     {
         try
         {
-            if ("omitCheck".Equals(DBUtil.GetValue("", "omitSetting")))
+            if ("omitCheck".Equals(DBUtil.GetValue("", "omitSetting")) || "omitStop".Equals(DBUtil.GetValue("", "omitSetting")))
             {
                 List<EquipmentVo> equipments = DBUtil.GetSerialPorts("", "扫描模块", "");
                 // A scanner is created only when exactly one scan module is configured. Zero or

@@ -1272,6 +1272,32 @@ public class PrintServer
         }
     }
 
+    /// <summary>
+    /// Sends a recorded document's print data again through the backend named by its platform, as
+    /// SendTask does; returns the failure message, or "" when it printed.
+    /// </summary>
+    public string Reprint(TaskDocument document)
+    {
+        var backend = printBackendMap.Values.FirstOrDefault(value => value.Name == document.platform);
+        if (backend == null)
+        {
+            return $"unknown platform `{document.platform}`";
+        }
+        JToken data = JToken.Parse(document.printData);
+        var adapter = printAdapterMap.GetValueOrDefault(data["platform"]?.ToString() ?? string.Empty);
+        List<JToken> requests = adapter?.BuildPrintRequest(data, data, backend.Code) ?? new List<JToken> { data };
+        foreach (JToken request in requests)
+        {
+            var response = backend.Print(request);
+            Logger.Log(LogType.ALL, response.PrintLog());
+            if (!response.Success)
+            {
+                return response.Message;
+            }
+        }
+        return string.Empty;
+    }
+
     private WebSocketSharp.WebSocket messageWebSocket;
     private System.Timers.Timer pingTimer;
     // 添加重连计时器

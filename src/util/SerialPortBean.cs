@@ -72,6 +72,16 @@ internal class SerialPortBean
                 catch (Exception e)
                 {
                     Logger.Log("串口读取异常：" + e.StackTrace);
+                    // A port whose device is gone keeps failing here; closed, it is reopened above
+                    // every 3 seconds instead.
+                    try
+                    {
+                        serialPort.Close();
+                    }
+                    catch (Exception)
+                    {
+
+                    }
                 }
 
             }

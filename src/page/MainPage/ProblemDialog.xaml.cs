@@ -8,6 +8,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using print_helper.page.Pojo;
+using print_helper.util;
 using XAct;
 
 namespace print_helper.page.MainPage
@@ -151,8 +152,13 @@ namespace print_helper.page.MainPage
             foreach (var i in dataGrid.SelectedItems)
             {
                 var item = (TaskDocument)i;
-
+                string message = CompareManager.Reprint(item);
+                if (!string.IsNullOrEmpty(message))
+                {
+                    new print_helper.widget.CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
+                }
             }
+            Query();
         }
 
 

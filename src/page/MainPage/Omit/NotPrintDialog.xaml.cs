@@ -89,8 +89,13 @@ namespace print_helper.page.MainPage.Omit
             foreach (var item in this.dataGrid.SelectedItems)
             {
                 var task = (TaskDocument)item;
-                
-            }   
+                string message = CompareManager.Reprint(task);
+                if (!string.IsNullOrEmpty(message))
+                {
+                    new print_helper.widget.CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
+                }
+            }
+            Query(null, null);
         }
     }
 

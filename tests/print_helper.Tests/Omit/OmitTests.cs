@@ -1,0 +1,265 @@
+using System.Diagnostics;
+using System.IO.Ports;
+using Newtonsoft.Json.Linq;
+using print_helper.component.backend.bases;
+using print_helper.page.MainPage;
+using print_helper.page.Pojo;
+using print_helper.util;
+using Xunit;
+
+namespace print_helper.Tests.Omit;
+
+/// <summary>
+/// Missed-print checking: waybills printed through the local server (the in-process norvito
+/// platform, backend name 慧策) and scanned through a scanner on a socat port pair.
+/// </summary>
+public class OmitTests
+{
+    private const string Printer = "Omit-Printer";
+
+    private static string NewId()
+    {
+        return Guid.NewGuid().ToString("N")[..10];
+    }
+
+    /// <summary>
+    /// Prints the waybills as one norvito task, in this order, and waits for its print result.
+    /// </summary>
+    private static void Print(string taskID, params string[] waybillNos)
+    {
+        TestEnv.AddPrinter(Printer);
+        using var page = new PageClient();
+        var documents = new JArray();
+        foreach (var waybillNo in waybillNos)
+        {
+            documents.Add(new JObject
+            {
+                ["documentID"] = "doc-" + waybillNo,
+                ["waybillNo"] = waybillNo,
+                ["orderNo"] = "order-" + waybillNo,
+                ["contents"] = new JArray { new JObject { ["encryptedData"] = "<p>" + waybillNo + "</p>" } },
+            });
+        }
+        page.Send(new JObject
+        {
+            ["version"] = "2.0.0",
+            ["cmd"] = "print",
+            ["requestID"] = "req-" + taskID,
+            ["tasks"] = new JArray
+            {
+                new JObject
+                {
+                    ["taskID"] = taskID,
+                    ["printer"] = Printer,
+                    ["platform"] = "norvito",
+                    ["width"] = 100,
+                    ["height"] = 150,
+                    ["documents"] = documents,
+                }
+            },
+        });
+        var result = page.Next(m => m["cmd"]?.ToString() == "notifyPrintResult" && m["taskID"]?.ToString() == taskID);
+        Assert.Equal("success", result["status"]!.ToString());
+    }
+
+    private static TaskDocument OmitRecord(string waybillNo)
+    {
+        return DBUtil.getOmitTaskProblem(new TaskProblemVo { date = "6", searchNo = waybillNo }).FirstOrDefault();
+    }
+
+    private static int SpoolFilesWith(string text)
+    {
+        string spool = Path.Combine(AppContext.BaseDirectory, "spool");
+        return Directory.Exists(spool) ? Directory.GetFiles(spool).Count(f => File.ReadAllText(f).Contains(text)) : 0;
+    }
+
+    /// <summary>
+    /// A scanner on one end of a socat pty pair, opened by SerialPortHelper.CreateScanDevice; codes
+    /// are written to the other end.
+    /// </summary>
+    private sealed class Scanner : IDisposable
+    {
+        private readonly Process socat;
+        private readonly SerialPort gun;
+
+        public Scanner()
+        {
+            string id = NewId();
+            string scanPort = "/tmp/omit-scan-" + id;
+            string gunPort = "/tmp/omit-gun-" + id;
+            var startInfo = new ProcessStartInfo("socat", $"-d -d pty,raw,echo=0,link={scanPort} pty,raw,echo=0,link={gunPort}")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+            };
+            socat = Process.Start(startInfo)!;
+            socat.ErrorDataReceived += (_, _) => { };
+            socat.BeginErrorReadLine();
+            TestEnv.WaitUntil(() => File.Exists(scanPort) && File.Exists(gunPort), 5000, "socat ports");
+            SerialPortHelper.CreateScanDevice(new EquipmentVo { port_number = scanPort, baud_number = "9600" });
+            gun = new SerialPort(gunPort, 9600);
+            gun.Open();
+        }
+
+        public void Scan(string code)
+        {
+            gun.Write(code + "\r");
+        }
+
+        /// <summary>
+        /// Scans a waybill that has a 漏单 record and waits until the scan marked it, so every code
+        /// scanned before it has been handled too.
+        /// </summary>
+        public void Sync()
+        {
+            string marker = "SYNC-" + NewId();
+            DBUtil.insertOmitTask(new TaskDocument { waybillNo = marker, printTime = DateTime.Now.ToString(), status = "漏单" });
+            Scan(marker);
+            TestEnv.WaitUntil(() => OmitRecord(marker)?.status == "已重打", 10000, "the scans");
+        }
+
+        public void Dispose()
+        {
+            gun.Close();
+            socat.Kill();
+            socat.WaitForExit(2000);
+            socat.Dispose();
+        }
+    }
+
+    [Theory]
+    [InlineData("omitCheck")]
+    [InlineData("omitStop")]
+    [InlineData("omitNone")]
+    public void WaybillPrintedBeforeAScannedOneAndNotScannedIsMissed(string omitSetting)
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", omitSetting);
+        string id = NewId();
+        string first = "W1-" + id, second = "W2-" + id, third = "W3-" + id;
+        Print("T-" + id, first, second, third);
+
+        using var scanner = new Scanner();
+        scanner.Scan(first);
+        scanner.Scan(third);
+        scanner.Sync();
+
+        Assert.Null(OmitRecord(first));
+        Assert.Null(OmitRecord(third));
+        var stopped = DBUtil.getOmitStopTask(Printer, "", "", "")!.Where(t => t.waybillNo == second).ToList();
+        if (omitSetting == "omitNone")
+        {
+            Assert.Null(OmitRecord(second));
+            Assert.Empty(stopped);
+            return;
+        }
+        var missed = OmitRecord(second);
+        Assert.NotNull(missed);
+        Assert.Equal("漏单", missed.status);
+        Assert.Equal("扫描模块", missed.source);
+        Assert.Equal(Printer, missed.printer);
+        // The platform filter of the record windows lists backend names.
+        Assert.Equal("慧策", missed.platform);
+        Assert.Equal(second, JToken.Parse(missed.printData)["documents"]!.Single()["waybillNo"]!.ToString());
+        Assert.Equal(omitSetting == "omitStop" ? 1 : 0, stopped.Count);
+
+        // Scanning the missed waybill afterwards clears it.
+        scanner.Scan(second);
+        TestEnv.WaitUntil(() => OmitRecord(second)?.status == "已重打", 10000, "the rescan");
+    }
+
+    [Fact]
+    public void WaybillPrintedAgainWithinTheRepeatTimeIsReportedOnce()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitNone");
+        DBUtil.Set("reperPrintTimeout", "1");
+        string id = NewId();
+        string waybillNo = "R-" + id;
+        Print("T1-" + id, waybillNo);
+        Print("T2-" + id, waybillNo);
+
+        var lines = MainPageState.GetInstance().LogLines.ToList();
+        Assert.Single(lines, line => line.Contains("重复打印") && line.Contains(waybillNo));
+        Assert.Single(DBUtil.getRepeatPrint(waybillNo));
+    }
+
+    [Fact]
+    public void FailedDocumentIsListedWithItsErrorAndEachFilterNarrowsIt()
+    {
+        TestEnv.Start();
+        string id = NewId();
+        string printerA = "Problem-A-" + id, printerB = "Problem-B-" + id;
+        string failedA = "FA-" + id, failedB = "FB-" + id, older = "FO-" + id;
+        // What the print path hands to a platform adapter when the component fails a document.
+        foreach (var (printer, platform, waybillNo) in new[] { (printerA, "菜鸟", failedA), (printerB, "拼多多", failedB) })
+        {
+            var response = new BackendResponse("T-" + waybillNo, 1);
+            response.AppendFailResponse("doc-" + waybillNo, "缺纸: " + waybillNo);
+            var task = new JObject
+            {
+                ["taskID"] = "T-" + waybillNo,
+                ["printer"] = printer,
+                ["documents"] = new JArray { new JObject { ["documentID"] = "doc-" + waybillNo, ["waybillNo"] = waybillNo } },
+            };
+            component.adapter.IPrintAdapter adapter = new component.adapter.v2.CainiaoAdapter();
+            adapter.HandleFailedDocument(response, task, task, platform);
+        }
+        DBUtil.insertOmitTask(new TaskDocument
+        {
+            printer = printerA, platform = "菜鸟", waybillNo = older, status = "打印失败", source = "平台组件",
+            errorMsg = "缺纸", printTime = DateTime.Now.AddDays(-3).ToString(),
+        });
+
+        List<string> Query(string printer = "全部", string platform = "全部", string date = "6", string searchNo = "")
+        {
+            var records = DBUtil.getOmitTaskProblem(new TaskProblemVo { printer = printer, platform = platform, date = date, searchNo = searchNo });
+            return records.Select(r => r.waybillNo).Where(w => w.EndsWith(id)).OrderBy(w => w).ToList();
+        }
+
+        var failed = OmitRecord(failedA);
+        Assert.Equal("打印失败", failed.status);
+        Assert.Equal("缺纸: " + failedA, failed.errorMsg);
+        Assert.Equal(new[] { failedA, failedB, older }, Query());
+        Assert.Equal(new[] { failedA, older }, Query(printer: printerA));
+        Assert.Equal(new[] { failedB }, Query(platform: "拼多多"));
+        Assert.Equal(new[] { failedA, failedB }, Query(date: "0"));
+        Assert.Equal(new[] { failedB }, Query(searchNo: failedB));
+    }
+
+    [Fact]
+    public void ReprintOfAMissedWaybillResendsItsPrintData()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitCheck");
+        string id = NewId();
+        string missedNo = "M1-" + id, scannedNo = "M2-" + id;
+        Print("T-" + id, missedNo, scannedNo);
+        using (var scanner = new Scanner())
+        {
+            scanner.Scan(scannedNo);
+            TestEnv.WaitUntil(() => OmitRecord(missedNo) != null, 10000, "the missed record");
+        }
+        Assert.Equal(1, SpoolFilesWith("<p>" + missedNo + "</p>"));
+
+        Assert.Equal("", CompareManager.Reprint(OmitRecord(missedNo)));
+
+        Assert.Equal(2, SpoolFilesWith("<p>" + missedNo + "</p>"));
+        Assert.Equal("重打中", OmitRecord(missedNo).status);
+    }
+
+    [Fact]
+    public void FailedReprintReturnsItsErrorAndKeepsTheStatus()
+    {
+        TestEnv.Start();
+        string waybillNo = "F-" + NewId();
+        // Failed documents are stored without print data.
+        DBUtil.insertOmitTask(new TaskDocument
+        {
+            printer = Printer, platform = "慧策", waybillNo = waybillNo, status = "打印失败", printTime = DateTime.Now.ToString(),
+        });
+
+        Assert.NotEqual("", CompareManager.Reprint(OmitRecord(waybillNo)));
+        Assert.Equal("打印失败", OmitRecord(waybillNo).status);
+    }
+}
