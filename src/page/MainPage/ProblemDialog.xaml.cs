@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using print_helper.page.Pojo;
 using print_helper.util;
+using print_helper.widget;
 using XAct;
 
 namespace print_helper.page.MainPage
@@ -155,7 +156,7 @@ namespace print_helper.page.MainPage
                 string message = CompareManager.Reprint(item);
                 if (!string.IsNullOrEmpty(message))
                 {
-                    new print_helper.widget.CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
+                    new CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
                 }
             }
             Query();

@@ -1,4 +1,5 @@
 using print_helper.util;
+using print_helper.widget;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -92,7 +93,7 @@ namespace print_helper.page.MainPage.Omit
                 string message = CompareManager.Reprint(task);
                 if (!string.IsNullOrEmpty(message))
                 {
-                    new print_helper.widget.CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
+                    new CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
                 }
             }
             Query(null, null);
