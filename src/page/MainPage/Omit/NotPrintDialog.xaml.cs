@@ -1,4 +1,5 @@
 using print_helper.util;
+using print_helper.widget;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -89,8 +90,13 @@ namespace print_helper.page.MainPage.Omit
             foreach (var item in this.dataGrid.SelectedItems)
             {
                 var task = (TaskDocument)item;
-                
-            }   
+                string message = CompareManager.Reprint(task);
+                if (!string.IsNullOrEmpty(message))
+                {
+                    new CustomerMessageBox(this, "重打失败", message, MessageBoxButton.OK).ShowDialog();
+                }
+            }
+            Query(null, null);
         }
     }
 
