@@ -119,8 +119,8 @@ namespace print_helper.util
             {
                 resp.TryGetValue("localFilePath",out string localFilePath);
                 resp.TryGetValue("remoteFilePath",out string remoteFilePath);
-                if (string.IsNullOrEmpty(localFilePath) &&
-                System.IO.Path.IsPathRooted(localFilePath))
+                if (string.IsNullOrEmpty(localFilePath) ||
+                !System.IO.Path.IsPathRooted(localFilePath))
                 {
                     resp["message"] = $"参数本地地址为非法地址";
                     resp["status"] = "failed";
@@ -261,7 +261,7 @@ namespace print_helper.util
 
         public volatile object writeLock = new object();
 
-        public VideoSourcePlayer VideoSourcePlayer { get; set; } = null;
+        public VideoSourcePlayer VideoSourcePlayer { get; set; }
 
         public VideoWriter writer { get; set; } = null;
 

@@ -198,7 +198,7 @@ namespace print_helper.page.MainPage
                 }
                 if (string.IsNullOrEmpty(videoFormat))
                 {
-                    VedioFormatList.SelectedValue = 0;
+                    VedioFormatList.SelectedValue = "0";
                 }
                 else
                 {

@@ -83,9 +83,7 @@ namespace print_helper.page.MainPage
 			String videoFormat = DBUtil.GetValue("","videoFormat");
 			if (string.IsNullOrEmpty(videoFormat))
 			{
-				// The keys are strings, so the integer 0 matches no item and leaves the list
-				// unselected.
-				VedioFormatList.SelectedValue = 0;
+				VedioFormatList.SelectedValue = "0";
 			}
 			else
 			{
