@@ -9,7 +9,7 @@ public static class VedioUtil
     /// </summary>
     public static List<FilterInfo> GetVideoDevices()
     {
-        return new FilterInfoCollection(FilterCategory.VideoInputDevice).ToList();
+        return new FilterInfoCollection(FilterCategory.VideoInputDevice).Cast<FilterInfo>().ToList();
     }
 
     /// <summary>
