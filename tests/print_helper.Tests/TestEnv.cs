@@ -16,14 +16,18 @@ namespace print_helper.Tests;
 /// </summary>
 public static class TestEnv
 {
-    public static readonly string AppData = Path.Combine(AppContext.BaseDirectory, "appdata");
+    private static readonly string Data = Path.Combine(AppContext.BaseDirectory, "testdata");
+
+    // The program joins "\PrintHelper\Database\" to this folder, which on Linux is one folder
+    // name beside it, so the whole of Data is cleared at every start.
+    public static readonly string AppData = Path.Combine(Data, "appdata");
 
     [ModuleInitializer]
     internal static void Init()
     {
-        if (Directory.Exists(AppData))
+        if (Directory.Exists(Data))
         {
-            Directory.Delete(AppData, true);
+            Directory.Delete(Data, true);
         }
         Directory.CreateDirectory(AppData);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
