@@ -98,7 +98,7 @@ public class ServerTests
         using var server = new FakeServer(r => Reply(null));
         using var page = new PageClient();
         DBUtil.Set("documentTimeout", "7");
-        page.Send(new { version = "2.0.0", cmd = "login", sid = "sid-login", product = "wms", requestID = "login-1" });
+        page.Send(new { version = "2.0.0", cmd = "login", sid = "sid-login", product = "erp2", requestID = "login-1" });
         var body = JArray.Parse(server.Next("/openapi/uploadUserConfig").Text)[0]!;
         Assert.Equal("sid-login", body["sid"]!.ToString());
         Assert.Equal("7", body["helperConfig"]!["documentTimeout"]!.ToString());
@@ -114,18 +114,27 @@ public class ServerTests
             ["cmd"] = "print",
             ["version"] = "2.0.0",
             ["requestID"] = "cloud-1",
-            ["tasks"] = new JArray(new JObject { ["taskID"] = "cloud-task-1", ["printer"] = "Cloud-Printer", ["platform"] = "nosuchplatform" }),
+            ["tasks"] = new JArray(new JObject
+            {
+                ["taskID"] = "cloud-task-1",
+                ["printer"] = "Cloud-Printer",
+                ["platform"] = "norvito",
+                ["width"] = 100,
+                ["height"] = 150,
+                ["documents"] = new JArray(new JObject { ["documentID"] = "cloud-doc-1", ["contents"] = new JArray(new JObject { ["encryptedData"] = "<p>cloud</p>" }) }),
+            }),
         };
         using var server = new FakeServer(r => r.Path == "/printClient/api/pull" && JObject.Parse(r.Text)["clientId"]!.ToString() == "client-1"
             ? Reply(job.ToString(Formatting.None))
             : Reply(null));
         var pulled = await NetEngine.CloudPrintPostAsync<string>("/printClient/api/pull", new Dictionary<string, string> { { "clientId", "client-1" }, { "sid", "" } });
         PrintServer.GetInstance().PrintV2Handle(JObject.Parse(pulled.data), new HttpClientConnection());
-        var callback = JObject.Parse(server.Next("/printClient/api/callback").Text);
-        Assert.Equal("client-1", callback["clientId"]!.ToString());
-        var message = JObject.Parse(callback["successMessage"]!.ToString());
-        Assert.Equal("cloud-1", message["requestID"]!.ToString());
-        Assert.Equal("failed", message["status"]!.ToString());
+        // Two replies, in either order: the job was taken, and the print's result.
+        var callbacks = new[] { server.Next("/printClient/api/callback"), server.Next("/printClient/api/callback") }.Select(r => JObject.Parse(r.Text)).ToList();
+        Assert.All(callbacks, c => Assert.Equal("client-1", c["clientId"]!.ToString()));
+        var messages = callbacks.Select(c => JObject.Parse(c["successMessage"]!.ToString())).ToList();
+        Assert.Contains(messages, m => m["cmd"]!.ToString() == "print" && m["status"]!.ToString() == "success");
+        Assert.Contains(messages, m => m["cmd"]!.ToString() == "notifyPrintResult" && m["taskID"]!.ToString() == "cloud-task-1" && m["status"]!.ToString() == "success");
     }
 
     [Fact]
