@@ -25,9 +25,9 @@ public sealed class FtpServer : IDisposable
         File.SetUnixFileMode(Home, (UnixFileMode)0x1ff);
         string passwd = Path.Combine(folder, "passwd"), pdb = Path.Combine(folder, "pure.pdb");
         File.Delete(passwd);
-        Run("pure-pw", $"useradd tester -u 65534 -g 65534 -d {Home} -f {passwd}", "secret\nsecret\n");
-        Run("pure-pw", $"mkdb {pdb} -f {passwd}", "");
-        server = Process.Start(new ProcessStartInfo("timeout", $"120 pure-ftpd -S 127.0.0.1,{Port} -l puredb:{pdb} -E -H -p 18490:18499")
+        Run("pure-pw", $"useradd tester -u 65534 -g 65534 -d \"{Home}\" -f \"{passwd}\"", "secret\nsecret\n");
+        Run("pure-pw", $"mkdb \"{pdb}\" -f \"{passwd}\"", "");
+        server = Process.Start(new ProcessStartInfo("timeout", $"120 /usr/sbin/pure-ftpd -S 127.0.0.1,{Port} -l \"puredb:{pdb}\" -E -H -p 18490:18499")
         {
             RedirectStandardOutput = true,
         })!;
