@@ -145,11 +145,13 @@ public static class BaseApi
         {
             string accessToken = Uri.EscapeDataString(DBUtil.GetValue("", "baiduAccessToken"));
             string remotePath = baiduAppFolder + uploadPath;
-            byte[] file = await File.ReadAllBytesAsync(localPath);
+            using var file = File.OpenRead(localPath);
+            byte[] block = new byte[baiduBlockSize];
             var blockList = new JArray();
-            for (int offset = 0; offset < file.Length; offset += baiduBlockSize)
+            int read;
+            while ((read = await file.ReadAtLeastAsync(block, baiduBlockSize, false)) > 0)
             {
-                blockList.Add(Convert.ToHexString(MD5.HashData(file.AsSpan(offset, Math.Min(baiduBlockSize, file.Length - offset)))).ToLowerInvariant());
+                blockList.Add(Convert.ToHexString(MD5.HashData(block.AsSpan(0, read))).ToLowerInvariant());
             }
             var fields = new Dictionary<string, string>
             {
@@ -168,8 +170,10 @@ public static class BaseApi
             foreach (var partseq in precreate["block_list"] ?? new JArray())
             {
                 int index = (int)partseq;
+                file.Position = (long)index * baiduBlockSize;
+                read = await file.ReadAtLeastAsync(block, baiduBlockSize, false);
                 var part = new MultipartFormDataContent();
-                part.Add(new ByteArrayContent(file, index * baiduBlockSize, Math.Min(baiduBlockSize, file.Length - index * baiduBlockSize)), "file", "file");
+                part.Add(new ByteArrayContent(block, 0, read), "file", "file");
                 using var response = await client.PostAsync(baiduPcsUrl + "/rest/2.0/pcs/superfile2?method=upload&type=tmpfile&access_token=" + accessToken
                     + "&path=" + Uri.EscapeDataString(remotePath) + "&uploadid=" + Uri.EscapeDataString(uploadId) + "&partseq=" + index, part);
                 if (!response.IsSuccessStatusCode)
