@@ -187,7 +187,7 @@ public class PrintServer
             if (response.data != null && bool.TrueString.Equals(response.data.configValue))
             {
                 //开始监听,建立websocket链接
-                messageWebSocket = new WebSocketSharp.WebSocket("wss://print-gateway.example/openapi/ws?version=3.0.0&pid=" + pid);
+                messageWebSocket = new WebSocketSharp.WebSocket(api.BaseApi.serverUrl.Replace("https://", "wss://").Replace("http://", "ws://") + "/openapi/ws?version=3.0.0&pid=" + pid);
                 messageWebSocket.SslConfiguration.ServerCertificateValidationCallback = (sender,
                     certificate, chain, sslPolicyErrors) =>
                 {

@@ -157,8 +157,8 @@ namespace print_helper.util
                             string text3 = info["printer_model"]?.ToString() ?? string.Empty;
                             // When no model is reported, the model is the driver name with the
                             // brand text removed. Example: brand "Acme" and driver "Acme M1" give
-                            // " M1", with the leading space kept.
-                            text3 = (string.IsNullOrEmpty(text3) ? text2.Replace(text, "") : text3);
+                            // " M1", with the leading space kept; with no brand it is the driver name.
+                            text3 = (string.IsNullOrEmpty(text3) ? (string.IsNullOrEmpty(text) ? text2 : text2.Replace(text, "")) : text3);
                             command2.Parameters.AddWithValue("@printer_brand", text);
                             command2.Parameters.AddWithValue("@printer_model", text3);
                             command2.Parameters.AddWithValue("@printer_driver", text2);
