@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using print_helper.component.backend.bases;
 
 namespace print_helper.component.backend;
@@ -10,5 +11,32 @@ internal class CainiaoBackend : WebsocketBackend
     public CainiaoBackend(BackendStateChangeListener stateChangeListener)
         : base("ws://127.0.0.1:13528", stateChangeListener)
     {
+    }
+
+    protected override PrintNotify ParsePrintNotify(JToken data)
+    {
+        if (data["cmd"]?.ToString() != "notifyPrintResult")
+        {
+            return PrintNotify.SkipResponse();
+        }
+        string taskID = data["taskID"]?.ToString();
+        string taskStatus = data["taskStatus"]?.ToString();
+        if (taskStatus == "failed")
+        {
+            var failedDocuments = new JArray();
+            foreach (var printStatus in (data["printStatus"] as JArray) ?? new JArray())
+            {
+                if ("failed".Equals(printStatus?["status"]?.ToString()))
+                {
+                    failedDocuments.Add(new JObject { ["documentID"] = printStatus["documentID"], ["detail"] = printStatus["detail"] ?? printStatus["msg"] });
+                }
+            }
+            return PrintNotify.FailResponse(taskID, failedDocuments.ToString());
+        }
+        if (taskStatus == "printed")
+        {
+            return PrintNotify.SuccessResponse(taskID);
+        }
+        return PrintNotify.SkipResponse();
     }
 }

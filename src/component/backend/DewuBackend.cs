@@ -1,3 +1,4 @@
+using System.Configuration;
 using print_helper.component.backend.bases;
 
 namespace print_helper.component.backend;
@@ -8,7 +9,7 @@ internal class DewuBackend : WebsocketBackend
     public override string Name => "得物";
 
     public DewuBackend(BackendStateChangeListener stateChangeListener)
-        : base("ws://127.0.0.1:0", stateChangeListener)
+        : base(ConfigurationManager.AppSettings["componentUrl.dewu"] ?? "ws://127.0.0.1:23825", stateChangeListener)
     {
     }
 }

@@ -14,11 +14,13 @@ public static class RequestTools
 
     /// <summary>
     /// Splits the documents of data.task into requests of at most splitConfig.&lt;platform&gt;
-    /// documents each; 0 or a missing setting means no split and returns data itself.
+    /// documents each, requestID and taskID suffixed "_1", "_2", ...; 0 or a missing setting means
+    /// no split and returns data itself.
     /// </summary>
     public static List<JToken> SplitDocumentV1(JToken data, string platform)
     {
-        int splitSize = Convert.ToInt16(DBUtil.Get("splitConfig." + platform));
+        string splitConfig = DBUtil.Get("splitConfig." + platform);
+        int splitSize = string.IsNullOrEmpty(splitConfig) ? 0 : Convert.ToInt16(splitConfig);
         List<JToken> documents = data.SelectTokens("$.task.documents[*]").ToList();
         if (splitSize <= 0 || documents.Count <= splitSize)
         {
@@ -27,11 +29,14 @@ public static class RequestTools
 
         List<JToken> tasks = new List<JToken>();
         List<List<JToken>> groups = GetGroupLists(documents, splitSize);
+        // Emptied before copying, so each copy holds only its own group.
+        data["task"]["documents"] = new JArray();
         for (int i = 0; i < groups.Count; i++)
         {
             JToken copy = data.Copy();
-            copy["requestID"] = data["requestID"]?.ToString() + "_" + (i + 1);
-            copy["task"]["documents"] = new JArray(groups[i]);
+            copy["requestID"] = copy["requestID"]?.ToString() + "_" + (i + 1);
+            copy["task"]["taskID"] = copy["task"]["taskID"]?.ToString() + "_" + (i + 1);
+            copy["task"]["documents"] = JToken.FromObject(groups[i]);
             tasks.Add(copy);
         }
         return tasks;

@@ -1,0 +1,194 @@
+using Newtonsoft.Json.Linq;
+using print_helper.page.MainPage;
+using print_helper.page.Pojo;
+using print_helper.util;
+using PrintComponent;
+using Xunit;
+
+namespace print_helper.Tests.Pipeline;
+
+/// <summary>
+/// Print jobs from a page through the local server, the platform's adapter and backend, to the
+/// platform's component and back.
+/// </summary>
+public class PrintTests
+{
+    public static readonly TheoryData<string> Platforms = new TheoryData<string>
+    {
+        "cainiao", "pinduoduo", "jingdong", "doudian", "kuaishou", "vip", "xiaohongshu", "txsph", "vipv2",
+        "youzan", "aikucun", "dewu", "MTOB", "xiaohongshunew", "norvito", "bartender",
+    };
+
+    [Theory]
+    [MemberData(nameof(Platforms))]
+    public void PrintV2RepliesThenNotifiesSuccess(string platform)
+    {
+        Components.Start(platform);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2(platform, taskID, Components.Document(taskID + "-1", true)));
+
+        var reply = page.Next("print");
+        Assert.Equal("success", reply["status"]!.ToString());
+        var notice = page.NextNotice(taskID);
+        Assert.Equal("success", notice["status"]!.ToString());
+    }
+
+    /// <summary>
+    /// A document without print data fails at the component; where the platform's answer names the
+    /// document, it is kept in omit_task.
+    /// </summary>
+    [Theory]
+    [InlineData("cainiao", true)]
+    [InlineData("pinduoduo", true)]
+    [InlineData("doudian", true)]
+    [InlineData("kuaishou", true)]
+    [InlineData("xiaohongshu", true)]
+    [InlineData("MTOB", true)]
+    [InlineData("vip", true)]
+    [InlineData("txsph", true)]
+    [InlineData("jingdong", false)]
+    [InlineData("vipv2", false)]
+    [InlineData("youzan", false)]
+    [InlineData("xiaohongshunew", false)]
+    [InlineData("dewu", false)]
+    [InlineData("aikucun", false)]
+    public void PrintV2OfADocumentWithoutPrintDataFails(string platform, bool recordsOmitTask)
+    {
+        Components.Start(platform);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2(platform, taskID, Components.Document(taskID + "-bad", false), Components.Document(taskID + "-ok", true)));
+
+        var notice = page.NextNotice(taskID);
+        Assert.Equal("failed", notice["status"]!.ToString());
+        Assert.Contains(PrintComponentServer.NoPrintData, notice["message"]!.ToString());
+        var omitted = DBUtil.getOmitTaskProblem(new TaskProblemVo { date = null, searchNo = "W" + taskID + "-bad" });
+        Assert.Equal(recordsOmitTask ? 1 : 0, omitted.Count);
+        if (recordsOmitTask)
+        {
+            Assert.Equal(taskID + "-bad", omitted[0].documentId);
+            Assert.Equal(taskID, omitted[0].taskId);
+            Assert.Contains(PrintComponentServer.NoPrintData, omitted[0].errorMsg);
+        }
+        Assert.Empty(DBUtil.getOmitTaskProblem(new TaskProblemVo { date = null, searchNo = "W" + taskID + "-ok" }));
+    }
+
+    [Fact]
+    public void BartenderPrintWithAnUnknownTemplateFails()
+    {
+        Components.Start("bartender");
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        var request = Components.PrintV2("bartender", taskID, Components.Document(taskID + "-1", true));
+        request["tasks"]![0]!["id"] = "99";
+        page.Send(request);
+
+        var notice = page.NextNotice(taskID);
+        Assert.Equal("failed", notice["status"]!.ToString());
+        Assert.Contains(taskID + "-1", notice["message"]!.ToString());
+    }
+
+    [Fact]
+    public void PdfPrintOfAnUnreachableUrlFailsWithTheReason()
+    {
+        TestEnv.AddPrinter(Components.Printer);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        var request = Components.PrintV2("PDF", taskID);
+        request["tasks"]![0]!["url"] = "http://127.0.0.1:9/" + taskID + ".pdf";
+        request["tasks"]![0]!["token"] = "token-" + taskID;
+        page.Send(request);
+
+        Assert.Equal("success", page.Next("print")["status"]!.ToString());
+        var notice = page.NextNotice(taskID);
+        Assert.Equal("failed", notice["status"]!.ToString());
+        Assert.Contains("refused", notice["message"]!.ToString());
+    }
+
+    [Theory]
+    [InlineData("pinduoduo")]
+    [InlineData("doudian")]
+    [InlineData("jingdong")]
+    [InlineData("kuaishou")]
+    [InlineData("xiaohongshu")]
+    [InlineData("youzan")]
+    public void PreviewV2SendsThePreviewUrls(string platform)
+    {
+        Components.Start(platform);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        var request = Components.PrintV2(platform, taskID, Components.Document(taskID + "-1", true));
+        request["tasks"]![0]!["preview"] = true;
+        page.Send(request);
+
+        Assert.Equal("success", page.Next("print")["status"]!.ToString());
+        var preview = page.Next(m => m["cmd"]?.ToString() == "PreviewNotify");
+        Assert.Equal(taskID, preview["taskID"]!.ToString());
+        Assert.Equal("success", preview["status"]!.ToString());
+        Assert.NotEmpty(preview["previewUrl"]!);
+    }
+
+    [Theory]
+    [InlineData("菜鸟", "cainiao")]
+    [InlineData("拼多多", "pinduoduo")]
+    [InlineData("京东", "jingdong")]
+    [InlineData("抖店", "doudian")]
+    [InlineData("快手", "kuaishou")]
+    [InlineData("唯品会", "vip")]
+    [InlineData("小红书", "xiaohongshu")]
+    [InlineData("慧策", "norvito")]
+    [InlineData("腾讯视频号", "txsph")]
+    [InlineData("有赞", "youzan")]
+    [InlineData("爱库存", "aikucun")]
+    [InlineData("得物平台", "dewu")]
+    [InlineData("美团", "MTOB")]
+    [InlineData("小红书(新)", "xiaohongshunew")]
+    public void PrintV1RepliesThenNotifies(string alias, string code)
+    {
+        Components.Start(code);
+        using var page = new PageClient();
+        string taskId = Components.NewId();
+        page.Send(Components.PrintV1(alias, taskId, Components.V1Data(code, taskId)));
+
+        var reply = page.Next("print");
+        Assert.Equal(0, (int)reply["code"]!);
+        Assert.Equal("R" + taskId, reply["requestID"]!.ToString());
+        var notice = page.Next("printNotify");
+        Assert.Equal(0, (int)notice["code"]!);
+        Assert.Equal(PrintServer.GetInstance().printBackendMap[code].Name, notice["platform"]!.ToString());
+    }
+
+    /// <summary>
+    /// A component that exits: the backend reports UNREADY, the print it was sending fails, new
+    /// prints are refused, and it connects again once the component is back.
+    /// </summary>
+    [Fact]
+    public void AComponentThatClosesFailsItsPrintsUntilItIsBack()
+    {
+        var backend = PrintServer.GetInstance().printBackendMap["kuaishou"];
+        var helper = MainPageState.GetInstance().PlatformHelperList.Find(h => h.Code == "kuaishou")!;
+        var component = Components.Start("kuaishou");
+        TestEnv.WaitUntil(() => helper.Running, what: "READY reported");
+        component.Silent = true;
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2("kuaishou", taskID, Components.Document(taskID + "-1", true)));
+        Assert.True(component.Received.TryTake(out _, 10000));
+
+        // The backend tries again 1 s after the close; the component is back before that.
+        Components.Stop("kuaishou");
+        var notice = page.NextNotice(taskID);
+        Assert.Equal("failed", notice["status"]!.ToString());
+        Assert.Equal("组件关闭", notice["message"]!.ToString());
+        TestEnv.WaitUntil(() => !backend.IsReady() && !helper.Running, what: "UNREADY reported");
+        Assert.Contains(MainPageState.GetInstance().LogLines, l => l.EndsWith("快手组件已断开"));
+        page.Send(Components.PrintV2("kuaishou", Components.NewId(), Components.Document(taskID + "-2", true)));
+        var refusal = page.Next("print");
+        Assert.Equal("failed", refusal["status"]!.ToString());
+        Assert.Equal("快手组件未开启，请检查开启后再尝试", refusal["message"]!.ToString());
+
+        Components.Start("kuaishou");
+        TestEnv.WaitUntil(() => helper.Running, what: "READY reported again");
+    }
+}
