@@ -215,6 +215,28 @@ public static class Components
         }
     }
 
+    /// <summary>
+    /// The reply to the request and the message that follows it, in whichever order they come:
+    /// the server replies after queuing, while the printer's queue may already be printing.
+    /// </summary>
+    public static (JObject reply, JObject notice) ReplyAndNotice(this PageClient page, string replyCommand, Func<JObject, bool> isNotice)
+    {
+        JObject reply = null, notice = null;
+        page.Next(m =>
+        {
+            if ((m["cmd"] ?? m["command"])?.ToString() == replyCommand)
+            {
+                reply = m;
+            }
+            else if (isNotice(m))
+            {
+                notice = m;
+            }
+            return reply != null && notice != null;
+        });
+        return (reply, notice);
+    }
+
     /// <summary>The notice of the v2 task.</summary>
     public static JObject NextNotice(this PageClient page, string taskID)
     {

@@ -28,9 +28,8 @@ public class PrintTests
         string taskID = Components.NewId();
         page.Send(Components.PrintV2(platform, taskID, Components.Document(taskID + "-1", true)));
 
-        var reply = page.Next("print");
+        var (reply, notice) = page.ReplyAndNotice("print", m => m["cmd"]?.ToString() == "notifyPrintResult" && m["taskID"]?.ToString() == taskID);
         Assert.Equal("success", reply["status"]!.ToString());
-        var notice = page.NextNotice(taskID);
         Assert.Equal("success", notice["status"]!.ToString());
     }
 
@@ -74,6 +73,33 @@ public class PrintTests
         Assert.Empty(DBUtil.getOmitTaskProblem(new TaskProblemVo { date = null, searchNo = "W" + taskID + "-ok" }));
     }
 
+    /// <summary>
+    /// splitConfig.&lt;platform&gt; cuts a task into requests of that many documents, each with its
+    /// own requestID and taskID, and each notified.
+    /// </summary>
+    [Fact]
+    public void PrintV2SplitsATaskBySplitConfig()
+    {
+        var component = Components.Start("cainiao");
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        DBUtil.Set("splitConfig.cainiao", "1");
+        try
+        {
+            page.Send(Components.PrintV2("cainiao", taskID, Components.Document(taskID + "-1", true), Components.Document(taskID + "-2", true)));
+            Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+            Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+        }
+        finally
+        {
+            DBUtil.Set("splitConfig.cainiao", "0");
+        }
+        var requests = component.Received.ToList();
+        Assert.Equal(new[] { taskID + "_1", taskID + "_2" }, requests.Select(r => r["task"]!["taskID"]!.ToString()));
+        Assert.Equal(new[] { taskID + "-1", taskID + "-2" }, requests.Select(r => r["task"]!["documents"]!.Single()["documentID"]!.ToString()));
+        Assert.EndsWith("_2", requests[1]["requestID"]!.ToString());
+    }
+
     [Fact]
     public void BartenderPrintWithAnUnknownTemplateFails()
     {
@@ -100,8 +126,8 @@ public class PrintTests
         request["tasks"]![0]!["token"] = "token-" + taskID;
         page.Send(request);
 
-        Assert.Equal("success", page.Next("print")["status"]!.ToString());
-        var notice = page.NextNotice(taskID);
+        var (reply, notice) = page.ReplyAndNotice("print", m => m["cmd"]?.ToString() == "notifyPrintResult");
+        Assert.Equal("success", reply["status"]!.ToString());
         Assert.Equal("failed", notice["status"]!.ToString());
         Assert.Contains("refused", notice["message"]!.ToString());
     }
@@ -122,8 +148,8 @@ public class PrintTests
         request["tasks"]![0]!["preview"] = true;
         page.Send(request);
 
-        Assert.Equal("success", page.Next("print")["status"]!.ToString());
-        var preview = page.Next(m => m["cmd"]?.ToString() == "PreviewNotify");
+        var (reply, preview) = page.ReplyAndNotice("print", m => m["cmd"]?.ToString() == "PreviewNotify");
+        Assert.Equal("success", reply["status"]!.ToString());
         Assert.Equal(taskID, preview["taskID"]!.ToString());
         Assert.Equal("success", preview["status"]!.ToString());
         Assert.NotEmpty(preview["previewUrl"]!);
@@ -151,10 +177,9 @@ public class PrintTests
         string taskId = Components.NewId();
         page.Send(Components.PrintV1(alias, taskId, Components.V1Data(code, taskId)));
 
-        var reply = page.Next("print");
+        var (reply, notice) = page.ReplyAndNotice("print", m => m["command"]?.ToString() == "printNotify");
         Assert.Equal(0, (int)reply["code"]!);
         Assert.Equal("R" + taskId, reply["requestID"]!.ToString());
-        var notice = page.Next("printNotify");
         Assert.Equal(0, (int)notice["code"]!);
         Assert.Equal(PrintServer.GetInstance().printBackendMap[code].Name, notice["platform"]!.ToString());
     }
@@ -174,6 +199,7 @@ public class PrintTests
         using var page = new PageClient();
         string taskID = Components.NewId();
         page.Send(Components.PrintV2("kuaishou", taskID, Components.Document(taskID + "-1", true)));
+        Assert.Equal("success", page.Next("print")["status"]!.ToString());
         Assert.True(component.Received.TryTake(out _, 10000));
 
         // The backend tries again 1 s after the close; the component is back before that.
