@@ -42,7 +42,7 @@ public class PDFBackend : IPrintBackend
         catch (Exception e)
         {
             Logger.Log(LogType.FILE, "PDF打印失败: " + e);
-            return response.Fail(e.InnerException?.Message ?? e.Message);
+            return response.Fail(e.Message);
         }
         return response;
     }
@@ -103,7 +103,6 @@ public class PDFBackend : IPrintBackend
         using var document = new PrintDocument();
         document.PrinterSettings.PrinterName = printer;
         document.DocumentName = taskID;
-        document.PrintController = new StandardPrintController();
         document.PrintPage += (sender, e) =>
         {
             e.Graphics.DrawImage(pages[next], e.PageBounds);

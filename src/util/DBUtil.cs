@@ -158,7 +158,7 @@ namespace print_helper.util
                             // When no model is reported, the model is the driver name with the
                             // brand text removed. Example: brand "Acme" and driver "Acme M1" give
                             // " M1", with the leading space kept.
-                            text3 = (string.IsNullOrEmpty(text3) ? text2.Replace(text, "") : text3);
+                            text3 = (string.IsNullOrEmpty(text3) ? (string.IsNullOrEmpty(text) ? text2 : text2.Replace(text, "")) : text3);
                             command2.Parameters.AddWithValue("@printer_brand", text);
                             command2.Parameters.AddWithValue("@printer_model", text3);
                             command2.Parameters.AddWithValue("@printer_driver", text2);
