@@ -213,6 +213,8 @@ public class PrintTests
         var refusal = page.Next("print");
         Assert.Equal("failed", refusal["status"]!.ToString());
         Assert.Equal("快手组件未开启，请检查开启后再尝试", refusal["message"]!.ToString());
+        page.Send(Components.PrintV1("快手", Components.NewId(), Components.V1Data("kuaishou", taskID + "-3")));
+        Assert.Equal("快手组件未开启，请检查开启后再尝试", page.Next("print")["message"]!.ToString());
 
         Components.Start("kuaishou");
         TestEnv.WaitUntil(() => helper.Running, what: "READY reported again");
