@@ -29,8 +29,6 @@ public static class RequestTools
 
         List<JToken> tasks = new List<JToken>();
         List<List<JToken>> groups = GetGroupLists(documents, splitSize);
-        // Emptied before copying, so each copy holds only its own group.
-        data["task"]["documents"] = new JArray();
         for (int i = 0; i < groups.Count; i++)
         {
             JToken copy = data.Copy();
