@@ -55,6 +55,7 @@ namespace print_helper
             // This call starts before Loaded sets _instance. It only touches named elements of
             // this window, so it does not depend on Instance.
             StartCheckUpdateAsync();
+            InitStableVersions();
             Loaded += (s, e) =>
             {
                 // window loaded
@@ -346,6 +347,15 @@ namespace print_helper
                 CheckHelpRedDotMenu.Visibility = Visibility.Visible;
                 CheckHelpRedDot.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>
+        /// Fills the stable versions that a version switch may go to, and the menu listing them.
+        /// </summary>
+        private async void InitStableVersions()
+        {
+            StableVersionMap = await PrintServer.GetStableVersions();
+            StableVersionMenu.ItemsSource = StableVersionMap.Keys;
         }
 
         public void OnProblemClick(object sender, RoutedEventArgs e)

@@ -587,7 +587,7 @@ public class PrintServer
             var watermarkText = request["watermarkText"]?.ToString();
             var respPreview =
                 GetResponseV2(requestID, command);
-            var floatOpen = DBUtil.GetValue("floatOpen", "floatOpenSetting");
+            var floatOpen = DBUtil.GetValue("floatClose", "floatOpenSetting");
             if ("floatOpen".Equals(floatOpen))
             {
                 Application.Current.Dispatcher.Invoke(() =>

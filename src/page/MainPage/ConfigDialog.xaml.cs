@@ -105,6 +105,8 @@ namespace print_helper.page.MainPage
             setOmitOpen();
             setAutoBoots();
             setWeightOpen();
+            OnCloudPrintCheck();
+            InitPidList();
 
             //初始化称重配置
             InitWeightData();
@@ -150,7 +152,7 @@ namespace print_helper.page.MainPage
         private void setAutoBoots()
         {
             var autoBoots = DBUtil.GetValue(autoBootsClose.Name, autoBootsSetting);
-            RadioButton autoBootsRadio = omitNone;
+            RadioButton autoBootsRadio = autoBootsClose;
             if (autoBootsOpen.Name.Equals(autoBoots))
             {
                 autoBootsRadio = autoBootsOpen;
@@ -670,6 +672,7 @@ namespace print_helper.page.MainPage
                     try
                     {
                         DBUtil.SetDouble("splitConfig.cainiao", splitConfig_cainiao.Value ?? 0);
+                        DBUtil.SetDouble("splitConfig.pinduoduo", splitConfig_pinduoduo.Value ?? 0);
                         DBUtil.SetDouble("splitConfig.jingdong", splitConfig_jingdong.Value ?? 0);
                         DBUtil.SetDouble("splitConfig.kuaishou", splitConfig_kuaishou.Value ?? 0);
                         DBUtil.SetDouble("splitConfig.vip", splitConfig_vip.Value ?? 0);

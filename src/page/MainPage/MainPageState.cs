@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Configuration;
+using System.Windows.Threading;
 using print_helper.component.backend.bases;
 using print_helper.util;
 
@@ -39,16 +41,32 @@ public class MainPageState : BaseState
     /// <summary>
     /// The main window's dispatcher, set by MainWindow; null where no window exists.
     /// </summary>
-    public object Dispatcher { get; set; }
+    public Dispatcher Dispatcher { get; set; }
 
     public List<PlatformHelper> PlatformHelperList { get; }
 
-    private readonly object logLock = new object();
+    /// <summary>
+    /// DBUtil's auto-start value of each component, in PlatformHelperList's order.
+    /// </summary>
+    private static readonly string[] autoBootsKeys =
+    {
+        nameof(DBUtil.CnAutoBoots), nameof(DBUtil.PddAutoBoots), nameof(DBUtil.DdAutoBoots), nameof(DBUtil.JdAutoBoots),
+        nameof(DBUtil.KsAutoBoots), nameof(DBUtil.WphAutoBoots), nameof(DBUtil.XhsAutoBoots), nameof(DBUtil.VideoNoAutoBoots),
+        nameof(DBUtil.AikucunAutoBoots), nameof(DBUtil.DeWuAutoBoots), nameof(DBUtil.MeiTuanBoots), nameof(DBUtil.XhsNewBoots),
+    };
 
     /// <summary>
-    /// The lines the log window shows, newest last.
+    /// The lines the log window shows, newest last. Changed only under a lock on the collection
+    /// itself, which the log window also takes (it enables collection synchronization on it), so
+    /// worker threads may add lines while the window shows them.
     /// </summary>
     public ObservableCollection<string> LogLines { get; } = new ObservableCollection<string>();
+
+    private List<string> printers = new List<string>();
+    /// <summary>
+    /// The installed printers, as the print server found them at the last reload.
+    /// </summary>
+    public List<string> Printers { get => printers; set => SetProperty(ref printers, value); }
 
     private int pendingTasks;
     public int PendingTasks { get => pendingTasks; set => SetProperty(ref pendingTasks, value); }
@@ -78,7 +96,7 @@ public class MainPageState : BaseState
     public void AddLog(string log)
     {
         string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + log;
-        lock (logLock)
+        lock (LogLines)
         {
             LogLines.Add(line);
         }
@@ -94,17 +112,31 @@ public class MainPageState : BaseState
         AddLog(backend.Name + (state == BackendState.READY ? "组件已连接" : "组件已断开"));
     }
 
+    /// <summary>
+    /// Reads each component's install path, log folder and download address from the settings
+    /// (keys exePath.code, logPath.code, downloadUrl.code) and its auto-start from the database.
+    /// </summary>
     public void UpdatePlatformHelperMessage()
     {
+        for (int i = 0; i < PlatformHelperList.Count; i++)
+        {
+            PlatformHelper helper = PlatformHelperList[i];
+            helper.ExePath = ConfigurationManager.AppSettings["exePath." + helper.Code] ?? "";
+            helper.LogPath = ConfigurationManager.AppSettings["logPath." + helper.Code] ?? "";
+            helper.DownloadUrl = ConfigurationManager.AppSettings["downloadUrl." + helper.Code] ?? "";
+            helper.AutoBoots = Convert.ToBoolean(DBUtil.GetValue("true", autoBootsKeys[i]));
+        }
     }
 
     public void ReloadPrinters()
     {
         PrintServer.GetInstance().ReloadPrinters();
+        Printers = PrintServer.GetInstance().Printers();
     }
 
     public void ChangeAutoBootsSetting(PlatformHelper helper)
     {
         helper.AutoBoots = !helper.AutoBoots;
+        DBUtil.SetValue(helper.AutoBoots.ToString(), autoBootsKeys[PlatformHelperList.IndexOf(helper)]);
     }
 }

@@ -129,7 +129,7 @@ namespace print_helper.page.MainPage
                 SetEllipseColor(txsphOpenColour, txsphOpen, VideoNoAutoBoots, PlatformHelperLists[7]);
                 SetEllipseColor(aikucunOpenColour, aikucunOpen, AikucunAutoBoots, PlatformHelperLists[8]);
                 SetEllipseColor(dewuOpenColour, dewuOpen, DeWuAutoBoots, PlatformHelperLists[9]);
-                SetEllipseColor(MTOBOpenColour, MTOBOpen, MTOBAutoBoots, PlatformHelperLists[10]);
+                SetEllipseColor(MTOBOpenColour, MTOBOpen, MeiTuanBoots, PlatformHelperLists[10]);
                 SetEllipseColor(XhsNewOpenColour, XhsNewOpen, XhsNewBoots, PlatformHelperLists[11]);
             }
             catch (Exception e)

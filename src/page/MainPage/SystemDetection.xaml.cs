@@ -281,9 +281,7 @@ public partial class SystemDetection : Window
                         {
                             if (ip_res.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                             {
-                                // Index 1 is the DNS row, not this row; it is added once for every
-                                // IPv4 address found, and the returned ip is the last one.
-                                updateBlackNums.Add(1);
+                                // The returned ip is the last IPv4 address found.
                                 ip = ip_res.ToString();
                             }
                         }
