@@ -1,4 +1,3 @@
-using Newtonsoft.Json.Linq;
 using print_helper.page.MainPage;
 using print_helper.util;
 using Xunit;
@@ -9,11 +8,11 @@ public class MainPageStateTests
 {
     private static readonly MainPageState state = MainPageState.GetInstance();
 
-    private static bool Logged(string text)
+    private static bool LoggedSince(int count, string text)
     {
         lock (state.LogLines)
         {
-            return state.LogLines.Any(line => line.EndsWith(text));
+            return state.LogLines.Skip(count).Any(line => line.EndsWith(text));
         }
     }
 
@@ -30,13 +29,10 @@ public class MainPageStateTests
         using (new ComponentStandIn(13888))
         {
             TestEnv.WaitUntil(() => doudian.Running, 15000, "抖店 running");
-            Assert.True(Logged("抖店组件已连接"));
+            Assert.True(LoggedSince(logged, "抖店组件已连接"));
         }
         TestEnv.WaitUntil(() => !doudian.Running, 15000, "抖店 stopped");
-        lock (state.LogLines)
-        {
-            Assert.Contains(state.LogLines.Skip(logged), line => line.EndsWith("抖店组件已断开"));
-        }
+        Assert.True(LoggedSince(logged, "抖店组件已断开"));
     }
 
     [Fact]
@@ -79,11 +75,18 @@ public class MainPageStateTests
     public void LogsFromWorkerThreadsReachTheLogLines()
     {
         string id = Guid.NewGuid().ToString("N");
-        Parallel.For(0, 200, i => state.AddLog(id + "-" + i));
+        var workers = Enumerable.Range(0, 8).Select(w => new Thread(() =>
+        {
+            for (int i = 0; i < 5000; i++)
+            {
+                state.AddLog(id + "-" + w + "-" + i);
+            }
+        })).ToList();
+        workers.ForEach(t => t.Start());
+        workers.ForEach(t => t.Join());
         lock (state.LogLines)
         {
-            Assert.Equal(200, state.LogLines.Count(line => line.Contains(id)));
+            Assert.Equal(40000, state.LogLines.Count(line => line.Contains(id)));
         }
-        Assert.True(Logged(id + "-199"));
     }
 }
