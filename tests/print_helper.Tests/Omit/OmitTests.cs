@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO.Ports;
 using Newtonsoft.Json.Linq;
 using print_helper.component.backend.bases;
 using print_helper.page.MainPage;
@@ -79,31 +77,16 @@ public class OmitTests
     /// </summary>
     private sealed class Scanner : IDisposable
     {
-        private readonly Process socat;
-        private readonly SerialPort gun;
+        private readonly SerialPair pair = new SerialPair();
 
         public Scanner()
         {
-            string id = NewId();
-            string scanPort = "/tmp/omit-scan-" + id;
-            string gunPort = "/tmp/omit-gun-" + id;
-            var startInfo = new ProcessStartInfo("socat", $"-d -d pty,raw,echo=0,link={scanPort} pty,raw,echo=0,link={gunPort}")
-            {
-                UseShellExecute = false,
-                RedirectStandardError = true,
-            };
-            socat = Process.Start(startInfo)!;
-            socat.ErrorDataReceived += (_, _) => { };
-            socat.BeginErrorReadLine();
-            TestEnv.WaitUntil(() => File.Exists(scanPort) && File.Exists(gunPort), 5000, "socat ports");
-            SerialPortHelper.CreateScanDevice(new EquipmentVo { port_number = scanPort, baud_number = "9600" });
-            gun = new SerialPort(gunPort, 9600);
-            gun.Open();
+            SerialPortHelper.CreateScanDevice(new EquipmentVo { port_number = pair.Port, baud_number = "9600" });
         }
 
         public void Scan(string code)
         {
-            gun.Write(code + "\r");
+            pair.Write(code + "\r");
         }
 
         /// <summary>
@@ -120,10 +103,8 @@ public class OmitTests
 
         public void Dispose()
         {
-            gun.Close();
-            socat.Kill();
-            socat.WaitForExit(2000);
-            socat.Dispose();
+            SerialPortHelper.CloseSerialPort(pair.Port);
+            pair.Dispose();
         }
     }
 

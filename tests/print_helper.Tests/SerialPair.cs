@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO.Ports;
 
-namespace print_helper.Tests.Devices;
+namespace print_helper.Tests;
 
 /// <summary>
 /// Two linked serial ports from socat: the program opens Port, the device writes on the other
@@ -56,6 +56,14 @@ internal sealed class SerialPair : IDisposable
     public void Feed(string text)
     {
         line = text;
+    }
+
+    /// <summary>
+    /// Writes the text once, as a scanner sends a code.
+    /// </summary>
+    public void Write(string text)
+    {
+        device.Write(text);
     }
 
     /// <summary>
