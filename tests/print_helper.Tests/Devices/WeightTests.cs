@@ -30,11 +30,15 @@ public class WeightTests
         {
             var first = page.Next(m => m["requestID"]?.ToString() == "w-xp");
             long firstAt = Environment.TickCount64;
-            var second = page.Next(m => m["requestID"]?.ToString() == "w-xp");
             Assert.Equal("success", first["status"]!.ToString());
             Assert.Equal("1.24", first["data"]!["weight"]!.ToString());
             Assert.Equal(scale.Port, first["data"]!["port"]!.ToString());
-            Assert.True(Environment.TickCount64 - firstAt >= 250, "pushed faster than PushDate");
+            // Three more pushes take three PushDate intervals; the first may have come late.
+            for (int i = 0; i < 3; i++)
+            {
+                page.Next(m => m["requestID"]?.ToString() == "w-xp");
+            }
+            Assert.True(Environment.TickCount64 - firstAt >= 600, "pushed faster than PushDate");
         }
         finally
         {
