@@ -1273,19 +1273,26 @@ public class PrintServer
     }
 
     /// <summary>
-    /// Sends a recorded document's print data again through the backend named by its platform, as
-    /// SendTask does; returns the failure message, or "" when it printed.
+    /// Sends a recorded document's print data again through the backend of its platform code, rebuilt
+    /// as it was first built; returns the failure message, or "" when it printed. A v2 record keeps
+    /// its task with the platform code; a v1 record keeps the printData element with the platform's
+    /// alias and the component's data under data, or (Cainiao) the bare task, which has the v2 task's
+    /// form, with the alias as the record's platform.
     /// </summary>
     public string Reprint(TaskDocument document)
     {
-        var backend = printBackendMap.Values.FirstOrDefault(value => value.Name == document.platform);
+        JToken data = JToken.Parse(document.printData);
+        string platform = data["platform"]?.ToString() ?? document.platform;
+        string aliasCode = platformAliasMap.GetValueOrDefault(platform);
+        bool isOldVersion = aliasCode != null && data["documents"] == null;
+        var backend = printBackendMap.GetValueOrDefault(aliasCode ?? platform.Split('.')[0]);
         if (backend == null)
         {
-            return $"unknown platform `{document.platform}`";
+            return $"unknown platform `{platform}`";
         }
-        JToken data = JToken.Parse(document.printData);
-        var adapter = printAdapterMap.GetValueOrDefault(data["platform"]?.ToString() ?? string.Empty);
-        List<JToken> requests = adapter?.BuildPrintRequest(data, data, backend.Code) ?? new List<JToken> { data };
+        var adapter = isOldVersion ? printOldAdapterMap.GetValueOrDefault(aliasCode) : printAdapterMap.GetValueOrDefault(aliasCode ?? platform);
+        JToken taskData = isOldVersion ? data["data"] ?? data : data;
+        List<JToken> requests = adapter?.BuildPrintRequest(taskData, data, backend.Code) ?? new List<JToken> { taskData };
         foreach (JToken request in requests)
         {
             var response = backend.Print(request);

@@ -175,7 +175,8 @@ public sealed class PrintComponentServer : IDisposable
 
     private static readonly Dictionary<string, Func<JObject, (JObject reply, JObject notice)>> Answers = new()
     {
-        ["cainiao"] = r => (PrintReply(r), TaskNotice(r, "notifyPrintResult", "documentID", HasPrintData)),
+        ["cainiao"] = r => (PrintReply(r), With(TaskNotice(r, "notifyPrintResult", "documentID", HasPrintData),
+            "previewURL", IsPreview(r) ? PreviewUrls(r)[0].ToString() : null)),
         ["pinduoduo"] = r => (PrintReply(r), With(TaskNotice(r, "PrintResultNotify", "documentID", HasPrintData),
             "previewURL", IsPreview(r) ? PreviewUrls(r)[0].ToString() : null)),
         ["doudian"] = r => (PrintReply(r), With(TaskNotice(r, "notifyPrintResult", "documentID", HasPrintData),

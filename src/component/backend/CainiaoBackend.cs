@@ -13,6 +13,26 @@ internal class CainiaoBackend : WebsocketBackend
     {
     }
 
+    /// <summary>
+    /// A preview task's result notice carries the preview's address: previewURL, or previewImage
+    /// with the image addresses.
+    /// </summary>
+    protected override PreviewResponse ParsePreview(JObject data)
+    {
+        JToken previewURL = data["previewURL"];
+        JToken[] urls = previewURL != null ? new[] { previewURL } : (data["previewImage"] as JArray)?.ToArray();
+        if (data["cmd"]?.ToString() != "notifyPrintResult" || urls == null || urls.Length == 0)
+        {
+            return PreviewResponse.SkipResponse();
+        }
+        return new PreviewResponse
+        {
+            TaskID = data["taskID"]?.ToString(),
+            Status = "printed".Equals(data["taskStatus"]?.ToString()) ? "success" : "failed",
+            PreviewUrl = urls,
+        };
+    }
+
     protected override PrintNotify ParsePrintNotify(JToken data)
     {
         if (data["cmd"]?.ToString() != "notifyPrintResult")

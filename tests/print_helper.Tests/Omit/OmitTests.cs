@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using print_helper.component.backend.bases;
 using print_helper.page.MainPage;
 using print_helper.page.Pojo;
+using print_helper.Tests.Pipeline;
 using print_helper.util;
 using Xunit;
 
@@ -227,6 +228,52 @@ public class OmitTests
 
         Assert.Equal(2, SpoolFilesWith("<p>" + missedNo + "</p>"));
         Assert.Equal("重打中", OmitRecord(missedNo).status);
+    }
+
+    /// <summary>
+    /// Missed documents of v1 抖店 and 菜鸟 tasks and of a vipv2 task are resent, each to its own
+    /// component in its own protocol.
+    /// </summary>
+    [Fact]
+    public void ReprintRebuildsV1AndV2RecordsForTheirOwnComponents()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitCheck");
+        var doudian = Components.Start("doudian");
+        var cainiao = Components.Start("cainiao");
+        var vip = Components.Start("vipv2");
+        using var page = new PageClient();
+        string doudianId = Components.NewId(), cainiaoId = Components.NewId(), vipId = Components.NewId();
+        foreach (var (alias, code, id) in new[] { ("抖店", "doudian", doudianId), ("菜鸟", "cainiao", cainiaoId) })
+        {
+            page.Send(Components.PrintV1(alias, id, Components.V1Data(code, id)));
+            page.Next(m => m["command"]?.ToString() == "printNotify");
+        }
+        page.Send(Components.PrintV2("vipv2", vipId, Components.Document(vipId + "-1", true), Components.Document(vipId + "-2", true)));
+        page.NextNotice(vipId);
+        using (var scanner = new Scanner())
+        {
+            scanner.Scan("W" + vipId + "-2");
+            TestEnv.WaitUntil(() => new[] { doudianId, cainiaoId, vipId }.All(id => OmitRecord("W" + id + "-1") != null), 10000, "the missed records");
+        }
+        foreach (var component in new[] { doudian, cainiao, vip })
+        {
+            while (component.Received.TryTake(out _))
+            {
+            }
+        }
+
+        Assert.Equal("", CompareManager.Reprint(OmitRecord("W" + doudianId + "-1")));
+        Assert.Equal("", CompareManager.Reprint(OmitRecord("W" + cainiaoId + "-1")));
+        Assert.Equal("", CompareManager.Reprint(OmitRecord("W" + vipId + "-1")));
+
+        Assert.True(doudian.Received.TryTake(out var doudianRequest, 5000));
+        Assert.Equal(doudianId + "-1", doudianRequest.SelectToken("task.documents[0].documentID")!.ToString());
+        Assert.True(cainiao.Received.TryTake(out var cainiaoRequest, 5000));
+        Assert.Equal("print", cainiaoRequest["cmd"]!.ToString());
+        Assert.Equal(cainiaoId + "-1", cainiaoRequest.SelectToken("task.documents[0].documentID")!.ToString());
+        Assert.True(vip.Received.TryTake(out var vipRequest, 5000));
+        Assert.Equal(vipId + "-1", vipRequest.SelectToken("task.printParamDTO.printDatas[0].printId")!.ToString());
     }
 
     [Fact]

@@ -133,6 +133,7 @@ public class PrintTests
     }
 
     [Theory]
+    [InlineData("cainiao")]
     [InlineData("pinduoduo")]
     [InlineData("doudian")]
     [InlineData("jingdong")]
