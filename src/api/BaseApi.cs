@@ -145,6 +145,8 @@ public static class BaseApi
         {
             string accessToken = Uri.EscapeDataString(DBUtil.GetValue("", "baiduAccessToken"));
             string remotePath = baiduAppFolder + uploadPath;
+            // 上传超时 (UploadTimeOut, seconds) bounds each of the upload's requests.
+            TimeSpan timeout = TimeSpan.FromSeconds(Convert.ToDouble(DBUtil.GetValue("60", "UploadTimeOut")));
             using var file = File.OpenRead(localPath);
             byte[] block = new byte[baiduBlockSize];
             var blockList = new JArray();
@@ -161,7 +163,7 @@ public static class BaseApi
                 { "block_list", blockList.ToString(Formatting.None) },
                 { "rtype", "3" },
             };
-            var precreate = await BaiduFilePostAsync("precreate", accessToken, new Dictionary<string, string>(fields) { { "autoinit", "1" } });
+            var precreate = await BaiduFilePostAsync("precreate", accessToken, new Dictionary<string, string>(fields) { { "autoinit", "1" } }, timeout);
             if (!"0".Equals(precreate["errno"]?.ToString()))
             {
                 return "百度网盘预上传失败:" + precreate;
@@ -174,14 +176,15 @@ public static class BaseApi
                 read = await file.ReadAtLeastAsync(block, baiduBlockSize, false);
                 var part = new MultipartFormDataContent();
                 part.Add(new ByteArrayContent(block, 0, read), "file", "file");
+                using var cancel = new CancellationTokenSource(timeout);
                 using var response = await client.PostAsync(baiduPcsUrl + "/rest/2.0/pcs/superfile2?method=upload&type=tmpfile&access_token=" + accessToken
-                    + "&path=" + Uri.EscapeDataString(remotePath) + "&uploadid=" + Uri.EscapeDataString(uploadId) + "&partseq=" + index, part);
+                    + "&path=" + Uri.EscapeDataString(remotePath) + "&uploadid=" + Uri.EscapeDataString(uploadId) + "&partseq=" + index, part, cancel.Token);
                 if (!response.IsSuccessStatusCode)
                 {
                     return "百度网盘分片上传失败:" + await response.Content.ReadAsStringAsync();
                 }
             }
-            var create = await BaiduFilePostAsync("create", accessToken, new Dictionary<string, string>(fields) { { "uploadid", uploadId } });
+            var create = await BaiduFilePostAsync("create", accessToken, new Dictionary<string, string>(fields) { { "uploadid", uploadId } }, timeout);
             if (!"0".Equals(create["errno"]?.ToString()))
             {
                 return "百度网盘创建文件失败:" + create;
@@ -196,10 +199,11 @@ public static class BaseApi
         }
     }
 
-    private static async Task<JObject> BaiduFilePostAsync(string method, string accessToken, Dictionary<string, string> fields)
+    private static async Task<JObject> BaiduFilePostAsync(string method, string accessToken, Dictionary<string, string> fields, TimeSpan timeout)
     {
+        using var cancel = new CancellationTokenSource(timeout);
         using var response = await client.PostAsync(baiduPanUrl + "/rest/2.0/xpan/file?method=" + method + "&access_token=" + accessToken,
-            new FormUrlEncodedContent(fields));
+            new FormUrlEncodedContent(fields), cancel.Token);
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 

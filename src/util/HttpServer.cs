@@ -5,7 +5,8 @@ namespace print_helper.util;
 
 /// <summary>
 /// Serves the preview images NorvitoBackend writes under the program's preview folder on
-/// 127.0.0.1; the port comes from the httpServerPort setting.
+/// localhost (which http.sys lets a user who is not elevated take, unlike 127.0.0.1); the port
+/// comes from the httpServerPort setting.
 /// </summary>
 public static class HttpServer
 {
@@ -19,7 +20,7 @@ public static class HttpServer
     public static void Init()
     {
         string port = ConfigurationManager.AppSettings["httpServerPort"];
-        host = "http://127.0.0.1:" + (string.IsNullOrEmpty(port) ? "53529" : port) + "/";
+        host = "http://localhost:" + (string.IsNullOrEmpty(port) ? "53529" : port) + "/";
         listener = new HttpListener();
         listener.Prefixes.Add(host);
         listener.Start();

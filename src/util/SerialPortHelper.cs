@@ -79,14 +79,21 @@ public static class SerialPortHelper
             {
                 text += serialPort.ReadExisting();
                 MatchCollection matches = regex.Matches(text);
-                if (matches.Count == 0)
+                // A match that runs to the end of the text may still grow while the scale sends
+                // the rest of that reading: it is complete only once more text has followed it.
+                int last = matches.Count - 1;
+                if (last >= 0 && matches[last].Index + matches[last].Length == text.Length)
+                {
+                    last--;
+                }
+                if (last < 0)
                 {
                     // Text that never matches (a wrong model) is not kept forever.
                     text = text.Length > 4096 ? text.Substring(text.Length - 1024) : text;
                     Thread.Sleep(100);
                     continue;
                 }
-                Match match = matches[matches.Count - 1];
+                Match match = matches[last];
                 text = text.Substring(match.Index + match.Length);
                 // Presets whose pattern has fewer groups than capture_id (湘平, 英展, 坤宏) read the
                 // last group.

@@ -783,9 +783,11 @@ namespace print_helper.page.MainPage
                                 saveInfo(req);
                                 DBUtil.Set(cloudPrintSetting, cloudPrintCheck.Name);
                                 // The flag is also the loop condition, so starting only when it is
-                                // false keeps a single polling task running.
+                                // false keeps a single polling task running; it is set before the
+                                // loop starts, as in CloudPrintCheck.
                                 if (!isCloudPrintOpen)
                                 {
+                                    isCloudPrintOpen = true;
                                     CloudPrintStartAsync();
                                 }
                                 Logger.Log(LogType.MAINPAGE, "云端打印已开启,账号：" + sid.Text);

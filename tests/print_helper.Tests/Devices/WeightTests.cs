@@ -89,6 +89,31 @@ public class WeightTests
         }
     }
 
+    /// <summary>
+    /// A model with no terminator after the number: the first part of a reading is not pushed as the
+    /// weight, the whole reading is once the next one begins.
+    /// </summary>
+    [Fact]
+    public void AReadingWrittenInTwoPartsGivesTheWholeWeight()
+    {
+        using var scale = new SerialPair();
+        Configure(scale.Port, "秋毫衡器(WXL-Q10)");
+        using var page = new PageClient();
+        page.Send(new { version = "2.0.0", cmd = "weight", requestID = "w-parts", port = scale.Port });
+        try
+        {
+            TestEnv.WaitUntil(scale.IsOpenHere, what: "the scale's port open");
+            scale.Write("=43");
+            Thread.Sleep(400);
+            scale.Write("2.1=");
+            Assert.Equal("1.234", page.Next(m => m["requestID"]?.ToString() == "w-parts")["data"]!["weight"]!.ToString());
+        }
+        finally
+        {
+            SerialPortHelper.CloseSerialPort(scale.Port);
+        }
+    }
+
     [Theory]
     [InlineData("weightNone", "configured", "电子秤称重开关未打开")]
     [InlineData("weightCheck", "unconfigured", "没有配置设备")]

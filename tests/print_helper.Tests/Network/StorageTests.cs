@@ -113,6 +113,28 @@ public class StorageTests
         Assert.Equal(bytes, parts.Values.SelectMany(p => p).ToArray());
     }
 
+    [Fact]
+    public async Task BaiduUploadFailsWhenTheServerAnswersAfterTheUploadTimeout()
+    {
+        TestEnv.Start();
+        var local = Path.Combine(TestEnv.AppData, "baidu-slow.mp4");
+        File.WriteAllText(local, "slow video");
+        using var server = new FakeServer(r =>
+        {
+            Thread.Sleep(2000);
+            return Json(new { errno = 0, uploadid = "up-slow", block_list = Array.Empty<int>(), path = "/apps/slow.mp4" });
+        });
+        DBUtil.SetDouble("UploadTimeOut", 1);
+        try
+        {
+            Assert.NotEqual("OK", await BaseApi.UploadBaiduFile("sid-1/2026-01-01/slow.mp4", local));
+        }
+        finally
+        {
+            DBUtil.SetDouble("UploadTimeOut", 60);
+        }
+    }
+
     private static int IndexOf(byte[] data, byte[] what, int from = 0)
     {
         for (int i = from; i <= data.Length - what.Length; i++)
