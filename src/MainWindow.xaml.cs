@@ -593,6 +593,9 @@ namespace print_helper
             customerMessageBox.OnEnsureButtonClickListener += () =>
             {
                 BartenderHelper.Close();
+                // The tray icon is removed before the kill, as in ExitApplication.
+                _notifyIcon.Visible = false;
+                _notifyIcon.Dispose();
                 Application.Current.Shutdown();
                 // Kill runs after Shutdown so the process ends at once, even if other windows or
                 // foreground threads would otherwise keep it alive after the Closing handler
@@ -601,10 +604,11 @@ namespace print_helper
             };
             customerMessageBox.OnCancelButtonClickListener += () =>
             {
-                // Only the cancel path sets e.Cancel. If the dialog is dismissed without either
-                // button, the close goes ahead.
                 e.Cancel = true;
             };
+            // Only the ensure button exits, so a dialog dismissed without either button keeps the
+            // window open, as cancel does.
+            e.Cancel = true;
             customerMessageBox.ShowDialog();
         }
         private void OnCloseClick(object sender, RoutedEventArgs e)
