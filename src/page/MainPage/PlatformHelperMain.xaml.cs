@@ -55,10 +55,10 @@ namespace print_helper.page.MainPage
         }
 
         /// <summary>
-        /// This is static, so it counts SelectionChanged events across every instance of this
-        /// window. Once it reaches the list count it stays there.
+        /// Counts this window's SelectionChanged events from its first load. Once it reaches the
+        /// list count it stays there.
         /// </summary>
-        public static int i = 0;
+        public int i = 0;
 
         public void OnAutoBootChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -74,6 +74,11 @@ namespace print_helper.page.MainPage
                     // Tag is the row index into PlatformHelperLists, so each ComboBox Tag must
                     // match the order of the list.
                     PlatformHelper platformHelper = PlatformHelperLists[Convert.ToInt32(comboBox.Tag)];
+                    // A refresh that only shows the stored setting is no user change.
+                    if (Equals(comboBox.SelectedValue, platformHelper.AutoBoots))
+                    {
+                        return;
+                    }
                     state.ChangeAutoBootsSetting(platformHelper);
                     // The chosen Key ("True"/"False") is stored under the ComboBox name. Renaming
                     // a ComboBox in XAML changes the storage key.
@@ -92,7 +97,7 @@ namespace print_helper.page.MainPage
         
         private void RefreshUI()
         {
-            DataContext = new PlatformHelperMain();
+            UpdateEllipseColors();
         }
         
         public void OnAutoBootChanged(PlatformHelper platformHelper)
