@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Management;
 using System.Net;
@@ -27,8 +29,8 @@ public partial class SystemDetection : Window
     /// Row indexes to paint red (failed checks) and black (passed checks); the index matches the
     /// order rows are added in the constructor.
     /// </summary>
-    private List<int> updateColorNums = new List<int>();
-    private List<int> updateBlackNums = new List<int>();
+    private ConcurrentBag<int> updateColorNums = new ConcurrentBag<int>();
+    private ConcurrentBag<int> updateBlackNums = new ConcurrentBag<int>();
     private string exInfo = "";
     public SystemDetection()
     {
@@ -61,16 +63,16 @@ public partial class SystemDetection : Window
             {
                 _systemParameters[i].Result = "";
             }
-            updateColorNums = new List<int>();
-            updateBlackNums = new List<int>();
+            updateColorNums = new ConcurrentBag<int>();
+            updateBlackNums = new ConcurrentBag<int>();
             exInfo = "";
             
             DetectButton.IsEnabled = false;
             DetectButton.Content = $"检测中...";
             ProgressBar.Visibility = Visibility.Visible;
 
-            // The checks start together on pool threads and each adds to the shared index lists;
-            // List<int> is not synchronized, so these concurrent adds are not coordinated.
+            // The checks start together on pool threads and each adds to the shared index bags,
+            // which take concurrent adds.
             Task<string> networkSpeedTask = Task.Run(() => GetNetworkSpeed());
             Task<string> dnsServerTask = Task.Run(() => GetDNSServer());
             Task<string> memoryInfoTask = Task.Run(() => GetMemoryInfo());
@@ -112,6 +114,9 @@ public partial class SystemDetection : Window
         catch (Exception ex)
         {
             Logger.Log("检测失败" + ex.Message);
+            DetectButton.IsEnabled = true;
+            DetectButton.Content = $"开始检测";
+            ProgressBar.Visibility = Visibility.Hidden;
         }
 
     }
@@ -144,10 +149,10 @@ public partial class SystemDetection : Window
             updateColorNums.Add(5);
             return $"系统时间为：{systemTime}，网络时间为：{time}";
         }
-        // Only the time of day is compared, so around midnight a small drift looks like nearly 24
-        // hours, for example 23:59:58 against 00:00:01.
+        // Only the time of day is known, so the difference is taken within half a day either way:
+        // 23:59:58 against 00:00:01 is 3 seconds, not nearly 24 hours.
         var systemTimeSpan = TimeSpan.Parse(systemTime);
-        var intervalSecond = (networkTimeSpan - systemTimeSpan).TotalSeconds;
+        var intervalSecond = Math.IEEERemainder((networkTimeSpan - systemTimeSpan).TotalSeconds, 86400);
         if (Math.Abs(intervalSecond) < 5)
         {
             updateBlackNums.Add(5);
@@ -161,8 +166,9 @@ public partial class SystemDetection : Window
     }
 
     /// <summary>
-    /// Returns the first HH:mm:ss found in the w32tm output, or "Unknown" or an error text;
-    /// getSystemTime treats any text that fails TimeSpan parsing as a failure.
+    /// Returns the server's time as HH:mm:ss, the w32tm sample's local time plus its offset, or
+    /// "Unknown" or an error text; getSystemTime treats any text that fails TimeSpan parsing as a
+    /// failure.
     /// </summary>
     private string GetBeijingTime()
     {
@@ -186,10 +192,13 @@ public partial class SystemDetection : Window
                 // 关闭进程
                 process.WaitForExit();
 
-                string timePattern = @"([0-9]{2}:[0-9]{2}:[0-9]{2})";
+                // A sample line reads "10:22:01, +00.0123456s": the local time, then the server's
+                // offset from it.
+                string timePattern = @"([0-9]{2}:[0-9]{2}:[0-9]{2}), ([+-][0-9.]+)s";
                 // 使用正则表达式匹配北京时间
                 Match timeMatch = Regex.Match(output, timePattern);
-                return timeMatch.Success ? timeMatch.Groups[1].Value : "Unknown";
+                return timeMatch.Success ? DateTime.Today.Add(TimeSpan.Parse(timeMatch.Groups[1].Value))
+                    .AddSeconds(double.Parse(timeMatch.Groups[2].Value, CultureInfo.InvariantCulture)).ToString("HH:mm:ss") : "Unknown";
             }
         }
         catch (Exception ex)
@@ -211,7 +220,7 @@ public partial class SystemDetection : Window
     /// ContainerFromIndex returns null for a row that has not been generated, for example one
     /// scrolled out of view; that row is left uncoloured.
     /// </summary>
-    private void updateRowColor(List<int> ints, string colorType)
+    private void updateRowColor(IEnumerable<int> ints, string colorType)
     {
         foreach (int i in ints)
         {
@@ -313,7 +322,7 @@ public partial class SystemDetection : Window
         try
         {
             // 创建一个新的性能计数器，获取CPU使用率
-            PerformanceCounter cpuCounter = new PerformanceCounter("Processor Information", "% Processor Utility", "_Total");
+            using PerformanceCounter cpuCounter = new PerformanceCounter("Processor Information", "% Processor Utility", "_Total");
             // 等待一段时间，以确保性能计数器捕获到当前CPU使用率
             System.Threading.Thread.Sleep(1000);
 
