@@ -64,8 +64,10 @@ namespace print_helper.page.MainPage.UpdateDialog
                 {
                     using (var filestream = new FileStream(fileName, FileMode.Create))
                     {
-                        await (await httpClient.GetStreamAsync(url))
-                           .CopyToAsync(filestream);
+                        using (var stream = await httpClient.GetStreamAsync(url))
+                        {
+                            await stream.CopyToAsync(filestream);
+                        }
                         filestream.Close();
                         ExecuteUpdateFile();
                     }
@@ -91,7 +93,12 @@ namespace print_helper.page.MainPage.UpdateDialog
         private async void OnClickDownload(object sender, RoutedEventArgs e)
         {
             state.IsDownload = true;
-            await DownloadFile(".\\update.exe", state.UpdateMessage.DownloadUrl);
+            // A failed download shows the button again, so the user can retry.
+            if (!await DownloadFile(".\\update.exe", state.UpdateMessage.DownloadUrl))
+            {
+                state.IsDownload = false;
+                MessageBox.Show("下载失败，请检查网络后重试");
+            }
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -46,8 +46,10 @@ namespace print_helper.page.MainPage.UpdateDialog
                 {
                     using (var filestream = new FileStream(fileName, FileMode.Create))
                     {
-                        await (await httpClient.GetStreamAsync(downloadUrl))
-                           .CopyToAsync(filestream);
+                        using (var stream = await httpClient.GetStreamAsync(downloadUrl))
+                        {
+                            await stream.CopyToAsync(filestream);
+                        }
                         filestream.Close();
                         Process.Start(new ProcessStartInfo()
                         {
