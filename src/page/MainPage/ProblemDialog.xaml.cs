@@ -174,7 +174,8 @@ namespace print_helper.page.MainPage
                 source = VisualTreeHelper.GetParent(source);
             }
 
-            if (source is DataGridColumnHeader)
+            // The filler header right of the last column has no Column, so it does not sort.
+            if (source is DataGridColumnHeader && ((DataGridColumnHeader)source).Column != null)
             {
                 string sortMemberPath = ((DataGridColumnHeader)source).Column.SortMemberPath;
                 SortDataGrid(sortMemberPath);
