@@ -160,14 +160,17 @@ namespace print_helper.page.MainPage
             {
                 string str = ex.Message;
                 string text = "";
-                // Only this exact message maps to missing fields; every other failure is reported
-                // as a duplicate port.
+                // This exact message maps to missing fields and a constraint failure (the port is
+                // the key) to a duplicate port; any other failure shows its own message.
                 if (str.Equals("Value must be set."))
                 {
                     text = "设备基础信息不可为空";
-                } else
+                } else if (ex is Microsoft.Data.Sqlite.SqliteException { SqliteErrorCode: 19 })
                 {
                     text = "串口不可重复添加";
+                } else
+                {
+                    text = str;
                 }
                 new CustomerMessageBox(this, "提示", text, MessageBoxButton.OK).ShowDialog();
                 return;

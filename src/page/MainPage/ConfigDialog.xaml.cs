@@ -629,7 +629,11 @@ namespace print_helper.page.MainPage
                     {
                         using (System.Windows.Forms.FolderBrowserDialog m = new System.Windows.Forms.FolderBrowserDialog())
                         {
-                            m.ShowDialog();
+                            // A cancelled picker keeps the path chosen before.
+                            if (m.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                            {
+                                return;
+                            }
                             //设置目录路径
                             SaveAuthInfo.Text = m.SelectedPath + "\\";
                             LocalDriverInfo localDriverInfo = SystemDetection.GetDriveInfo(SaveAuthInfo.Text.Substring(0, 1));
