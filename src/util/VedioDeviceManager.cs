@@ -109,6 +109,8 @@ namespace print_helper.util
             catch (Exception e)
             {
                 Logger.Log(LogType.FILE, "视频设备操作失败: " + e.StackTrace);
+                resp["message"] = "视频设备操作失败: " + e.Message;
+                resp["status"] = "failed";
             }
         }
 
@@ -159,6 +161,8 @@ namespace print_helper.util
             catch (Exception e)
             {
                 Logger.Log(LogType.FILE, "视频设备操作失败: " + e.StackTrace);
+                resp["message"] = "下载失败: " + e.Message;
+                resp["status"] = "failed";
             }
         }
 
@@ -239,7 +243,9 @@ namespace print_helper.util
                 vedioDevice.StopRecord(recordParam.RecordType, ref resp);
             }
             catch (Exception e) {
-                Logger.Log("视频结束失败StopRecordWithoutCheck");
+                Logger.Log("视频结束失败StopRecordWithoutCheck" + e.Message);
+                resp["message"] = "视频结束失败: " + e.Message;
+                resp["status"] = "failed";
             }
         }
     }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using print_helper.Bean;
 using print_helper.util;
 using Xunit;
 
@@ -93,6 +94,22 @@ public class RecordCommandTests
         ConfigureVideo();
         DBUtil.Set("videoDevice", "@device:pnp:unplugged-camera");
         AssertRefused(Send(cmd, "unplugged-" + cmd), message);
+    }
+
+    /// <summary>
+    /// The camera window's test recording when no camera is selected in the settings.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void RecordingWithoutACameraNameFails(bool stop)
+    {
+        var resp = new Dictionary<string, object> { { "message", "" } };
+        var recordParam = new RecordParam { RecordType = RecordType.LocalSave };
+        if (stop) VedioDeviceManager.StopRecordWithoutCheck(recordParam, ref resp);
+        else VedioDeviceManager.StartRecordWithoutCheck(recordParam, ref resp);
+        Assert.Equal("failed", resp.GetValueOrDefault("status"));
+        Assert.NotEqual("", resp["message"]);
     }
 
     [Fact]
