@@ -121,7 +121,7 @@ namespace print_helper
                 string savePath = recordParam.RecordType != RecordType.Record ? AppDomain.CurrentDomain.BaseDirectory : DBUtil.GetValue(null, "localVideoPath") ?? AppDomain.CurrentDomain.BaseDirectory;
                 string videoType = DBUtil.GetValue("0", "videoFormat");
                 // An unknown videoFormat key leaves formatVo null, and the next dereference
-                // throws; the catch below logs it and no writer is created.
+                // throws; the catch below logs it and passes it on, so StartRecord fails.
                 _ = this.videoFormatTypeMap.TryGetValue(videoType, out VideoFormatVo? formatVo);
                 string pathDate = DateTime.Now.ToString("yyyy-MM-dd");
                 // 需要本地存储
@@ -137,9 +137,10 @@ namespace print_helper
                 // 录制时间控制
                 string maxRecordTime = DBUtil.GetValue("", "maxRecordTime");
                 // The configured value is in milliseconds; an empty setting means 1000*60*30 =
-                // 1,800,000 ms, or 30 minutes. Zero or a negative value disables the timer.
+                // 1,800,000 ms, or 30 minutes. Zero or a negative value disables the timer. Only a
+                // Record session has one, so a LocalSave session leaves it running.
                 int maxRecordLimit = string.IsNullOrEmpty(maxRecordTime) ? 1000 * 60 * 30 : int.Parse(maxRecordTime);
-                if (maxRecordLimit > 0)
+                if (maxRecordLimit > 0 && recordParam.RecordType == RecordType.Record)
                 {
                     //视频写完了判断任务是不是存在，如果存在就杀掉，新生成一个
                     this.cancelableTask.Cancel = true;
@@ -151,6 +152,7 @@ namespace print_helper
             catch (Exception ex)
             {
                 Logger.Log($"LocalSave视频录制失败:{ex.Message} , 异常类型: {ex.GetType()}, 堆栈信息: {ex.StackTrace}");
+                throw;
             }
         }
 
@@ -161,7 +163,7 @@ namespace print_helper
         public void CloudSave(RecordParam recordParam, string uniqueKey)
         {
             // 是否需要视频上传，如果需要，那么就创建视频上传地址
-            string saveType = DBUtil.GetValue("0", "saveType");
+            string saveType = DBUtil.GetValue("2", "saveType");
             // 不保存到本地
             if (!"2".Equals(saveType))
             {
@@ -230,6 +232,8 @@ namespace print_helper
             catch (Exception ex)
             {
                 Logger.Log($"视频录制失败:{ex.Message} , 异常类型: {ex.GetType()}, 堆栈信息: {ex.StackTrace}");
+                resp["message"] = "视频录制失败:" + ex.Message;
+                resp["status"] = "failed";
             }
         }
 
@@ -343,7 +347,7 @@ namespace print_helper
                 {
                     // The timer is cancelled before closing, so a timeout cannot run StopRecord a
                     // second time on the same session.
-                    if (cancelableTask != null) cancelableTask.Cancel = true;
+                    if (cancelableTask != null && recordType == RecordType.Record) cancelableTask.Cancel = true;
                     // 关闭存储
                     if (recordParam.writer != null && recordParam.writer.IsOpened)
                     {
@@ -352,6 +356,7 @@ namespace print_helper
                         lock (recordParam.writeLock)
                         {
                             recordParam.writer.Dispose();
+                            recordParam.writer = null;
                         }
                     }
                     var requestId = resp.ContainsKey("requestID") ? resp?["requestID"]?.ToString() : string.Empty;
@@ -382,6 +387,8 @@ namespace print_helper
             catch (Exception e)
             {
                 Logger.Log(LogType.ALL, "视频录制失败" + e.StackTrace);
+                resp["message"] = "视频结束失败:" + e.Message;
+                resp["status"] = "failed";
             }
         }
 
@@ -452,11 +459,9 @@ namespace print_helper
                     }
                     else if ("3".Equals(saveType))
                     {
-                        // The FTP link uses today's date at stop time, while the upload path used
-                        // the date at start, so a recording that runs past midnight gets
-                        // mismatched paths.
-                        localFilePath = "/" + DBUtil.Get("FtpUserName") + "/"
-                            + DateTime.Now.ToString("yyyy-MM-dd") + "/" + Path.GetFileName(tempLocalFilePath);
+                        // The FTP link is the remote path UploadFtpFile writes: the user folder and
+                        // the upload path after its sid folder.
+                        localFilePath = "/" + DBUtil.Get("FtpUserName") + tempUploadFilePath.Substring(tempUploadFilePath.IndexOf('/'));
                     }
                 }
                 else
@@ -495,12 +500,12 @@ namespace print_helper
                 {
                     try
                     {
-                        VideoWriter? videoWriter = item.Value.writer;
                         // A separate converted image is made for each writer, and it is disposed
                         // after that writer's write.
                         IInputOutputArray image = this.BitmapToUMat(frame);
                         lock (item.Value.writeLock)
                         {
+                            VideoWriter? videoWriter = item.Value.writer;
                             if (videoWriter != null && videoWriter.IsOpened)
                             {
                                 videoWriter.Write(image);
