@@ -74,9 +74,10 @@ namespace print_helper.page.MainPage.Vedio
                 new CustomerMessageBox(this, "授权成功", "阿里云授权保存成功", MessageBoxButton.OK).ShowDialog();
                 this.Close();
             }
-            catch (OssException oex)
+            catch (Exception oex)
             {
                 Logger.Log(LogType.ALL, "阿里云授权失败" + oex.Message);
+                new CustomerMessageBox(this, "授权失败", "阿里云授权保存失败,请检查授权信息", MessageBoxButton.OK).ShowDialog();
             }
         }
         private void OnCloseDialog(object sender, RoutedEventArgs e)
