@@ -94,6 +94,7 @@ namespace print_helper.page.MainPage
 			catch (Exception ex)
 			{
 				Logger.Log("百度授权保存失败" + ex.Message);
+				new CustomerMessageBox(this, "提示", "百度网盘授权失败，请重试", MessageBoxButton.OK).ShowDialog();
             }
 		}
     }

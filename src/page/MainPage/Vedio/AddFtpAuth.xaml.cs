@@ -65,15 +65,14 @@ namespace print_helper.page.MainPage.Vedio
             }
             try
             {
-                if (!string.IsNullOrEmpty(FtpUserName))
-                {
-                    // The config dialog is updated before the connection test, so it shows this
-                    // user even when the test fails.
-                    _configDialog!.SaveAuthInfo.Text = "FTP用户:"+FtpUserName;
-                    _configDialog!.storageSpace.Text = "未知"; 
-                }
                 if (await BaseApi.IsFtpConnectionAvailable(FtpAddress, FtpPort, FtpUserName, FtpPassWord))
                 {
+                    if (!string.IsNullOrEmpty(FtpUserName))
+                    {
+                        // The config dialog shows the user only once the connection test passed.
+                        _configDialog!.SaveAuthInfo.Text = "FTP用户:"+FtpUserName;
+                        _configDialog!.storageSpace.Text = "未知"; 
+                    }
                     Set("FtpAddress", FtpAddress);
                     Set("FtpUserName", FtpUserName);
                     Set("FtpPassWord", FtpPassWord);
