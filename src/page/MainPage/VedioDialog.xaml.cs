@@ -94,7 +94,13 @@ namespace print_helper.page.MainPage
 			String videoDeviceConfig = DBUtil.GetValue("0", "videoDeviceConfig");
 			vedioConfig.Visibility = Visibility.Visible;
 			VedioDeviceList.ItemsSource = VedioUtil.GetVideoDevices();
-			VedioDeviceList.SelectedValue = videoDevice;
+			if (string.IsNullOrEmpty(videoDevice))
+			{
+				VedioDeviceList.SelectedIndex = 0;
+			}
+			else {
+				VedioDeviceList.SelectedValue = videoDevice;
+			}
 			// Capabilities follow the device selected just above; with no device selected the
 			// argument passed is null.
 			VedioDeviceConfigList.ItemsSource = VedioUtil.GetVideoDeviceCapabilitiesMap(VedioDeviceList?.SelectedValue?.ToString());
@@ -174,7 +180,7 @@ namespace print_helper.page.MainPage
 				RecordType = Bean.RecordType.LocalSave,
 				VideoSourcePlayer = VideoSourcePlayer
 			};
-			recordParam.uniqueKey = "测试视频_" + DateTime.Now.ToString("yyyy年MM月dd日hh时mm分ss秒");
+			recordParam.uniqueKey = "测试视频_" + DateTime.Now.ToString("yyyy年MM月dd日HH时mm分ss秒");
 			recordParam.videoDeviceName = videoDeviceName;
 			recordParam.videoDeviceConfigIdx = capabilitiyIdx.ToString();
 			Dictionary<string, object> result = new Dictionary<string, object> { { "message", "" } };
@@ -183,6 +189,7 @@ namespace print_helper.page.MainPage
 			if (!string.IsNullOrEmpty(message))
 			{
 				new CustomerMessageBox(this, "提示", message, MessageBoxButton.OK).ShowDialog();
+				return;
 			}
 			this.StartButton.IsEnabled = false;
 			this.StartButton.Content = "录制中...";
@@ -202,9 +209,8 @@ namespace print_helper.page.MainPage
 				VideoSourcePlayer = VideoSourcePlayer,
 				videoDeviceName = videoDeviceName
 			}, ref result);
-			// Reads "url" without a presence check, so it throws if the stop call does not add
-			// that entry.
-			if (!string.IsNullOrEmpty(result["url"].ToString()))
+			// A stop that fails before the device is reached adds no "url" entry.
+			if (result.ContainsKey("url") && !string.IsNullOrEmpty(result["url"].ToString()))
 			{
 				new CustomerMessageBox(this, "保存成功", "测试视频保存成功: " + result["url"]?.ToString(), MessageBoxButton.OK).ShowDialog();
 			}
