@@ -33,6 +33,9 @@ public sealed class PrintComponentServer : IDisposable
     /// <summary>When set, requests are received but not answered.</summary>
     public bool Silent { get; set; }
 
+    /// <summary>When set, the result notice goes out before the reply (the printer was quicker).</summary>
+    public bool NoticeFirst { get; set; }
+
     /// <summary>
     /// Listens on 127.0.0.1 at the port of url. A wss url serves TLS with the PEM certificate and key
     /// given, else those named by PRINT_COMPONENT_CERT and PRINT_COMPONENT_KEY.
@@ -135,6 +138,10 @@ public sealed class PrintComponentServer : IDisposable
         try
         {
             var (reply, notice) = Answers[Platform](request);
+            if (NoticeFirst && notice != null)
+            {
+                (reply, notice) = (notice, reply);
+            }
             await Send(socket, sending, reply);
             if (notice != null)
             {

@@ -88,6 +88,7 @@ public static class Components
         var component = running.GetOrAdd(url, u => Create(code, u));
         component.Platform = code;
         component.Silent = false;
+        component.NoticeFirst = false;
         while (component.Received.TryTake(out _))
         {
         }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using print_helper.component.backend;
 using print_helper.page.MainPage;
 using print_helper.page.Pojo;
 using print_helper.util;
@@ -98,6 +99,35 @@ public class PrintTests
         Assert.Equal(new[] { taskID + "_1", taskID + "_2" }, requests.Select(r => r["task"]!["taskID"]!.ToString()));
         Assert.Equal(new[] { taskID + "-1", taskID + "-2" }, requests.Select(r => r["task"]!["documents"]!.Single()["documentID"]!.ToString()));
         Assert.EndsWith("_2", requests[1]["requestID"]!.ToString());
+    }
+
+    /// <summary>A component whose result notice comes before its reply: the print succeeds.</summary>
+    [Fact]
+    public void PrintV2SucceedsWhenTheNoticeComesBeforeTheReply()
+    {
+        var component = Components.Start("cainiao");
+        component.NoticeFirst = true;
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2("cainiao", taskID, Components.Document(taskID + "-1", true)));
+
+        Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+    }
+
+    /// <summary>A backend that is stopped stays closed, and connects again when started.</summary>
+    [Fact]
+    public void AStoppedBackendStaysClosedUntilStarted()
+    {
+        Components.Start("kuaishou");
+        var backend = new KuaishouBackend(null);
+        backend.Start();
+        TestEnv.WaitUntil(backend.IsReady, what: "connected");
+        backend.Stop();
+        Thread.Sleep(2500);
+        Assert.False(backend.IsReady());
+        backend.Start();
+        TestEnv.WaitUntil(backend.IsReady, what: "connected again");
+        backend.Stop();
     }
 
     [Fact]

@@ -24,6 +24,7 @@ internal abstract class WebsocketBackend : IPrintBackend
     public abstract string Code { get; }
     public abstract string Name { get; }
     private volatile bool isReady = false;
+    private volatile bool stopped = false;
 
     protected static int BaseTimeoutMills => 10 * 1000;
     protected static int DocumentTimeoutMills => 2000;
@@ -49,11 +50,13 @@ internal abstract class WebsocketBackend : IPrintBackend
 
     public Task<bool> Start()
     {
+        stopped = false;
         return client.OpenAsync();
     }
 
     public void Stop()
     {
+        stopped = true;
         client.Close();
     }
 
@@ -88,6 +91,14 @@ internal abstract class WebsocketBackend : IPrintBackend
 
             var start = Environment.TickCount64;
 
+            // Registered before the job is sent, so a notify that comes right after (or even before)
+            // the first reply still finds its waiter.
+            var completionSource = new TaskCompletionSource<BackendResponse>();
+            if (SupportNotify)
+            {
+                printNotifyMap[printRequest.TaskID] = completionSource;
+            }
+
             var task = Request(printRequest.RequestID, data);
 
             // Counted as soon as the job is sent, before any reply, so jobs that time out or fail
@@ -117,14 +128,13 @@ internal abstract class WebsocketBackend : IPrintBackend
                 // together stay within one limit. Math.Max keeps the second wait at 1 ms or more
                 // once the budget is used up.
                 timeout -= (int) (Environment.TickCount64 - start);
-                var completionSource = new TaskCompletionSource<BackendResponse>();
-                // Registered only after the first reply succeeds. A notify that arrives before
-                // this line finds no entry here and goes to the connection map instead.
-                printNotifyMap[printRequest.TaskID] = completionSource;
                 if (!completionSource.Task.Wait(Math.Max(timeout, 1)))
                 {
                     return finalResponse.Fail($@"打印超时,用时: {timeout}");
                 }
+
+                // The notify came in time, so no late notify needs the connection any more.
+                printNotifyConnectionMap.Remove(printRequest.TaskID, out _);
 
                 if (!completionSource.Task.Result.Success)
                 {
@@ -146,9 +156,10 @@ internal abstract class WebsocketBackend : IPrintBackend
         finally
         {
             // Always clears both entries, including after a timeout or a failure, so a late reply
-            // cannot complete a waiter that is gone. If parsing threw, these IDs are null.
-            requestMap.Remove(printRequest.RequestID, out _);
-            printNotifyMap.Remove(printRequest.TaskID, out _);
+            // cannot complete a waiter that is gone. If parsing threw, these IDs are null and
+            // nothing is removed.
+            requestMap.Remove(printRequest.RequestID ?? string.Empty, out _);
+            printNotifyMap.Remove(printRequest.TaskID ?? string.Empty, out _);
         }
 
         return finalResponse;
@@ -216,8 +227,8 @@ internal abstract class WebsocketBackend : IPrintBackend
         if (taskStatus == "failed")
         {
             var builder = new StringBuilder();
-            // Throws if "printStatus" is missing. The exception is swallowed in OnMessageReceived,
-            // so the notify is dropped.
+            // Throws if "printStatus" is missing. The exception is logged in OnMessageReceived,
+            // and the notify is dropped.
             foreach (var document in ((JArray)data!["printStatus"]!))
             {
                 if ("failed".Equals(document?["status"]?.ToString()))
@@ -312,9 +323,15 @@ internal abstract class WebsocketBackend : IPrintBackend
             stateChangeListener?.Invoke(this, BackendState.UNREADY);
         }
 
-        // Tries to reconnect 1 s after every close, including a close from Stop.
+        // Tries to reconnect 1 s after every close, unless Stop closed it.
         Task.Delay(TimeSpan.FromSeconds(1))
-            .ContinueWith(t => client.OpenAsync());
+            .ContinueWith(t =>
+            {
+                if (!stopped)
+                {
+                    client.OpenAsync();
+                }
+            });
     }
 
     private void OnMessageReceived(object? sender, MessageReceivedEventArgs e)
@@ -381,8 +398,9 @@ internal abstract class WebsocketBackend : IPrintBackend
                 ResponsePreview(connection1, preview);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Logger.Log(LogType.FILE, $"{Name}组件消息解析失败: {ex.Message}");
         }
     }
 
