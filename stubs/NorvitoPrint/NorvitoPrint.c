@@ -101,11 +101,15 @@ static FILE *open_output(const wchar16 *printer, const wchar16 *document, const 
     return f;
 }
 
-/* Writes the bodies up to the first NULL or empty one. */
+/* Writes the bodies up to the first NULL or empty one; fails when there is none (nothing to print). */
 static BOOL32 print_bodies(const wchar16 *printer, const wchar16 *document, const wchar16 *outputFile,
                            const PAGE_SETTING *page, int thumbnail, const wchar16 **bodies, wchar16 **error)
 {
     if (error) *error = NULL;
+    if (!bodies || !bodies[0] || !bodies[0][0]) {
+        if (error) *error = bstr("nothing to print");
+        return 0;
+    }
     FILE *f = open_output(printer, document, outputFile, page, thumbnail, error);
     if (!f) return 0;
     for (int i = 0; bodies && bodies[i] && bodies[i][0]; i++) {

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using print_helper.component.backend;
+using print_helper.component.backend.bases;
 using print_helper.page.MainPage;
 using print_helper.page.Pojo;
 using print_helper.util;
@@ -128,6 +129,53 @@ public class PrintTests
         backend.Start();
         TestEnv.WaitUntil(backend.IsReady, what: "connected again");
         backend.Stop();
+    }
+
+    /// <summary>
+    /// An in-process preview answers with its outcome: a document the print library fails, or one
+    /// without print data, fails it.
+    /// </summary>
+    [Theory]
+    [InlineData("")]
+    [InlineData(null)]
+    public void NorvitoPreviewOfABadDocumentFails(string html)
+    {
+        TestEnv.AddPrinter(Components.Printer);
+        string taskID = Components.NewId();
+        var content = html == null ? new JObject() : new JObject { ["encryptedData"] = html };
+        var task = Components.PrintV2("norvito", taskID, new JObject { ["documentID"] = taskID + "-1", ["contents"] = new JArray(content) })["tasks"]![0]!;
+        var page = new Sent();
+
+        new NorvitoBackend().Preview(task, page);
+
+        var preview = JObject.Parse(Assert.Single(page.Messages));
+        Assert.Equal("PreviewNotify", preview["cmd"]!.ToString());
+        Assert.Equal("failed", preview["status"]!.ToString());
+    }
+
+    private sealed class Sent : print_helper.util.AbstractConnection
+    {
+        public List<string> Messages { get; } = new List<string>();
+
+        public override void Send(string message) => Messages.Add(message);
+    }
+
+    [Fact]
+    public void NorvitoMergedPreviewIsWrittenToAFileOfItsOwn()
+    {
+        TestEnv.AddPrinter(Components.Printer);
+        string taskID = Components.NewId();
+        var task = Components.V1Data("norvito", taskID);
+        task["printer"] = Components.Printer;
+        task["taskID"] = taskID;
+        task["merge"] = true;
+
+        var response = new NorvitoBackend().PrintEx(task, null, true);
+
+        Assert.True(response.Success, response.Message);
+        string file = Assert.Single(response.previewList);
+        Assert.Contains("<p>x</p>", File.ReadAllText(file));
+        File.Delete(file);
     }
 
     [Fact]

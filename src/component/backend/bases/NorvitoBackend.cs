@@ -24,29 +24,34 @@ namespace print_helper.component.backend.bases {
         }
 
         public void Preview(JToken task, AbstractConnection connection) {
+            string taskID = task["taskID"]?.ToString() ?? DateTime.Now.ToString();
+            Spire.Pdf.PdfDocument doc = new Spire.Pdf.PdfDocument();
             try {
-                string taskID = task["taskID"]?.ToString() ?? DateTime.Now.ToString();
                 // Preview mode makes PrintEx write output files that are read back here.
                 BackendResponse res = PrintEx(task, connection, true);
                 List<string> urls = new List<string>();
-                Spire.Pdf.PdfDocument doc = new Spire.Pdf.PdfDocument();
                 foreach (var path in res.previewList) {
                     int j = 0;
+                    bool loaded = false;
                     // The output file may still be in use by the printer. There are up to 11
                     // attempts, 200 ms apart, about 2.2 s in total.
                     while (j++ <= 10) {
                         try {
                             doc.LoadFromFile(path);
+                            loaded = true;
                             break;
                         } catch (Exception) {
                             Thread.Sleep(200);
                         }
                     }
-                    for (var i = 0; i < doc.Pages.Count; i++) {
+                    // A file that never loads gives no pages, rather than the previous file's.
+                    for (var i = 0; loaded && i < doc.Pages.Count; i++) {
                         // Each page becomes a JPEG named after its source file plus the page
-                        // index, for example "123_0" and "123_1".
+                        // index, for example "<file>_0" and "<file>_1".
                         var trueImagePath = path + "_" + i;
-                        doc.SaveAsImage(i).Save(trueImagePath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        using (var image = doc.SaveAsImage(i)) {
+                            image.Save(trueImagePath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        }
                         // The served URL is the local file path with the application folder
                         // replaced by the HTTP server host.
                         urls.Add(trueImagePath.Replace(AppDomain.CurrentDomain.BaseDirectory, HttpServer.host));
@@ -57,16 +62,26 @@ namespace print_helper.component.backend.bases {
                 var msg = new Dictionary<string, object> {
                     { "cmd", "PreviewNotify" },
                     { "taskID", taskID },
-                    { "status", "success" },
+                    // A document that failed to print fails the preview; the pages of the others
+                    // are still listed.
+                    { "status", res.Success ? "success" : "failed" },
                     { "previewUrl", urls },
                     { "version", "3.0.0" }
                 };
                 connection.Send(JsonConvert.SerializeObject(msg));
-                doc.Close();
             } catch (Exception e) {
-                // On any error only the stack trace is logged, and no PreviewNotify is sent to the
-                // caller.
+                // On any error the stack trace is logged and the caller gets a failed PreviewNotify.
                 Logger.Log(LogType.MAINPAGE, e.StackTrace);
+                var msg = new Dictionary<string, object> {
+                    { "cmd", "PreviewNotify" },
+                    { "taskID", taskID },
+                    { "status", "failed" },
+                    { "previewUrl", new List<string>() },
+                    { "version", "3.0.0" }
+                };
+                connection.Send(JsonConvert.SerializeObject(msg));
+            } finally {
+                doc.Close();
             }
         }
 
@@ -121,10 +136,12 @@ namespace print_helper.component.backend.bases {
             }
             bool merge = Convert.ToBoolean(task["merge"]);
             if (merge) {
+                // 预览模式 合并输出到单独文件
+                string trueOutputFile = isPreview ? taskFolder + Guid.NewGuid().ToString("N") : null;
                 NorvitoPrint.PRINT_SETTING printRes = new NorvitoPrint.PRINT_SETTING() {
                     printerName = printer,
                     documentName = taskID,
-                    outputFile = taskFolder,
+                    outputFile = trueOutputFile,
                     pageSetting = pageSetting,
                     margin = margin,
                     padding = padding,
@@ -152,6 +169,10 @@ namespace print_helper.component.backend.bases {
                 if (!NorvitoPrint.PrintDocumentEx2(ref printRes, htmlDocuments, out string message)) {
                     response.AppendFailResponse(taskID, message);
                 }
+                else {
+                    // Outside preview this appends null. Only Preview reads the list.
+                    response.AppendPreview(trueOutputFile);
+                }
             }
             else {
                 foreach (var document in task_documents) {
@@ -163,9 +184,8 @@ namespace print_helper.component.backend.bases {
                     // 预览模式 使用单独文件
                     string trueOutputFile = null;
                     if (isPreview) {
-                        // Files are named by the millisecond tick count. Two documents printed in
-                        // the same millisecond get the same name.
-                        trueOutputFile = taskFolder + Environment.TickCount64;
+                        // Each file gets a name of its own, so no document overwrites another.
+                        trueOutputFile = taskFolder + Guid.NewGuid().ToString("N");
                         // 如果使用Bullzip PDF Printer,通过其配置文件指定输出路径
                         if ("Bullzip PDF Printer".Equals(printer) && System.IO.Directory.Exists("C:\\ProgramData\\PDF Writer\\Bullzip PDF Printer")) {
                             // The bundled global.ini is copied over first, so each run starts from
