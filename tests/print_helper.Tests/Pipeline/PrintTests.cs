@@ -115,6 +115,35 @@ public class PrintTests
         Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
     }
 
+    /// <summary>A document with its standard area alone prints on the platforms that read a custom area.</summary>
+    [Theory]
+    [InlineData("txsph")]
+    [InlineData("vipv2")]
+    public void PrintV2OfADocumentWithOneContentSucceeds(string platform)
+    {
+        Components.Start(platform);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        var document = Components.Document(taskID + "-1", true);
+        ((JArray)document["contents"]!).RemoveAt(1);
+        page.Send(Components.PrintV2(platform, taskID, document));
+
+        Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+    }
+
+    [Fact]
+    public void MeituanPrintSendsTheSenderCity()
+    {
+        var component = Components.Start("MTOB");
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2("MTOB", taskID, Components.Document(taskID + "-1", true)));
+        page.NextNotice(taskID);
+
+        var request = component.Received.Single(r => r.SelectToken("task.taskID")?.ToString() == taskID);
+        Assert.Equal("C", request.SelectToken("task.documents[0].contents[0].data.senders[0].sender.sender_city")!.ToString());
+    }
+
     /// <summary>A backend that is stopped stays closed, and connects again when started.</summary>
     [Fact]
     public void AStoppedBackendStaysClosedUntilStarted()

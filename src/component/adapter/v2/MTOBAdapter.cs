@@ -36,8 +36,7 @@ namespace print_helper.component.adapter.v2
                     // Empty values are left out of the sender object rather than sent as empty
                     // strings.
                     AddJsonProperty(sendParam, "sender_address_detail", GetJsonValue(content, new string[] { "addData", "sender", "address", "detail" }));
-                    // sender_city is filled from the address district field.
-                    AddJsonProperty(sendParam, "sender_city", GetJsonValue(content, new string[] { "addData", "sender", "address", "district" }));
+                    AddJsonProperty(sendParam, "sender_city", GetJsonValue(content, new string[] { "addData", "sender", "address", "city" }));
                     AddJsonProperty(sendParam, "sender_name", GetJsonValue(content, new string[] { "addData", "sender", "name" }));
                     AddJsonProperty(sendParam, "sender_phone", GetJsonValue(content, new string[] { "addData", "sender", "phone" }));
                     AddJsonProperty(sendParam, "sender_province", GetJsonValue(content, new string[] { "addData", "sender", "address", "province" }));

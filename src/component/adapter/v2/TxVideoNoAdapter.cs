@@ -64,8 +64,8 @@ namespace print_helper.component.adapter.v2
             {
                 // contents[0] supplies the encrypted print data and the sender. contents[1] is
                 // sent whole as customInfo.
-                JToken documentContent_0 = document["contents"]?[0] ?? new JObject();
-                JToken documentContent_1 = document["contents"]?[1] ?? new JObject();
+                JToken documentContent_0 = document.SelectToken("$.contents[0]") ?? new JObject();
+                JToken documentContent_1 = document.SelectToken("$.contents[1]") ?? new JObject();
 
                 // Copies templateURL to templateUrl and keeps the original key. When contents[1]
                 // exists, this also changes the incoming document.

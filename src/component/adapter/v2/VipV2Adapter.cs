@@ -77,8 +77,8 @@ namespace print_helper.component.adapter.v2
 
                 // This is the document's own contents[1].data token, so setting printPageNum also
                 // changes the incoming task. With start 1 and total 3, the pages read "1/3",
-                // "2/3", "3/3".
-                JToken customData = document["contents"][1]?["data"];
+                // "2/3", "3/3". Without contents[1].data a new object carries the page number.
+                JToken customData = document.SelectToken("$.contents[1].data") ?? new JObject();
                 customData["printPageNum"] = $"{curNum}/{totalDocumentCount}";
                 curNum++;
                 printData["customData"] = customData;
@@ -90,7 +90,7 @@ namespace print_helper.component.adapter.v2
             // platformTemplateURL, and contents[1] gives the customer template.
             printParamDTO["templateUrl"] = data["documents"][0]["contents"][0]?["templateURL"]?.ToString();
             printParamDTO["platformTemplateURL"] = data["documents"][0]["contents"][0]?["platformTemplateURL"]?.ToString();
-            printParamDTO["customerTemplate"] = data["documents"][0]["contents"][1]?["templateURL"]?.ToString();
+            printParamDTO["customerTemplate"] = data.SelectToken("$.documents[0].contents[1].templateURL")?.ToString();
             printParamDTO["printDatas"] = printDatas;
             var newTask = new JObject
             {
