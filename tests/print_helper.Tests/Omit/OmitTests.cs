@@ -276,6 +276,42 @@ public class OmitTests
         Assert.Equal(vipId + "-1", vipRequest.SelectToken("task.printParamDTO.printDatas[0].printId")!.ToString());
     }
 
+    /// <summary>
+    /// A missed waybill of a v1 京东 task, whose labels are listed in parameters.printData beside
+    /// parameters.customData, keeps its own label's print data only.
+    /// </summary>
+    [Fact]
+    public void MissedJingdongWaybillKeepsOnlyItsOwnPrintData()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitCheck");
+        Components.Start("jingdong");
+        string id = NewId();
+        string missedNo = "J1-" + id, scannedNo = "J2-" + id;
+        var data = JObject.FromObject(new
+        {
+            orderType = "PRINT", version = "2", key = id,
+            parameters = new
+            {
+                printName = Components.Printer, printData = new[] { "P1", "P2" },
+                customData = new[] { new { waybillNo = missedNo, documentID = "d1" }, new { waybillNo = scannedNo, documentID = "d2" } },
+            },
+        });
+        using (var page = new PageClient())
+        {
+            page.Send(Components.PrintV1("京东", id, data));
+            page.Next(m => m["command"]?.ToString() == "printNotify");
+        }
+        using (var scanner = new Scanner())
+        {
+            scanner.Scan(scannedNo);
+            TestEnv.WaitUntil(() => OmitRecord(missedNo) != null, 10000, "the missed record");
+        }
+
+        var stored = JToken.Parse(OmitRecord(missedNo).printData);
+        Assert.Equal(new[] { "P1" }, stored.SelectToken("parameters.printData")!.Select(p => p.ToString()));
+    }
+
     [Fact]
     public void FailedReprintReturnsItsErrorAndKeepsTheStatus()
     {

@@ -61,9 +61,10 @@ namespace print_helper.component.adapter.v1 {
             var printData = task.data?.Copy<JToken>();
 			
 			// Template copy with no documents; each waybill gets its own single-document payload
-			// built from it.
+			// built from it, with the printData entry at the same index as its customData entry.
 			printData.SelectToken("$.parameters.customData").Replace(new JArray());
 			var documents = task.data?.SelectTokens("$.parameters.customData[*]")?.ToList()?? new List<JToken>();
+			var printDatas = task.data?.SelectTokens("$.parameters.printData[*]")?.ToList()?? new List<JToken>();
 			foreach (var document in documents) {
 				var waybillNo = document?["waybillNo"]?.ToString()??string.Empty;
 				if (!string.IsNullOrEmpty(waybillNo)) {
@@ -81,6 +82,7 @@ namespace print_helper.component.adapter.v1 {
 					// Replaces the array on the shared template each pass, so printData must be
 					// serialized before the next document overwrites it.
 					printData["parameters"]["customData"] = new JArray{ document };
+					printData["parameters"]["printData"] = new JArray(printDatas.Skip(documents.IndexOf(document)).Take(1));
 					printDocument.printData = printData.ToString();
 					// TryAdd keeps the first entry for a repeated waybill number, but the queue
 					// still receives the duplicate.
