@@ -29,7 +29,7 @@ namespace print_helper.component.backend
 
         protected override PrintResponse ParseResponse(JToken data)
         {
-            string requestID = data["requestID"].ToString();
+            string requestID = data["requestID"]?.ToString();
             var firstJArray = new JArray();
 
             foreach (var item in (data?["results"]?.ToList() ?? new List<JToken>()))

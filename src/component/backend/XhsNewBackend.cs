@@ -79,9 +79,8 @@ namespace print_helper.component.backend {
                     return PrintNotify.SuccessResponse(taskID);
                 }
                 else if ("failed".Equals(status)) {
-                    // A missing errorMsg throws here; the catch below turns that into a skip
-                    // rather than a failure.
-                    return PrintNotify.FailResponse(taskID, data["errorMsg"].ToString() ?? string.Empty);
+                    // A missing errorMsg gives an empty message; the task still fails.
+                    return PrintNotify.FailResponse(taskID, data["errorMsg"]?.ToString() ?? string.Empty);
                 }
             }
             catch (Exception ex) {

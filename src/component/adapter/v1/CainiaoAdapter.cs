@@ -125,7 +125,7 @@ namespace print_helper.component.adapter.v1
                     printDocumentMap.TryAdd(waybillNo, taskDocument);
 
                     // 添加到面单号队列的队尾
-                    waybillNoQueue.TryPeek(out string? peekWaybillNo);
+                    string? peekWaybillNo = waybillNoQueue.LastOrDefault();
                     if (peekWaybillNo != waybillNo)
                     {
                         waybillNoQueue.Enqueue(waybillNo);

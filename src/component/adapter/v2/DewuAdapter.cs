@@ -20,7 +20,7 @@ internal class DewuAdapter : IPrintAdapter
         // handling.
         var taskData = data.Copy();
         var taskDocs = new JArray();
-        data["documents"].ForEach(document =>
+        taskData["documents"].ForEach(document =>
         {
             var documentContent = document?["contents"]?[0];
             // With no second content, a fresh empty object is used, so templateUrl is always set,
