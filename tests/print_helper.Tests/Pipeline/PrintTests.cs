@@ -1,4 +1,6 @@
 using Newtonsoft.Json.Linq;
+using print_helper.component.backend;
+using print_helper.component.backend.bases;
 using print_helper.page.MainPage;
 using print_helper.page.Pojo;
 using print_helper.util;
@@ -98,6 +100,111 @@ public class PrintTests
         Assert.Equal(new[] { taskID + "_1", taskID + "_2" }, requests.Select(r => r["task"]!["taskID"]!.ToString()));
         Assert.Equal(new[] { taskID + "-1", taskID + "-2" }, requests.Select(r => r["task"]!["documents"]!.Single()["documentID"]!.ToString()));
         Assert.EndsWith("_2", requests[1]["requestID"]!.ToString());
+    }
+
+    /// <summary>A component whose result notice comes before its reply: the print succeeds.</summary>
+    [Fact]
+    public void PrintV2SucceedsWhenTheNoticeComesBeforeTheReply()
+    {
+        var component = Components.Start("cainiao");
+        component.NoticeFirst = true;
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2("cainiao", taskID, Components.Document(taskID + "-1", true)));
+
+        Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+    }
+
+    /// <summary>A document with its standard area alone prints on the platforms that read a custom area.</summary>
+    [Theory]
+    [InlineData("txsph")]
+    [InlineData("vipv2")]
+    public void PrintV2OfADocumentWithOneContentSucceeds(string platform)
+    {
+        Components.Start(platform);
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        var document = Components.Document(taskID + "-1", true);
+        ((JArray)document["contents"]!).RemoveAt(1);
+        page.Send(Components.PrintV2(platform, taskID, document));
+
+        Assert.Equal("success", page.NextNotice(taskID)["status"]!.ToString());
+    }
+
+    [Fact]
+    public void MeituanPrintSendsTheSenderCity()
+    {
+        var component = Components.Start("MTOB");
+        using var page = new PageClient();
+        string taskID = Components.NewId();
+        page.Send(Components.PrintV2("MTOB", taskID, Components.Document(taskID + "-1", true)));
+        page.NextNotice(taskID);
+
+        var request = component.Received.Single(r => r.SelectToken("task.taskID")?.ToString() == taskID);
+        Assert.Equal("C", request.SelectToken("task.documents[0].contents[0].data.senders[0].sender.sender_city")!.ToString());
+    }
+
+    /// <summary>A backend that is stopped stays closed, and connects again when started.</summary>
+    [Fact]
+    public void AStoppedBackendStaysClosedUntilStarted()
+    {
+        Components.Start("kuaishou");
+        var backend = new KuaishouBackend(null);
+        backend.Start();
+        TestEnv.WaitUntil(backend.IsReady, what: "connected");
+        backend.Stop();
+        Thread.Sleep(2500);
+        Assert.False(backend.IsReady());
+        backend.Start();
+        TestEnv.WaitUntil(backend.IsReady, what: "connected again");
+        backend.Stop();
+    }
+
+    /// <summary>
+    /// An in-process preview answers with its outcome: a document the print library fails, or one
+    /// without print data, fails it.
+    /// </summary>
+    [Theory]
+    [InlineData("")]
+    [InlineData(null)]
+    public void NorvitoPreviewOfABadDocumentFails(string html)
+    {
+        TestEnv.AddPrinter(Components.Printer);
+        string taskID = Components.NewId();
+        var content = html == null ? new JObject() : new JObject { ["encryptedData"] = html };
+        var task = Components.PrintV2("norvito", taskID, new JObject { ["documentID"] = taskID + "-1", ["contents"] = new JArray(content) })["tasks"]![0]!;
+        var page = new Sent();
+
+        new NorvitoBackend().Preview(task, page);
+
+        var preview = JObject.Parse(Assert.Single(page.Messages));
+        Assert.Equal("PreviewNotify", preview["cmd"]!.ToString());
+        Assert.Equal("failed", preview["status"]!.ToString());
+    }
+
+    private sealed class Sent : print_helper.util.AbstractConnection
+    {
+        public List<string> Messages { get; } = new List<string>();
+
+        public override void Send(string message) => Messages.Add(message);
+    }
+
+    [Fact]
+    public void NorvitoMergedPreviewIsWrittenToAFileOfItsOwn()
+    {
+        TestEnv.AddPrinter(Components.Printer);
+        string taskID = Components.NewId();
+        var task = Components.V1Data("norvito", taskID);
+        task["printer"] = Components.Printer;
+        task["taskID"] = taskID;
+        task["merge"] = true;
+
+        var response = new NorvitoBackend().PrintEx(task, null, true);
+
+        Assert.True(response.Success, response.Message);
+        string file = Assert.Single(response.previewList);
+        Assert.Contains("<p>x</p>", File.ReadAllText(file));
+        File.Delete(file);
     }
 
     [Fact]
