@@ -64,6 +64,7 @@ using System.Text.RegularExpressions;
             string[] lines = File.ReadAllLines(_filePath);
             bool inSection = false;
             bool valueWritten = false;
+            int sectionEnd = -1;
             for (int i = 0; i < lines.Length; i++)
             {
                 if (lines[i].StartsWith("[" + section + "]"))
@@ -74,6 +75,10 @@ using System.Text.RegularExpressions;
                 {
                     break;
                 }
+                if (inSection)
+                {
+                    sectionEnd = i + 1;
+                }
                 if (inSection && lines[i].StartsWith(key + "="))
                 {
                     lines[i] = key + "=" + value;
@@ -81,13 +86,18 @@ using System.Text.RegularExpressions;
                     break;
                 }
             }
-            // A value that was not found is appended at the end of the file, not inside its
-            // section. If the section is not the last one, or does not exist, the key lands under
-            // whichever section comes last.
+            // A value that was not found is added at the end of its section. A section that does
+            // not exist is added, with its header, at the end of the file.
             if (!valueWritten)
             {
-                Array.Resize(ref lines, lines.Length + 1);
-                lines[lines.Length - 1] = key + "=" + value;
+                List<string> list = new List<string>(lines);
+                if (sectionEnd < 0)
+                {
+                    list.Add("[" + section + "]");
+                    sectionEnd = list.Count;
+                }
+                list.Insert(sectionEnd, key + "=" + value);
+                lines = list.ToArray();
             }
             File.WriteAllLines(_filePath, lines);
         }

@@ -220,4 +220,23 @@ public class PrintTests
         Components.Start("kuaishou");
         TestEnv.WaitUntil(() => helper.Running, what: "READY reported again");
     }
+
+    /// <summary>
+    /// How the Bullzip preview sets its options in global.ini: a new key goes under its own
+    /// section, whether that section is followed by another or is not there yet.
+    /// </summary>
+    [Fact]
+    public void IniFileWritesANewKeyUnderItsOwnSection()
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, "testdata", Components.NewId() + ".ini");
+        File.WriteAllLines(path, new[] { "[PDF Printer]", "Output=a", "[Other]", "x=1" });
+        var ini = new IniFile(path);
+        ini.WriteValue("PDF Printer", "resx", "100");
+        ini.WriteValue("New", "resy", "150");
+
+        Assert.Equal("100", ini.ReadValue("PDF Printer", "resx"));
+        Assert.Null(ini.ReadValue("Other", "resx"));
+        Assert.Equal("150", ini.ReadValue("New", "resy"));
+        Assert.Null(ini.ReadValue("Other", "resy"));
+    }
 }
