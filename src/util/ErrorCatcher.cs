@@ -23,12 +23,21 @@ namespace print_helper.util
             AppDomain.CurrentDomain.FirstChanceException += CurrentDomain_FirstChanceException;
         }
 
+        [ThreadStatic]
+        private static bool inFirstChance;
+
         /// <summary>
         /// Fires for every thrown exception, including ones caught later, so the log also records
-        /// handled errors; only the stack trace is written.
+        /// handled errors; only the stack trace is written. An exception thrown while this thread
+        /// is already logging one is not logged again.
         /// </summary>
         private static void CurrentDomain_FirstChanceException(object sender, System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs e)
         {
+            if (inFirstChance)
+            {
+                return;
+            }
+            inFirstChance = true;
             try
             {
                 Logger.Log(e.Exception?.StackTrace?.ToString());
@@ -36,6 +45,10 @@ namespace print_helper.util
             catch (Exception exception)
             {
                 Logger.Log(exception.Message + "\n" + exception.StackTrace);
+            }
+            finally
+            {
+                inFirstChance = false;
             }
         }
 

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using print_helper.page.MainPage;
 using print_helper.util;
 using Xunit;
@@ -44,6 +46,37 @@ public class MainPageStateTests
         lock (state.LogLines)
         {
             Assert.Equal(40000, state.LogLines.Count(line => line.Contains(id)));
+        }
+    }
+
+    /// <summary>
+    /// A log file that cannot be written while every thrown exception is logged, as ErrorCatcher
+    /// has it from the start.
+    /// </summary>
+    [Fact]
+    public void AFailingLogFileWhileFirstChanceExceptionsAreLoggedFallsBackToTheLogLines()
+    {
+        var field = typeof(Logger).GetField("streamWriter", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var handler = (EventHandler<FirstChanceExceptionEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<FirstChanceExceptionEventArgs>),
+            typeof(ErrorCatcher).GetMethod("CurrentDomain_FirstChanceException", BindingFlags.NonPublic | BindingFlags.Static)!);
+        Logger.Log("before the log file fails");
+        var writer = field.GetValue(null);
+        var broken = new StreamWriter(new MemoryStream());
+        broken.Dispose();
+        field.SetValue(null, broken);
+        AppDomain.CurrentDomain.FirstChanceException += handler;
+        try
+        {
+            Logger.Log("while the log file fails");
+        }
+        finally
+        {
+            AppDomain.CurrentDomain.FirstChanceException -= handler;
+            field.SetValue(null, writer);
+        }
+        lock (state.LogLines)
+        {
+            Assert.Contains(state.LogLines, line => line.Contains("Log日志打印失败"));
         }
     }
 }
