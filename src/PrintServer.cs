@@ -549,7 +549,7 @@ public class PrintServer
                     switch (command)
                     {
                         case "print":
-                            PrintV1Handle(request, connection);
+                            await PrintV1Handle(request, connection);
                             break;
                         case "login":
                             sid = request?["sid"]?.ToString() ?? string.Empty;
@@ -906,7 +906,7 @@ public class PrintServer
         connection.Send(JsonConvert.SerializeObject(resp));
     }
 
-    public async void PrintV1Handle(JToken json, AbstractConnection connection)
+    public async Task PrintV1Handle(JToken json, AbstractConnection connection)
     {
         StringBuilder log = new StringBuilder("任务入队 => ");
         var tasks = json

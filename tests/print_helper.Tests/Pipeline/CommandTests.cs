@@ -79,6 +79,7 @@ public class CommandTests
     [InlineData("{\"version\":\"2.0.0\",\"cmd\":\"nosuch\",\"requestID\":\"r-x\"}", "nosuch", "unknown `cmd`")]
     [InlineData("{\"command\":\"nosuch\"}", "print", "unknown `cmd`")]
     [InlineData("not json", "print", "报文格式不正确")]
+    [InlineData("{\"command\":\"print\",\"printData\":[\"not a task\"]}", "print", "报文格式不正确")]
     public void AnUnknownOrMalformedMessageIsRefused(string message, string replyCommand, string expected)
     {
         using var page = new PageClient();
