@@ -827,7 +827,7 @@ namespace print_helper.util
             {
                 command.Parameters.AddWithValue("@printer", taskProblemVo.printer);
                 command.Parameters.AddWithValue("@platform", taskProblemVo.platform);
-                command.Parameters.AddWithValue("@date", int.Parse(taskProblemVo.date ?? "0"));
+                command.Parameters.AddWithValue("@date", string.IsNullOrWhiteSpace(taskProblemVo.date) ? 0 : int.Parse(taskProblemVo.date));
                 command.Parameters.AddWithValue("@status", taskProblemVo.status);
                 command.Parameters.AddWithValue("@source", taskProblemVo.source);
                 command.Parameters.AddWithValue("@SearchNo", taskProblemVo.searchNo);
@@ -961,7 +961,7 @@ namespace print_helper.util
             }
             if (!string.IsNullOrWhiteSpace(date))
             {
-                str.Append(" and print_time >=  DATE(julianday('now') - 0)");
+                str.Append(" and print_time >=  DATE(julianday('now') - @date)");
             }
 
             if (!string.IsNullOrWhiteSpace(status))
@@ -973,7 +973,7 @@ namespace print_helper.util
             {
                 command.Parameters.AddWithValue("@printer", printer);
                 command.Parameters.AddWithValue("@platform", platform);
-                command.Parameters.AddWithValue("@date", int.Parse(date ?? "0"));
+                command.Parameters.AddWithValue("@date", string.IsNullOrWhiteSpace(date) ? 0 : int.Parse(date));
                 command.Parameters.AddWithValue("@status", status);
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
@@ -991,7 +991,7 @@ namespace print_helper.util
                             printData = reader.GetString(6),
                             printTime = reader.GetString(7),
                             status = reader.GetString(8),
-                            errorMsg = reader.GetString(9)      
+                            errorMsg = !reader.IsDBNull(9) ? reader.GetString(9) : ""
                         });
                     }
                 }

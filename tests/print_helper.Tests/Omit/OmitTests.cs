@@ -290,4 +290,32 @@ public class OmitTests
         Assert.NotEqual("", CompareManager.Reprint(OmitRecord(waybillNo)));
         Assert.Equal("打印失败", OmitRecord(waybillNo).status);
     }
+
+    /// <summary>
+    /// The record lists with a day count, with an empty date filter, and with a row from before
+    /// the error_msg column was added.
+    /// </summary>
+    [Fact]
+    public void RecordListsTakeADayCountOrNoneAndRowsWithoutAnError()
+    {
+        TestEnv.Start();
+        string id = NewId(), printer = "List-" + id;
+        DBUtil.insertOmitTask(new TaskDocument
+        {
+            printer = printer, platform = "菜鸟", waybillNo = "L1-" + id, status = "漏单", printTime = DateTime.Now.AddDays(-3).ToString(),
+        });
+        var connection = (Microsoft.Data.Sqlite.SqliteConnection)typeof(DBUtil)
+            .GetField("connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "INSERT INTO omit_task(printer,platform,task_id,document_id,waybill_no,order_no,print_data,print_time,status)" +
+                $" VALUES('{printer}','菜鸟','','','L2-{id}','','',DATETIME('now'),'漏单')";
+            command.ExecuteNonQuery();
+        }
+
+        Assert.Equal(2, DBUtil.getOmitTask(printer, "", "", "").Count);
+        Assert.Equal(2, DBUtil.getOmitTask(printer, "", "6", "").Count);
+        Assert.Equal("", DBUtil.getOmitTask(printer, "", "0", "").Single().errorMsg);
+        Assert.Equal(2, DBUtil.getOmitTaskProblem(new TaskProblemVo { printer = printer, date = "" }).Count);
+    }
 }
