@@ -17,6 +17,9 @@ internal class SerialPortBean
 
     private bool keepReading = true;
 
+    // The part after the last CR: a code still arriving, completed by the next read.
+    private string pending = "";
+
     public SerialPortBean(SerialPort port)
     {
         serialPort = port;
@@ -59,11 +62,12 @@ internal class SerialPortBean
                     int count = serialPort.Read(readBuffer, 0, readBuffer.Length);
                     if (0 != count)
                     {
-                        string strr = Encoding.UTF8.GetString(readBuffer, 0, count);
+                        string strr = pending + Encoding.UTF8.GetString(readBuffer, 0, count);
 
                         // Empty pieces are dropped, so "A1\rB2\r" yields "A1" and "B2".
                         string[] dataArray = strr.Split("\r");
-                        foreach (string data in dataArray)
+                        pending = dataArray[dataArray.Length - 1];
+                        foreach (string data in dataArray[..^1])
                         {
                             if (!string.IsNullOrEmpty(data))
                             {

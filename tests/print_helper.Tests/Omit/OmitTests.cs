@@ -91,6 +91,16 @@ public class OmitTests
         }
 
         /// <summary>
+        /// Writes a code in two parts, the second after the reader's poll has taken the first.
+        /// </summary>
+        public void Scan(string start, string rest)
+        {
+            pair.Write(start);
+            Thread.Sleep(500);
+            Scan(rest);
+        }
+
+        /// <summary>
         /// Scans a waybill that has a 漏单 record and waits until the scan marked it, so every code
         /// scanned before it has been handled too.
         /// </summary>
@@ -148,6 +158,23 @@ public class OmitTests
         // Scanning the missed waybill afterwards clears it.
         scanner.Scan(second);
         TestEnv.WaitUntil(() => OmitRecord(second)?.status == "已重打", 10000, "the rescan");
+    }
+
+    [Fact]
+    public void ACodeArrivingInTwoPartsIsScannedWhole()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitCheck");
+        string id = NewId();
+        string first = "P1-" + id, second = "P2-" + id;
+        Print("T-" + id, first, second);
+
+        using var scanner = new Scanner();
+        scanner.Scan(first[..5], first[5..]);
+        scanner.Scan(second);
+        scanner.Sync();
+
+        Assert.Null(OmitRecord(first));
     }
 
     [Fact]
