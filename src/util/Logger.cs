@@ -12,6 +12,8 @@ internal class Logger
 {
     private static StreamWriter streamWriterDetail;
     private static StreamWriter streamWriter;
+    // Held while a writer is written or swapped: logs come from the UI, serial and timer threads.
+    private static readonly object writerLock = new object();
 
     public static string executablePath;
     public static bool detailLog;
@@ -22,10 +24,13 @@ internal class Logger
         {
             // Each entry is a timestamp header, the message and a blank line, and it is flushed at
             // once so entries survive a crash.
-            streamWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
-            streamWriter.WriteLine(message);
-            streamWriter.WriteLine();
-            streamWriter.Flush();
+            lock (writerLock)
+            {
+                streamWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
+                streamWriter.WriteLine(message);
+                streamWriter.WriteLine();
+                streamWriter.Flush();
+            }
         }
         catch (Exception)
         {
@@ -84,16 +89,26 @@ internal class Logger
 
     /// <summary>
     /// Runs on a thread-pool thread. After midnight the new day's file does not exist yet, so a new
-    /// writer is opened; this is how the main log rolls over. Only the main writer is replaced.
+    /// writer is opened and the old one closed; this is how the main and detail logs roll over.
     /// </summary>
     private static async void checkLogFile(object state, System.Timers.ElapsedEventArgs e)
     {
         try
         {
             string file = executablePath + $"/{DateTime.Now:yyyy-MM-dd}.txt";
-            if (!File.Exists(file))
+            string fileDetail = executablePath + $"/{DateTime.Now:yyyy-MM-dd}-Detail.txt";
+            lock (writerLock)
             {
-                streamWriter = new StreamWriter(new FileStream(file, FileMode.Create));
+                if (!File.Exists(file))
+                {
+                    streamWriter.Dispose();
+                    streamWriter = new StreamWriter(new FileStream(file, FileMode.Create));
+                }
+                if (!File.Exists(fileDetail))
+                {
+                    streamWriterDetail.Dispose();
+                    streamWriterDetail = new StreamWriter(new FileStream(fileDetail, FileMode.Create));
+                }
             }
         }
         catch (Exception e2)
@@ -130,10 +145,13 @@ internal class Logger
         {
             if (detailLog)
             {
-                streamWriterDetail.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
-                streamWriterDetail.WriteLine(log);
-                streamWriterDetail.WriteLine();
-                streamWriterDetail.Flush();
+                lock (writerLock)
+                {
+                    streamWriterDetail.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
+                    streamWriterDetail.WriteLine(log);
+                    streamWriterDetail.WriteLine();
+                    streamWriterDetail.Flush();
+                }
             }
         }
         catch (Exception)
