@@ -421,6 +421,7 @@ public class PrintServer
                             catch (Exception ex)
                             {
                                 Logger.Log("开启视频录制失败" + ex.Message);
+                                ResponseV2(connection, request["requestID"]?.ToString(), command, "failed", ex.Message);
                             }
 
                             break;
@@ -613,6 +614,7 @@ public class PrintServer
         catch (Exception ex)
         {
             Logger.Log("开启视频预览失败" + ex.Message);
+            ResponseV2(connection, request["requestID"]?.ToString(), command, "failed", ex.Message);
         }
     }
 
@@ -1175,29 +1177,35 @@ public class PrintServer
             return null;
         }
 
-        return printerExecutorMap.GetOrAdd(printer, printerExecutor =>
+        lock (printerExecutorMap)
         {
-            var channel = Channel.CreateBounded<PrintTaskData>(PRINTER_QUEUE_LENGTH);
-            var task = Task.Factory.StartNew(async () =>
+            return printerExecutorMap.GetOrAdd(printer, printerExecutor =>
             {
-                try
+                var channel = Channel.CreateBounded<PrintTaskData>(PRINTER_QUEUE_LENGTH);
+                var task = Task.Factory.StartNew(async () =>
                 {
-                    while (await channel.Reader.WaitToReadAsync())
+                    try
                     {
-                        while (channel.Reader.TryRead(out var task))
+                        while (await channel.Reader.WaitToReadAsync())
                         {
-                            SendTask(task);
-                            page.MainPage.MainPageState.GetInstance().PendingTasks++;
+                            while (channel.Reader.TryRead(out var task))
+                            {
+                                SendTask(task);
+                                lock (printerExecutorMap)
+                                {
+                                    page.MainPage.MainPageState.GetInstance().PendingTasks++;
+                                }
+                            }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log("打印队列中获取任务异常:" + ex.Message + ",堆栈信息:" + ex.StackTrace);
-                }
-            }, TaskCreationOptions.LongRunning);
-            return new PrinterExecutor { task = task, channel = channel };
-        });
+                    catch (Exception ex)
+                    {
+                        Logger.Log("打印队列中获取任务异常:" + ex.Message + ",堆栈信息:" + ex.StackTrace);
+                    }
+                }, TaskCreationOptions.LongRunning);
+                return new PrinterExecutor { task = task, channel = channel };
+            });
+        }
     }
 
     private void SendTask(PrintTaskData task)
