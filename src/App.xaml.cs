@@ -259,10 +259,12 @@ public partial class App : Application
     // 通过vendorID 和 productID 查找出来扫描设备 备用
     public void GetPlantInfo()
     {
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort");
+        using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort");
+        using ManagementObjectCollection results = searcher.Get();
 
-        foreach (ManagementObject queryObj in searcher.Get())
+        foreach (ManagementObject queryObj in results)
         {
+            using ManagementObject device = queryObj;
             string pnpDeviceID = queryObj["PNPDeviceID"]?.ToString();
             // 打印设备信息
             if (!string.IsNullOrEmpty(pnpDeviceID))

@@ -29,6 +29,7 @@ namespace print_helper.util
                 {
                     rk.DeleteValue("print_helper", false);
                 }
+                rk.Close();
             }
             catch (Exception e)
             {

@@ -90,7 +90,7 @@ namespace print_helper.util
         {
             try
             {
-                Ping ping = new Ping();
+                using Ping ping = new Ping();
                 return ping.Send(ipAddress, 1000).Status == IPStatus.Success;
             }
             catch (PingException)

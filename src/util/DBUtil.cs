@@ -320,10 +320,10 @@ namespace print_helper.util
             DBUtil.InitConnection();
             if (connection != null)
             {
-                SqliteCommand command = connection.CreateCommand();
+                using SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "select * from video_localpath where requestId = @requestId";
                 command.Parameters.AddWithValue("@requestId", requestId ?? string.Empty);
-                SqliteDataReader reader = command.ExecuteReader();
+                using SqliteDataReader reader = command.ExecuteReader();
                 if (reader.Read())
                 {
                     return reader.GetString(1);
@@ -1116,18 +1116,18 @@ namespace print_helper.util
                     return "";
                 }
 
-                var command = connection.CreateCommand();
+                using var command = connection.CreateCommand();
                 command.CommandText = "SELECT * from config";
-                SqliteDataReader cmm = command.ExecuteReader();
+                using SqliteDataReader cmm = command.ExecuteReader();
                 if (cmm.Read())
                 {
                     Console.WriteLine(cmm.GetString(0) + "  " + cmm.GetString(1));
                 }
-                var command1 = connection.CreateCommand();
+                using var command1 = connection.CreateCommand();
                 command1.CommandText = "SELECT * from config WHERE key = @key";
                 command1.Parameters.AddWithValue("@key", key ?? string.Empty);
 
-                SqliteDataReader reader = command1.ExecuteReader();
+                using SqliteDataReader reader = command1.ExecuteReader();
                 if (reader.Read())
                 {
                     return reader.GetString(1);

@@ -64,6 +64,7 @@ internal class K180Helper
         if ((ret = tspl_dll.PortOpen(tsplPrinter.printer, "USB")) != 0)
         {
             string msg = "请检查设备是否开启并且已连接";
+            tspl_dll.PrinterDestroy(tsplPrinter.printer);
             print_helper.page.MainPage.MainPageState.GetInstance().AddLog(msg);
             Logger.Log(msg);
             TTSHelper.Speek(msg);
