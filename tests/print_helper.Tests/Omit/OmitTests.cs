@@ -91,6 +91,16 @@ public class OmitTests
         }
 
         /// <summary>
+        /// Writes a code in two parts, the second after the reader's poll has taken the first.
+        /// </summary>
+        public void Scan(string start, string rest)
+        {
+            pair.Write(start);
+            Thread.Sleep(500);
+            Scan(rest);
+        }
+
+        /// <summary>
         /// Scans a waybill that has a 漏单 record and waits until the scan marked it, so every code
         /// scanned before it has been handled too.
         /// </summary>
@@ -148,6 +158,23 @@ public class OmitTests
         // Scanning the missed waybill afterwards clears it.
         scanner.Scan(second);
         TestEnv.WaitUntil(() => OmitRecord(second)?.status == "已重打", 10000, "the rescan");
+    }
+
+    [Fact]
+    public void ACodeArrivingInTwoPartsIsScannedWhole()
+    {
+        TestEnv.Start();
+        DBUtil.Set("omitSetting", "omitCheck");
+        string id = NewId();
+        string first = "P1-" + id, second = "P2-" + id;
+        Print("T-" + id, first, second);
+
+        using var scanner = new Scanner();
+        scanner.Scan(first[..5], first[5..]);
+        scanner.Scan(second);
+        scanner.Sync();
+
+        Assert.Null(OmitRecord(first));
     }
 
     [Fact]
@@ -325,5 +352,33 @@ public class OmitTests
 
         Assert.NotEqual("", CompareManager.Reprint(OmitRecord(waybillNo)));
         Assert.Equal("打印失败", OmitRecord(waybillNo).status);
+    }
+
+    /// <summary>
+    /// The record lists with a day count, with an empty date filter, and with a row from before
+    /// the error_msg column was added.
+    /// </summary>
+    [Fact]
+    public void RecordListsTakeADayCountOrNoneAndRowsWithoutAnError()
+    {
+        TestEnv.Start();
+        string id = NewId(), printer = "List-" + id;
+        DBUtil.insertOmitTask(new TaskDocument
+        {
+            printer = printer, platform = "菜鸟", waybillNo = "L1-" + id, status = "漏单", printTime = DateTime.Now.AddDays(-3).ToString(),
+        });
+        var connection = (Microsoft.Data.Sqlite.SqliteConnection)typeof(DBUtil)
+            .GetField("connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "INSERT INTO omit_task(printer,platform,task_id,document_id,waybill_no,order_no,print_data,print_time,status)" +
+                $" VALUES('{printer}','菜鸟','','','L2-{id}','','',DATETIME('now'),'漏单')";
+            command.ExecuteNonQuery();
+        }
+
+        Assert.Equal(2, DBUtil.getOmitTask(printer, "", "", "").Count);
+        Assert.Equal(2, DBUtil.getOmitTask(printer, "", "6", "").Count);
+        Assert.Equal("", DBUtil.getOmitTask(printer, "", "0", "").Single().errorMsg);
+        Assert.Equal(2, DBUtil.getOmitTaskProblem(new TaskProblemVo { printer = printer, date = "" }).Count);
     }
 }
