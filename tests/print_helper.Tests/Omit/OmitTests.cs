@@ -372,7 +372,9 @@ public class OmitTests
         using (var command = connection.CreateCommand())
         {
             command.CommandText = "INSERT INTO omit_task(printer,platform,task_id,document_id,waybill_no,order_no,print_data,print_time,status)" +
-                $" VALUES('{printer}','菜鸟','','','L2-{id}','','',DATETIME('now'),'漏单')";
+                " VALUES(@printer,'菜鸟','','',@waybill,'','',DATETIME('now'),'漏单')";
+            command.Parameters.AddWithValue("@printer", printer);
+            command.Parameters.AddWithValue("@waybill", "L2-" + id);
             command.ExecuteNonQuery();
         }
 
