@@ -8,7 +8,7 @@ namespace print_helper.util;
 
 /// <summary>
 /// The constructor opens the port, and an Open failure reaches the caller. A background loop then
-/// hands each CR-separated scanned code to CompareManager.
+/// hands each scanned code, ended by CR or CR LF, to CompareManager.
 /// </summary>
 internal class SerialPortBean
 {
@@ -17,7 +17,7 @@ internal class SerialPortBean
 
     private bool keepReading = true;
 
-    // The part after the last CR: a code still arriving, completed by the next read.
+    // The part after the last CR or LF: a code still arriving, completed by the next read.
     private string pending = "";
 
     public SerialPortBean(SerialPort port)
@@ -64,8 +64,8 @@ internal class SerialPortBean
                     {
                         string strr = pending + Encoding.UTF8.GetString(readBuffer, 0, count);
 
-                        // Empty pieces are dropped, so "A1\rB2\r" yields "A1" and "B2".
-                        string[] dataArray = strr.Split("\r");
+                        // Empty pieces are dropped, so "A1\rB2\r" and "A1\r\nB2\r\n" yield "A1" and "B2".
+                        string[] dataArray = strr.Split('\r', '\n');
                         pending = dataArray[dataArray.Length - 1];
                         foreach (string data in dataArray[..^1])
                         {

@@ -80,14 +80,18 @@ public class OmitTests
     {
         private readonly SerialPair pair = new SerialPair();
 
-        public Scanner()
+        // What the scanner sends after each code: CR, or CR LF as many scanners do.
+        private readonly string end;
+
+        public Scanner(string end = "\r")
         {
+            this.end = end;
             SerialPortHelper.CreateScanDevice(new EquipmentVo { port_number = pair.Port, baud_number = "9600" });
         }
 
         public void Scan(string code)
         {
-            pair.Write(code + "\r");
+            pair.Write(code + end);
         }
 
         /// <summary>
@@ -160,8 +164,10 @@ public class OmitTests
         TestEnv.WaitUntil(() => OmitRecord(second)?.status == "已重打", 10000, "the rescan");
     }
 
-    [Fact]
-    public void ACodeArrivingInTwoPartsIsScannedWhole()
+    [Theory]
+    [InlineData("\r")]
+    [InlineData("\r\n")]
+    public void ACodeArrivingInTwoPartsIsScannedWhole(string end)
     {
         TestEnv.Start();
         DBUtil.Set("omitSetting", "omitCheck");
@@ -169,7 +175,7 @@ public class OmitTests
         string first = "P1-" + id, second = "P2-" + id;
         Print("T-" + id, first, second);
 
-        using var scanner = new Scanner();
+        using var scanner = new Scanner(end);
         scanner.Scan(first[..5], first[5..]);
         scanner.Scan(second);
         scanner.Sync();
