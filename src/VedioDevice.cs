@@ -131,7 +131,7 @@ namespace print_helper
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 // Frame rate is truncated to int, so 29.97 fps is written as 29. The four FOURCC
                 // characters come from the format table, e.g. "MJPG" for .avi.
-                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), (int)frameSize.FrameRate, new Size(width, height), true);
+                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), frameSize.FrameRate, new Size(width, height), true);
                 recordParam.writer = videoWriter;
                 recordParam.localFilePath = localFilePath;
                 // 录制时间控制
