@@ -113,7 +113,6 @@ namespace print_helper
             {
                 // Frame size and rate come from the running resolution, not the request, so the
                 // writer matches the frames it will actually receive.
-                var frameSize = videoCaptureDevice.VideoResolution;
                 VideoCapabilities videoCapabilities = videoCaptureDevice.VideoResolution;
                 int width = videoCapabilities.FrameSize.Width;
                 int height = videoCapabilities.FrameSize.Height;
@@ -131,7 +130,7 @@ namespace print_helper
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 // Frame rate is truncated to int, so 29.97 fps is written as 29. The four FOURCC
                 // characters come from the format table, e.g. "MJPG" for .avi.
-                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), frameSize.FrameRate, new Size(width, height), true);
+                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), videoCapabilities.FrameRate, new Size(width, height), true);
                 recordParam.writer = videoWriter;
                 recordParam.localFilePath = localFilePath;
                 // 录制时间控制
