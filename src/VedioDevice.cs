@@ -398,7 +398,7 @@ namespace print_helper
         private string UploadFile(RecordParam recordParam, string requestId)
         {
             // 生成文件路径
-            string localFilePath = "";
+            string url = "";
             if (!String.IsNullOrEmpty(recordParam.localFilePath))
             {
                 var tempLocalFilePath = recordParam.localFilePath;
@@ -450,25 +450,25 @@ namespace print_helper
                     // 直接返回云端地址
                     if ("0".Equals(saveType))
                     {
-                        localFilePath = "https://pan.baidu.com/pfile/video?path=/apps/助手/" + tempUploadFilePath;
+                        url = "https://pan.baidu.com/pfile/video?path=/apps/助手/" + tempUploadFilePath;
                     }
                     else if ("1".Equals(saveType))
                     {
-                        localFilePath = "https://" + DBUtil.GetValue("", "BucketName") + "." + DBUtil.GetValue("", "BucketInfoLocation") + ".aliyuncs.com/" + tempUploadFilePath;
+                        url = "https://" + DBUtil.GetValue("", "BucketName") + "." + DBUtil.GetValue("", "BucketInfoLocation") + ".aliyuncs.com/" + tempUploadFilePath;
                     }
                     else if ("3".Equals(saveType))
                     {
                         // The FTP link is the remote path UploadFtpFile writes: the user folder and
                         // the upload path after its sid folder.
-                        localFilePath = "/" + DBUtil.Get("FtpUserName") + tempUploadFilePath.Substring(tempUploadFilePath.IndexOf('/'));
+                        url = "/" + DBUtil.Get("FtpUserName") + tempUploadFilePath.Substring(tempUploadFilePath.IndexOf('/'));
                     }
                 }
                 else
                 {
-                    localFilePath = tempLocalFilePath;
+                    url = tempLocalFilePath;
                 }
             }
-            return localFilePath;
+            return url;
         }
 
         /// <summary>
