@@ -113,7 +113,6 @@ namespace print_helper
             {
                 // Frame size and rate come from the running resolution, not the request, so the
                 // writer matches the frames it will actually receive.
-                var frameSize = videoCaptureDevice.VideoResolution;
                 VideoCapabilities videoCapabilities = videoCaptureDevice.VideoResolution;
                 int width = videoCapabilities.FrameSize.Width;
                 int height = videoCapabilities.FrameSize.Height;
@@ -131,7 +130,7 @@ namespace print_helper
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 // Frame rate is truncated to int, so 29.97 fps is written as 29. The four FOURCC
                 // characters come from the format table, e.g. "MJPG" for .avi.
-                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), (int)frameSize.FrameRate, new Size(width, height), true);
+                VideoWriter videoWriter = new VideoWriter(localFilePath, VideoWriter.Fourcc(formatVo.VideoFormat[0], formatVo.VideoFormat[1], formatVo.VideoFormat[2], formatVo.VideoFormat[3]), videoCapabilities.FrameRate, new Size(width, height), true);
                 recordParam.writer = videoWriter;
                 recordParam.localFilePath = localFilePath;
                 // 录制时间控制
@@ -399,7 +398,7 @@ namespace print_helper
         private string UploadFile(RecordParam recordParam, string requestId)
         {
             // 生成文件路径
-            string localFilePath = "";
+            string url = "";
             if (!String.IsNullOrEmpty(recordParam.localFilePath))
             {
                 var tempLocalFilePath = recordParam.localFilePath;
@@ -451,25 +450,25 @@ namespace print_helper
                     // 直接返回云端地址
                     if ("0".Equals(saveType))
                     {
-                        localFilePath = "https://pan.baidu.com/pfile/video?path=/apps/助手/" + tempUploadFilePath;
+                        url = "https://pan.baidu.com/pfile/video?path=/apps/助手/" + tempUploadFilePath;
                     }
                     else if ("1".Equals(saveType))
                     {
-                        localFilePath = "https://" + DBUtil.GetValue("", "BucketName") + "." + DBUtil.GetValue("", "BucketInfoLocation") + ".aliyuncs.com/" + tempUploadFilePath;
+                        url = "https://" + DBUtil.GetValue("", "BucketName") + "." + DBUtil.GetValue("", "BucketInfoLocation") + ".aliyuncs.com/" + tempUploadFilePath;
                     }
                     else if ("3".Equals(saveType))
                     {
                         // The FTP link is the remote path UploadFtpFile writes: the user folder and
                         // the upload path after its sid folder.
-                        localFilePath = "/" + DBUtil.Get("FtpUserName") + tempUploadFilePath.Substring(tempUploadFilePath.IndexOf('/'));
+                        url = "/" + DBUtil.Get("FtpUserName") + tempUploadFilePath.Substring(tempUploadFilePath.IndexOf('/'));
                     }
                 }
                 else
                 {
-                    localFilePath = tempLocalFilePath;
+                    url = tempLocalFilePath;
                 }
             }
-            return localFilePath;
+            return url;
         }
 
         /// <summary>
