@@ -64,14 +64,14 @@ namespace print_helper.component.adapter.v1
                 data["customData"] = new JArray();
                 for (int i =0;i< senderInfoLists.Count;i++)
                 {
-                    JToken jToken = data.Copy();
+                    JToken copy = data.Copy();
                     // Suffixes are 1-based, so requestID "R9" split three ways gives "R9_1",
                     // "R9_2", "R9_3"; a missing requestID yields "_1", "_2", and so on.
-                    jToken["requestID"] = jToken["requestID"]?.ToString() + "_"+(i+1).ToString();
-                    jToken["taskId"] = jToken["taskId"]?.ToString() + "_" + (i + 1).ToString();
-                    jToken["senderInfo"] = Newtonsoft.Json.Linq.JToken.FromObject(senderInfoLists[i]);
-                    jToken["customData"] = Newtonsoft.Json.Linq.JToken.FromObject(customDataLists[i]);
-                    tasksData.Add(jToken);
+                    copy["requestID"] = copy["requestID"]?.ToString() + "_"+(i+1).ToString();
+                    copy["taskId"] = copy["taskId"]?.ToString() + "_" + (i + 1).ToString();
+                    copy["senderInfo"] = Newtonsoft.Json.Linq.JToken.FromObject(senderInfoLists[i]);
+                    copy["customData"] = Newtonsoft.Json.Linq.JToken.FromObject(customDataLists[i]);
+                    tasksData.Add(copy);
                 }
             }
             else
