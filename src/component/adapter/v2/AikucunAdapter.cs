@@ -58,8 +58,8 @@ class AikucunAdapter : IPrintAdapter
         }
         if (senderInfo != null)
         {
-            var customData = new JObject();
-            request_v2["senderInfo"] = new JArray(customData);
+            var senderInfoEntry = new JObject();
+            request_v2["senderInfo"] = new JArray(senderInfoEntry);
 
             if (senderAddress != null)
             {
@@ -75,12 +75,12 @@ class AikucunAdapter : IPrintAdapter
                     address["senderStreet"] = senderAddress?["street"];
                 }
 
-                customData["address"] = address;
+                senderInfoEntry["address"] = address;
             }
 
             if (senderInfo?["name"] != null)
             {
-                customData["contact"] = new JObject
+                senderInfoEntry["contact"] = new JObject
                 {
                     ["senderName"] = senderInfo?["name"],
                     ["sendermobile"] = senderInfo?["mobile"] ?? senderInfo?["phone"]
