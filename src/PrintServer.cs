@@ -353,12 +353,12 @@ public class PrintServer
             {
                 JObject request = JObject.Parse(message) ?? new JObject();
                 string version = request["version"]?.ToString() ?? string.Empty;
-                string[] array = version.Split('.');
+                string[] versionParts = version.Split('.');
                 ConnectionBean = conn;
                 long startTime = Environment.TickCount64;
                 string command;
                 // 2.0.0的结构生产环境还有，要兼容
-                if (API_MAIN_VERSION == array?[0])
+                if (API_MAIN_VERSION == versionParts?[0])
                 {
                     command = request["cmd"]?.ToString() ?? string.Empty;
                     switch (command)
@@ -785,9 +785,9 @@ public class PrintServer
                     return;
                 }
 
-                string[] array = platform.Split('.');
+                string[] platformParts = platform.Split('.');
                 component.backend.bases.IPrintBackend? backend =
-                    printBackendMap.GetValueOrDefault(array[0]);
+                    printBackendMap.GetValueOrDefault(platformParts[0]);
                 if (backend == null)
                 {
                     ResponseV2(connection, requestID, "print", "failed",
@@ -1179,7 +1179,7 @@ public class PrintServer
 
         lock (printerExecutorMap)
         {
-            return printerExecutorMap.GetOrAdd(printer, printerExecutor =>
+            return printerExecutorMap.GetOrAdd(printer, printerName =>
             {
                 var channel = Channel.CreateBounded<PrintTaskData>(PRINTER_QUEUE_LENGTH);
                 var task = Task.Factory.StartNew(async () =>
