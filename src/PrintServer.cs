@@ -106,7 +106,7 @@ public class PrintServer
     public static IWebSocketConnection ConnectionBean;
     private readonly ConcurrentDictionary<string, PrinterExecutor> printerExecutorMap = new();
 
-    private const int PRINTER_QUEUE_LENGTH = 2147483647;
+    private const int PRINTER_QUEUE_LENGTH = int.MaxValue;
 
     private struct PrinterExecutor
     {
