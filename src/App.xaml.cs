@@ -291,7 +291,7 @@ public partial class App : Application
         {
             try
             {
-                var baiduInfo = await BaseApi.GetBaiduInfo();
+                await BaseApi.GetBaiduInfo();
             }
             catch
             {

@@ -1150,8 +1150,7 @@ public class PrintServer
     {
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var sig = ComputeMd5Hash("https://waimaiopen.meituan.com/api/v1/gw/poi/auth?app_id=APP_ID_PLACEHOLDER&pluginKey=thh_print_plugin&poi_id=153572&timestamp="+timestamp+"APP_SECRET_PLACEHOLDER");
-        var finalUrl = $"wss://localhost:28613/websocket?pluginKey=thh_print_plugin&timestamp={timestamp}&poi_id=156294&sig={sig}&app_id=APP_ID_PLACEHOLDER";
-        return finalUrl;
+        return $"wss://localhost:28613/websocket?pluginKey=thh_print_plugin&timestamp={timestamp}&poi_id=156294&sig={sig}&app_id=APP_ID_PLACEHOLDER";
     }
 
     private static string ComputeMd5Hash(string input)
