@@ -69,7 +69,7 @@ public partial class App : Application
         // 只在数据库中不存在时同步配置文件
         if (string.IsNullOrEmpty(DBUtil.Get(key)))
         {
-            string v = ConfigurationManager.AppSettings[key]?.ToString();
+            string v = ConfigurationManager.AppSettings[key];
             if (needConvert)
             {
                 v = "true".Equals(v) ? "1" : "0";
@@ -79,7 +79,7 @@ public partial class App : Application
         // ftpSave is the exception: the config file value overwrites the database on every start.
         if ("ftpSave".Equals(key))
         {
-            string v = ConfigurationManager.AppSettings[key]?.ToString();
+            string v = ConfigurationManager.AppSettings[key];
 
             DBUtil.Set(key, v);
         }

@@ -150,7 +150,7 @@ public class PrintServer
                 }
                 catch (Exception e)
                 {
-                    Logger.Log(LogType.ALL, e?.StackTrace?.ToString() ?? "未知错误");
+                    Logger.Log(LogType.ALL, e?.StackTrace ?? "未知错误");
                 }
 
                 await Task.Delay(TimeSpan.FromHours(1));
@@ -169,7 +169,7 @@ public class PrintServer
             }
             catch (Exception e)
             {
-                Logger.Log(LogType.ALL, e?.StackTrace?.ToString() ?? "未知错误");
+                Logger.Log(LogType.ALL, e?.StackTrace ?? "未知错误");
             }
         });
     }
