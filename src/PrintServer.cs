@@ -106,7 +106,7 @@ public class PrintServer
     public static IWebSocketConnection ConnectionBean;
     private readonly ConcurrentDictionary<string, PrinterExecutor> printerExecutorMap = new();
 
-    private const int PRINTER_QUEUE_LENGTH = 2147483647;
+    private const int PRINTER_QUEUE_LENGTH = int.MaxValue;
 
     private struct PrinterExecutor
     {
@@ -150,7 +150,7 @@ public class PrintServer
                 }
                 catch (Exception e)
                 {
-                    Logger.Log(LogType.ALL, e?.StackTrace?.ToString() ?? "未知错误");
+                    Logger.Log(LogType.ALL, e?.StackTrace ?? "未知错误");
                 }
 
                 await Task.Delay(TimeSpan.FromHours(1));
@@ -169,7 +169,7 @@ public class PrintServer
             }
             catch (Exception e)
             {
-                Logger.Log(LogType.ALL, e?.StackTrace?.ToString() ?? "未知错误");
+                Logger.Log(LogType.ALL, e?.StackTrace ?? "未知错误");
             }
         });
     }
@@ -353,12 +353,12 @@ public class PrintServer
             {
                 JObject request = JObject.Parse(message) ?? new JObject();
                 string version = request["version"]?.ToString() ?? string.Empty;
-                string[] array = version.Split('.');
+                string[] versionParts = version.Split('.');
                 ConnectionBean = conn;
                 long startTime = Environment.TickCount64;
                 string command;
                 // 2.0.0的结构生产环境还有，要兼容
-                if (API_MAIN_VERSION == array?[0])
+                if (API_MAIN_VERSION == versionParts?[0])
                 {
                     command = request["cmd"]?.ToString() ?? string.Empty;
                     switch (command)
@@ -785,9 +785,9 @@ public class PrintServer
                     return;
                 }
 
-                string[] array = platform.Split('.');
+                string[] platformParts = platform.Split('.');
                 component.backend.bases.IPrintBackend? backend =
-                    printBackendMap.GetValueOrDefault(array[0]);
+                    printBackendMap.GetValueOrDefault(platformParts[0]);
                 if (backend == null)
                 {
                     ResponseV2(connection, requestID, "print", "failed",
@@ -1150,8 +1150,7 @@ public class PrintServer
     {
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var sig = ComputeMd5Hash("https://waimaiopen.meituan.com/api/v1/gw/poi/auth?app_id=APP_ID_PLACEHOLDER&pluginKey=thh_print_plugin&poi_id=153572&timestamp="+timestamp+"APP_SECRET_PLACEHOLDER");
-        var finalUrl = $"wss://localhost:28613/websocket?pluginKey=thh_print_plugin&timestamp={timestamp}&poi_id=156294&sig={sig}&app_id=APP_ID_PLACEHOLDER";
-        return finalUrl;
+        return $"wss://localhost:28613/websocket?pluginKey=thh_print_plugin&timestamp={timestamp}&poi_id=156294&sig={sig}&app_id=APP_ID_PLACEHOLDER";
     }
 
     private static string ComputeMd5Hash(string input)
@@ -1179,7 +1178,7 @@ public class PrintServer
 
         lock (printerExecutorMap)
         {
-            return printerExecutorMap.GetOrAdd(printer, printerExecutor =>
+            return printerExecutorMap.GetOrAdd(printer, printerName =>
             {
                 var channel = Channel.CreateBounded<PrintTaskData>(PRINTER_QUEUE_LENGTH);
                 var task = Task.Factory.StartNew(async () =>
