@@ -392,10 +392,10 @@ internal abstract class WebsocketBackend : IPrintBackend
 
             // Runs for every message, whether or not it matched a print reply.
             var preview = ParsePreview(fullResponse);
-            if (previewMap.Remove(preview.TaskID, out var connection1))
+            if (previewMap.Remove(preview.TaskID, out var previewConnection))
             {
                 Logger.Log(LogType.ALL, $@"{preview.TaskID}=>处理完成");
-                ResponsePreview(connection1, preview);
+                ResponsePreview(previewConnection, preview);
             }
         }
         catch (Exception ex)
