@@ -15,8 +15,8 @@ namespace print_helper.component.backend
         public override string Name => "美团";
 
         private bool isOldVersion = true;
-        public MTOBBackend(BackendStateChangeListener stateChangeListener, String str)
-            : base(str, stateChangeListener) { }
+        public MTOBBackend(BackendStateChangeListener stateChangeListener, String serverUrl)
+            : base(serverUrl, stateChangeListener) { }
 
         protected override PrintRequest ParsePrintRequest(JToken data)
         {
