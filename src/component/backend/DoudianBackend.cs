@@ -75,7 +75,7 @@ namespace print_helper.component.backend
             // Only "failed" and "printed" end a task. Every other taskStatus is skipped.
             if (taskStatus == "failed")
             {
-                var firstJArray = new JArray();
+                var failedDocuments = new JArray();
                 // The cast yields null when printStatus is missing or is not an array, and the
                 // foreach then throws.
                 foreach (var printStatus in notify?["printStatus"] as JArray)
@@ -85,10 +85,10 @@ namespace print_helper.component.backend
                     {
                         // detail falls back to msg only when the detail key is absent, not when
                         // its value is an empty string.
-                        firstJArray.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = printStatus?["detail"] ?? printStatus?["msg"] });
+                        failedDocuments.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = printStatus?["detail"] ?? printStatus?["msg"] });
                     }
                 }
-                return PrintNotify.FailResponse(taskID, firstJArray.ToString());
+                return PrintNotify.FailResponse(taskID, failedDocuments.ToString());
             }
             else if (taskStatus == "printed")
             {

@@ -52,17 +52,17 @@ namespace print_helper.component.backend
             }
             else if (taskStatus == "failed" || taskStatus == "partPrinted")
             {
-                var firstJArray = new JArray();
+                var failedDocuments = new JArray();
                 // A missing or non-array printStatus makes this foreach throw.
                 foreach (var printStatus in (data?["printStatus"] as JArray))
                 {
                     //筛选失败的信息
                     if ("failed".Equals(printStatus?["status"]?.ToString()))
                     {
-                        firstJArray.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = printStatus?["detail"] });
+                        failedDocuments.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = printStatus?["detail"] });
                     }
                 }
-                return PrintNotify.FailResponse(taskID, firstJArray.ToString());
+                return PrintNotify.FailResponse(taskID, failedDocuments.ToString());
             }
             else if (taskStatus == "printed")
             {

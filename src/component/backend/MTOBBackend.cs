@@ -60,7 +60,7 @@ namespace print_helper.component.backend
                 // fall through to Skip.
                 if (taskStatus == "FAILED")
                 {
-                    var firstJArray = new JArray();
+                    var failedDocuments = new JArray();
                     foreach (var printStatus in data?["printStatus"] as JArray)
                     {
                         if ("FAILED".Equals(printStatus["status"]?.ToString()))
@@ -81,10 +81,10 @@ namespace print_helper.component.backend
                             }
                             // Every failed document gets the task-level errorMsg, because the
                             // entries carry no message of their own.
-                            firstJArray.Add(new JObject { ["documentID"] = documentID, ["detail"] = data["errorMsg"]?.ToString() });
+                            failedDocuments.Add(new JObject { ["documentID"] = documentID, ["detail"] = data["errorMsg"]?.ToString() });
                         }
                     }
-                    return PrintNotify.FailResponse(taskID, firstJArray.ToString());
+                    return PrintNotify.FailResponse(taskID, failedDocuments.ToString());
                 }
                 else if (taskStatus == "SUCCESS")
                 {

@@ -53,17 +53,17 @@ namespace print_helper.component.backend
 
             if (taskStatus == "failed")
             {
-                JArray firstJArray = new JArray();
+                JArray failedDocuments = new JArray();
                 foreach (var printStatus in (data?["printStatus"] as JArray) ?? new JArray())
                 {
                     //筛选失败的信息
                     if ("failed".Equals(printStatus?["status"]?.ToString()))
                     {
                         // msg and detail are joined into one string so that both reasons are kept.
-                        firstJArray.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = $"msg: {printStatus?["msg"]?.ToString() ?? string.Empty}, detail: {printStatus?["detail"]?.ToString() ?? string.Empty}" });
+                        failedDocuments.Add(new JObject { ["documentID"] = printStatus?["documentID"], ["detail"] = $"msg: {printStatus?["msg"]?.ToString() ?? string.Empty}, detail: {printStatus?["detail"]?.ToString() ?? string.Empty}" });
                     }
                 }
-                return PrintNotify.FailResponse(taskID, firstJArray.ToString());
+                return PrintNotify.FailResponse(taskID, failedDocuments.ToString());
             }
             else if (taskStatus == "printed")
             {

@@ -30,14 +30,14 @@ namespace print_helper.component.backend
         protected override PrintResponse ParseResponse(JToken data)
         {
             string requestID = data["requestID"]?.ToString();
-            var firstJArray = new JArray();
+            var failedDocuments = new JArray();
 
             foreach (var item in (data?["results"]?.ToList() ?? new List<JToken>()))
             {
                 //筛选失败的信息
                 if (!Convert.ToBoolean(item?["success"]?.ToString()))
                 {
-                    firstJArray.Add(new JObject { ["documentID"] = item?["taskID"], ["detail"] = item?["failureReason"] });
+                    failedDocuments.Add(new JObject { ["documentID"] = item?["taskID"], ["detail"] = item?["failureReason"] });
                 }
             }
             // Success means no failed entries. An empty results list therefore counts as success,
@@ -45,8 +45,8 @@ namespace print_helper.component.backend
             return new PrintResponse
             {
                 RequestID = requestID,
-                Success = firstJArray.Count == 0,
-                Message = firstJArray.ToString(),
+                Success = failedDocuments.Count == 0,
+                Message = failedDocuments.ToString(),
                 Skip = string.IsNullOrEmpty(requestID),
             };
         }

@@ -41,16 +41,16 @@ namespace print_helper.component.backend
                 {
                     return PrintResponse.FailResponse(requestID, data["result"]?.ToString() ?? string.Format(RequestTools.formatError, Name));
                 }
-                var firstJArray = new JArray();
+                var failedDocuments = new JArray();
                 foreach (var detail in details)
                 {
                     //筛选失败的信息
                     if (!"success".Equals(detail["status"]?.ToString()))
                     {
-                        firstJArray.Add(new JObject { ["documentID"] = detail?["printId"], ["detail"] = detail?["result"] ?? detail?["msg"] });
+                        failedDocuments.Add(new JObject { ["documentID"] = detail?["printId"], ["detail"] = detail?["result"] ?? detail?["msg"] });
                     }
                 }
-                return PrintResponse.FailResponse(requestID, firstJArray.ToString());
+                return PrintResponse.FailResponse(requestID, failedDocuments.ToString());
             }
             return PrintResponse.SuccessResponse(requestID);
         }
