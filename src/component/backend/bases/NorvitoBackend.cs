@@ -138,7 +138,7 @@ namespace print_helper.component.backend.bases {
             if (merge) {
                 // 预览模式 合并输出到单独文件
                 string trueOutputFile = isPreview ? taskFolder + Guid.NewGuid().ToString("N") : null;
-                NorvitoPrint.PRINT_SETTING printRes = new NorvitoPrint.PRINT_SETTING() {
+                NorvitoPrint.PRINT_SETTING printSetting = new NorvitoPrint.PRINT_SETTING() {
                     printerName = printer,
                     documentName = taskID,
                     outputFile = trueOutputFile,
@@ -166,7 +166,7 @@ namespace print_helper.component.backend.bases {
                 }
                 // A merged job fails as a whole, so the failure is recorded under the taskID, not
                 // a document ID.
-                if (!NorvitoPrint.PrintDocumentEx2(ref printRes, htmlDocuments, out string message)) {
+                if (!NorvitoPrint.PrintDocumentEx2(ref printSetting, htmlDocuments, out string message)) {
                     response.AppendFailResponse(taskID, message);
                 }
                 else {
