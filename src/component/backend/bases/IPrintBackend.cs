@@ -115,12 +115,12 @@ namespace print_helper.component.backend.bases {
                     }
                 }.ToString(Newtonsoft.Json.Formatting.None);
             } else {
-                var array = JArray.Parse(Message);
-                array.Add(new JObject {
+                var failedDocuments = JArray.Parse(Message);
+                failedDocuments.Add(new JObject {
                     {"documentID", documentID },
                     {"detail", errorMsg }
                 });
-                Message = array.ToString();
+                Message = failedDocuments.ToString();
             }
         }
 
