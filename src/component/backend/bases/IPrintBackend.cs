@@ -5,7 +5,7 @@ using Stylet;
 
 namespace print_helper.component.backend.bases {
     /// <summary>
-    /// The implementations shown differ in how they handle print requests, replies, completion
+    /// The implementations differ in how they handle print requests, replies, completion
     /// notices and previews. Code is each backend's unique identifier.
     /// </summary>
     public interface IPrintBackend {
