@@ -7,7 +7,7 @@ namespace print_helper.util
     {
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        protected void OnPropertyChaned(String propertyName)
+        protected void OnPropertyChanged(String propertyName)
         {
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         }
@@ -16,7 +16,7 @@ namespace print_helper.util
             if (!System.Collections.Generic.EqualityComparer<T>.Default.Equals(item, value))
             {
                 item = value;
-                OnPropertyChaned(propertyName);
+                OnPropertyChanged(propertyName);
             }
         }
 

@@ -83,7 +83,7 @@ public class MainPageState : BaseState
         set
         {
             DBUtil.PrinterHelperAutoBoots = value.ToString();
-            OnPropertyChaned(nameof(PrinterHelperAutoBoots));
+            OnPropertyChanged(nameof(PrinterHelperAutoBoots));
         }
     }
 

@@ -136,7 +136,7 @@ namespace print_helper.page.MainPage.UpdateDialog
             set
             {
                 SetProperty(ref _updateMessage, value);
-                OnPropertyChaned(nameof(CloseButtonVisibility));
+                OnPropertyChanged(nameof(CloseButtonVisibility));
             }
         }
 
@@ -148,8 +148,8 @@ namespace print_helper.page.MainPage.UpdateDialog
             set
             {
                 SetProperty(ref _isDownload, value);
-                OnPropertyChaned(nameof(DownloadButtonVisibility));
-                OnPropertyChaned(nameof(ProcessBarVisibility));
+                OnPropertyChanged(nameof(DownloadButtonVisibility));
+                OnPropertyChanged(nameof(ProcessBarVisibility));
             }
         }
 
