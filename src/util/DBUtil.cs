@@ -23,7 +23,7 @@ namespace print_helper.util
 {
     /// <summary>
     /// Static store over one shared SQLite connection. InitConnection opens it lazily; Init must
-    /// run before methods that use the connection directly (addCfgEscale, addCloumn, selectPlants,
+    /// run before methods that use the connection directly (addCfgEscale, addColumn, selectPlants,
     /// addEquipment, updataEquipment, deleteEquipment, deleteLocalPath), because those never open
     /// it themselves. Get, Set, SetDouble, AddOmitStopTask and getOmitStopTask return quietly when
     /// the connection is still null.
@@ -61,11 +61,11 @@ namespace print_helper.util
                 command.CommandText = "CREATE TABLE IF NOT EXISTS omit_task(printer VARCHAR(100), platform VARCHAR(20), task_id VARCHAR(100), document_id VARCHAR(100), waybill_no VARCHAR(60), order_no VARCHAR(60), print_data VARCHAR(3000), print_time DATETIME, status VARCHAR(10));";
                 command.ExecuteNonQuery();
 
-                // Columns added after the first release go through addCloumn, because CREATE TABLE
+                // Columns added after the first release go through addColumn, because CREATE TABLE
                 // IF NOT EXISTS leaves an existing table unchanged. Rows written before the change
                 // hold NULL in these columns, which is why the readers check IsDBNull on them.
-                addCloumn("omit_task", "error_msg", "VARCHAR(512)");
-                addCloumn("omit_task", "source", "VARCHAR(60)");
+                addColumn("omit_task", "error_msg", "VARCHAR(512)");
+                addColumn("omit_task", "source", "VARCHAR(60)");
 
                 // Pruning and listing both filter and sort on print_time.
                 command.CommandText = "CREATE INDEX IF NOT EXISTS idx_print_time ON omit_task(print_time);";
@@ -92,7 +92,7 @@ namespace print_helper.util
                 command.CommandText = "CREATE TABLE IF NOT EXISTS log_collect(collect_time VARCHAR(30), pid VARCHAR(10), sid VARCHAR(20), helper_version VARCHAR(10), computer_name VARCHAR(100), printer_name VARCHAR(100), printer_brand VARCHAR(100), printer_model VARCHAR(100), printer_driver VARCHAR(100), platform VARCHAR(20), document_count VARCHAR(10)); ";
                 command.ExecuteNonQuery();
                 //打印机驱动完整版本字段处理
-                addCloumn("log_collect", "printer_driver_version", "VARCHAR(100) DEFAULT ''");
+                addColumn("log_collect", "printer_driver_version", "VARCHAR(100) DEFAULT ''");
 
 
                 command.CommandText = "CREATE TABLE IF NOT EXISTS cfg_escale(type INT NOT NULL,`name` VARCHAR(50)  NOT NULL , `bandrate` INT  NOT NULL , `pattern` VARCHAR(255) NOT NULL, `capture_id` INT  NOT NULL, `sign_id` INT  NOT NULL, `negative_val` VARCHAR(255)  NOT NULL, `ratio` DECIMAL(10,4)  NOT NULL, `reversed` TINYINT  NOT NULL);";
@@ -179,7 +179,7 @@ namespace print_helper.util
         /// time in "yyyy-MM-dd HH:mm:ss" form, or the comparisons misorder. waybillNo is the
         /// primary key, so a second insert for the same waybill fails and is only logged.
         /// </summary>
-        public static void insertWaybillRecord(string waibillNo, string printerName, string documentId, string orderNo, string platform,string taskId,string recordTime)
+        public static void insertWaybillRecord(string waybillNo, string printerName, string documentId, string orderNo, string platform,string taskId,string recordTime)
         {
             try
             {
@@ -187,7 +187,7 @@ namespace print_helper.util
                 // 使用参数化查询来插入数据
                 using (SqliteCommand command = new SqliteCommand("INSERT INTO waybill_record(waybillNo,order_no,printer_name,document_id,platform,task_id,record_time) VALUES(@waybillNo,@order_no,@printer_name,@document_id,@platform,@task_id,@record_time)", connection))
                 {
-                    command.Parameters.AddWithValue("@waybillNo", waibillNo);
+                    command.Parameters.AddWithValue("@waybillNo", waybillNo);
                     command.Parameters.AddWithValue("@order_no", orderNo);
                     command.Parameters.AddWithValue("@printer_name", printerName);
                     command.Parameters.AddWithValue("@document_id", documentId);
@@ -266,7 +266,7 @@ namespace print_helper.util
         /// setting is unparsable, when nothing matches, or on any failure. A NULL in any column
         /// makes GetString throw, and the list then holds only the rows read before it.
         /// </summary>
-        public static BindableCollection<TaskDocument> getRepeatPrint(string waibillNo)
+        public static BindableCollection<TaskDocument> getRepeatPrint(string waybillNo)
         {
             BindableCollection<TaskDocument> records = new BindableCollection<TaskDocument>();
             try
@@ -280,7 +280,7 @@ namespace print_helper.util
 
                     using (SqliteCommand command = new SqliteCommand(new StringBuilder($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {currentTime} ORDER BY record_time DESC;").ToString(), connection))
                     {
-                        command.Parameters.AddWithValue("@waybillNo", waibillNo);
+                        command.Parameters.AddWithValue("@waybillNo", waybillNo);
                         using (SqliteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
@@ -543,7 +543,7 @@ namespace print_helper.util
             }
         }
 
-        public static void addCloumn(string tableName, string columnName, string typeName)
+        public static void addColumn(string tableName, string columnName, string typeName)
         {
             SqliteCommand command = connection.CreateCommand();
             command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('" + tableName + "') WHERE name='" + columnName + "';";

@@ -14,7 +14,7 @@ internal class PrinterHelper
     /// Binds the wide-character entry point exactly, so the device name is passed as UTF-16.
     /// </summary>
     [DllImport("winspool.Drv", EntryPoint = "DocumentPropertiesW", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-    private static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [MarshalAs(UnmanagedType.LPWStr)] string pDeviceNameg, IntPtr pDevModeOutput, IntPtr pDevModeInput, int fMode);
+    private static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [MarshalAs(UnmanagedType.LPWStr)] string pDeviceName, IntPtr pDevModeOutput, IntPtr pDevModeInput, int fMode);
 
     [DllImport("kernel32.dll", ExactSpelling = true)]
     public static extern IntPtr GlobalFree(IntPtr handle);
