@@ -106,8 +106,8 @@ namespace print_helper.util
             string deviceId = "";
 
             ManagementObjectSearcher mosDisks = new ManagementObjectSearcher("Select * From Win32_DiskDrive");
-            var moc1 = mosDisks.Get();
-            foreach (ManagementObject mo in moc1.Cast<ManagementObject>())
+            var disks = mosDisks.Get();
+            foreach (ManagementObject mo in disks.Cast<ManagementObject>())
             {
                 deviceId = mo.Properties["SerialNumber"].Value as string;
                 break;

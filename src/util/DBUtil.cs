@@ -139,30 +139,30 @@ namespace print_helper.util
                     command.Parameters.AddWithValue("@document_count", documentCount);
                     if (command.ExecuteNonQuery() <= 0)
                     {
-                        using (SqliteCommand command2 = new SqliteCommand("INSERT INTO log_collect(collect_time,pid,sid,helper_version,computer_name,printer_name,printer_brand,printer_model,printer_driver,platform,document_count,printer_driver_version)" +
+                        using (SqliteCommand insertCommand = new SqliteCommand("INSERT INTO log_collect(collect_time,pid,sid,helper_version,computer_name,printer_name,printer_brand,printer_model,printer_driver,platform,document_count,printer_driver_version)" +
                                                 " VALUES(@collect_time,@pid,@sid,@helper_version,@computer_name,@printer_name,@printer_brand,@printer_model,@printer_driver,@platform,@document_count,@printer_driver_version)", connection))
                         {
-                            command2.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
-                            command2.Parameters.AddWithValue("@pid", PrintServer.pid);
-                            command2.Parameters.AddWithValue("@sid", PrintServer.sid);
-                            command2.Parameters.AddWithValue("@helper_version", "3.0.0");
-                            command2.Parameters.AddWithValue("@printer_name", task.printer);
-                            command2.Parameters.AddWithValue("@platform", task.backend.Name);
-                            command2.Parameters.AddWithValue("@document_count", documentCount);
+                            insertCommand.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
+                            insertCommand.Parameters.AddWithValue("@pid", PrintServer.pid);
+                            insertCommand.Parameters.AddWithValue("@sid", PrintServer.sid);
+                            insertCommand.Parameters.AddWithValue("@helper_version", "3.0.0");
+                            insertCommand.Parameters.AddWithValue("@printer_name", task.printer);
+                            insertCommand.Parameters.AddWithValue("@platform", task.backend.Name);
+                            insertCommand.Parameters.AddWithValue("@document_count", documentCount);
                             JToken info = CommonUtil.GetInfo(task.printer);
-                            command2.Parameters.AddWithValue("@computer_name", (info["pc_disk_code"]?.ToString() ?? string.Empty) + "|" + Environment.MachineName);
-                            command2.Parameters.AddWithValue("@printer_driver_version", info["printer_driver_version"]?.ToString() ?? string.Empty);
-                            string text = info["printer_brand"]?.ToString() ?? string.Empty;
-                            string text2 = info["printer_drive"]?.ToString() ?? string.Empty;
-                            string text3 = info["printer_model"]?.ToString() ?? string.Empty;
+                            insertCommand.Parameters.AddWithValue("@computer_name", (info["pc_disk_code"]?.ToString() ?? string.Empty) + "|" + Environment.MachineName);
+                            insertCommand.Parameters.AddWithValue("@printer_driver_version", info["printer_driver_version"]?.ToString() ?? string.Empty);
+                            string brand = info["printer_brand"]?.ToString() ?? string.Empty;
+                            string driver = info["printer_drive"]?.ToString() ?? string.Empty;
+                            string model = info["printer_model"]?.ToString() ?? string.Empty;
                             // When no model is reported, the model is the driver name with the
                             // brand text removed. Example: brand "Acme" and driver "Acme M1" give
                             // " M1", with the leading space kept; with no brand it is the driver name.
-                            text3 = (string.IsNullOrEmpty(text3) ? (string.IsNullOrEmpty(text) ? text2 : text2.Replace(text, "")) : text3);
-                            command2.Parameters.AddWithValue("@printer_brand", text);
-                            command2.Parameters.AddWithValue("@printer_model", text3);
-                            command2.Parameters.AddWithValue("@printer_driver", text2);
-                            command2.ExecuteNonQuery();
+                            model = (string.IsNullOrEmpty(model) ? (string.IsNullOrEmpty(brand) ? driver : driver.Replace(brand, "")) : model);
+                            insertCommand.Parameters.AddWithValue("@printer_brand", brand);
+                            insertCommand.Parameters.AddWithValue("@printer_model", model);
+                            insertCommand.Parameters.AddWithValue("@printer_driver", driver);
+                            insertCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -420,30 +420,30 @@ namespace print_helper.util
                     {
                         // The field order must match the log_collect columns, with
                         // printer_driver_version last because it was added later.
-                        int num=0;
+                        int column=0;
                         collectLog.Add(new JObject
                         {
-                            { "collectTime", reader.GetString(num++) },
-                            { "pid", reader.GetString(num++) },
-                            { "sid", reader.GetString(num++) },
-                            { "helperVersion", reader.GetString(num++) },
-                            { "computerName", reader.GetString(num++) },
-                            { "printerName", reader.GetString(num++) },
-                            { "printerBrand", reader.GetString(num++) },
-                            { "printerModel", reader.GetString(num++) },
-                            { "printerDriverName", reader.GetString(num++) },
-                            { "platform", reader.GetString(num++) },
-                            { "documentCount", reader.GetString(num++) },
-                            { "printerDriverVersion", reader.GetString(num++) }
+                            { "collectTime", reader.GetString(column++) },
+                            { "pid", reader.GetString(column++) },
+                            { "sid", reader.GetString(column++) },
+                            { "helperVersion", reader.GetString(column++) },
+                            { "computerName", reader.GetString(column++) },
+                            { "printerName", reader.GetString(column++) },
+                            { "printerBrand", reader.GetString(column++) },
+                            { "printerModel", reader.GetString(column++) },
+                            { "printerDriverName", reader.GetString(column++) },
+                            { "platform", reader.GetString(column++) },
+                            { "documentCount", reader.GetString(column++) },
+                            { "printerDriverVersion", reader.GetString(column++) }
 
                         });
                     }
                     if (collectLog.Count > 0)
                     {
                         BaseApi.UploadLog(collectLog, "/openapi/uploadLogV2");
-                        using (var command2 = new SqliteCommand("delete from log_collect",DBUtil.connection))
+                        using (var deleteCommand = new SqliteCommand("delete from log_collect",DBUtil.connection))
                         {
-                            command2.ExecuteNonQuery();
+                            deleteCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -550,10 +550,10 @@ namespace print_helper.util
             SqliteDataReader reader = command.ExecuteReader();
             if (reader.Read() && reader.GetInt16(0) == 0)
             {
-                var command2 = connection.CreateCommand();
-                command2.CommandText = "ALTER TABLE " + tableName + " ADD COLUMN " + columnName + " " + typeName + ";";
-                command2.ExecuteNonQuery();
-                command2.Dispose();
+                var alterCommand = connection.CreateCommand();
+                alterCommand.CommandText = "ALTER TABLE " + tableName + " ADD COLUMN " + columnName + " " + typeName + ";";
+                alterCommand.ExecuteNonQuery();
+                alterCommand.Dispose();
             }
             reader.Close();
         }
@@ -1118,16 +1118,16 @@ namespace print_helper.util
 
                 using var command = connection.CreateCommand();
                 command.CommandText = "SELECT * from config";
-                using SqliteDataReader cmm = command.ExecuteReader();
-                if (cmm.Read())
+                using SqliteDataReader firstRowReader = command.ExecuteReader();
+                if (firstRowReader.Read())
                 {
-                    Console.WriteLine(cmm.GetString(0) + "  " + cmm.GetString(1));
+                    Console.WriteLine(firstRowReader.GetString(0) + "  " + firstRowReader.GetString(1));
                 }
-                using var command1 = connection.CreateCommand();
-                command1.CommandText = "SELECT * from config WHERE key = @key";
-                command1.Parameters.AddWithValue("@key", key ?? string.Empty);
+                using var keyCommand = connection.CreateCommand();
+                keyCommand.CommandText = "SELECT * from config WHERE key = @key";
+                keyCommand.Parameters.AddWithValue("@key", key ?? string.Empty);
 
-                using SqliteDataReader reader = command1.ExecuteReader();
+                using SqliteDataReader reader = keyCommand.ExecuteReader();
                 if (reader.Read())
                 {
                     return reader.GetString(1);

@@ -62,10 +62,10 @@ internal class SerialPortBean
                     int count = serialPort.Read(readBuffer, 0, readBuffer.Length);
                     if (0 != count)
                     {
-                        string strr = pending + Encoding.UTF8.GetString(readBuffer, 0, count);
+                        string text = pending + Encoding.UTF8.GetString(readBuffer, 0, count);
 
                         // Empty pieces are dropped, so "A1\rB2\r" and "A1\r\nB2\r\n" yield "A1" and "B2".
-                        string[] dataArray = strr.Split('\r', '\n');
+                        string[] dataArray = text.Split('\r', '\n');
                         pending = dataArray[dataArray.Length - 1];
                         foreach (string data in dataArray[..^1])
                         {
