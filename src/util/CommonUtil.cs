@@ -118,9 +118,9 @@ namespace print_helper.util
         public static string GetSystemProperty(string tableName, string printerName, string propertyName)
         {
             string safeName = printerName?.Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher mosDisks = new ManagementObjectSearcher($"SELECT * FROM {tableName} where Name = '{safeName}'");
-            var moc1 = mosDisks.Get();
-            foreach (ManagementObject mo in moc1.Cast<ManagementObject>())
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher($"SELECT * FROM {tableName} where Name = '{safeName}'");
+            var results = searcher.Get();
+            foreach (ManagementObject mo in results.Cast<ManagementObject>())
             {
                 foreach (PropertyData property in mo.Properties)
                 {

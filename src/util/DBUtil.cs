@@ -224,9 +224,9 @@ namespace print_helper.util
                     int minutes = (int)(timeoutMinutes * 60);
                     // The minutes count is an int, so only digits and a sign can reach the SQL
                     // text. A negative setting yields "--N minutes".
-                    string currentTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
+                    string cutoffTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
 
-                    using (SqliteCommand command = new SqliteCommand($"Delete FROM waybill_record WHERE record_time < {currentTime};" , connection))
+                    using (SqliteCommand command = new SqliteCommand($"Delete FROM waybill_record WHERE record_time < {cutoffTime};" , connection))
                     {
                         command.ExecuteNonQuery();
                     }
@@ -276,9 +276,9 @@ namespace print_helper.util
                 if (double.TryParse(GetValue("0.1", "reperPrintTimeout"), out timeoutMinutes))
                 {
                     int minutes = (int)(timeoutMinutes * 60);
-                    string currentTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
+                    string cutoffTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
 
-                    using (SqliteCommand command = new SqliteCommand(new StringBuilder($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {currentTime} ORDER BY record_time DESC;").ToString(), connection))
+                    using (SqliteCommand command = new SqliteCommand(new StringBuilder($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {cutoffTime} ORDER BY record_time DESC;").ToString(), connection))
                     {
                         command.Parameters.AddWithValue("@waybillNo", waybillNo);
                         using (SqliteDataReader reader = command.ExecuteReader())

@@ -15,7 +15,7 @@ internal class Logger
     // Held while a writer is written or swapped: logs come from the UI, serial and timer threads.
     private static readonly object writerLock = new object();
 
-    public static string executablePath;
+    public static string logPath;
     public static bool detailLog;
 
     public static void Log(string message)
@@ -45,31 +45,31 @@ internal class Logger
         // A missing key gives null, which Convert.ToBoolean turns into false; a value that is not
         // a boolean throws here and fails type initialization.
         detailLog = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["detailLog"]);
-        executablePath = Assembly.GetEntryAssembly()?.Location;
-        if (executablePath is not null)
+        logPath = Assembly.GetEntryAssembly()?.Location;
+        if (logPath is not null)
         {
-            executablePath = Path.GetDirectoryName(executablePath) + "\\log";
+            logPath = Path.GetDirectoryName(logPath) + "\\log";
         }
         else
         {
             // BaseDirectory already ends with a separator, so "log" is appended directly.
-            executablePath = AppDomain.CurrentDomain.BaseDirectory + "log";
+            logPath = AppDomain.CurrentDomain.BaseDirectory + "log";
         }
 
-        DirectoryInfo directoryInfo = new DirectoryInfo(executablePath);
+        DirectoryInfo directoryInfo = new DirectoryInfo(logPath);
 
         if (!directoryInfo.Exists)
         {
             Directory.CreateDirectory(directoryInfo.FullName);
         }
 
-        string file = executablePath + $"/{DateTime.Now:yyyy-MM-dd}.txt";
+        string file = logPath + $"/{DateTime.Now:yyyy-MM-dd}.txt";
         // Append keeps earlier entries from the same day across restarts.
         streamWriter = new StreamWriter(new FileStream(file, !File.Exists(file) ? FileMode.Create : FileMode.Append));
 
         swapLogFile();
 
-        string fileDetail = executablePath + $"/{DateTime.Now:yyyy-MM-dd}-Detail.txt";
+        string fileDetail = logPath + $"/{DateTime.Now:yyyy-MM-dd}-Detail.txt";
         streamWriterDetail = new StreamWriter(new FileStream(fileDetail, !File.Exists(fileDetail) ? FileMode.Create : FileMode.Append));
     }
 
@@ -95,8 +95,8 @@ internal class Logger
     {
         try
         {
-            string file = executablePath + $"/{DateTime.Now:yyyy-MM-dd}.txt";
-            string fileDetail = executablePath + $"/{DateTime.Now:yyyy-MM-dd}-Detail.txt";
+            string file = logPath + $"/{DateTime.Now:yyyy-MM-dd}.txt";
+            string fileDetail = logPath + $"/{DateTime.Now:yyyy-MM-dd}-Detail.txt";
             lock (writerLock)
             {
                 if (!File.Exists(file))
