@@ -54,7 +54,7 @@ namespace print_helper.util
             try
             {
                 InitConnection();
-                SqliteCommand command = connection.CreateCommand() as SqliteCommand;
+                SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "CREATE TABLE IF NOT EXISTS config(key VARCHAR(20) PRIMARY KEY, value TEXT);";
                 command.ExecuteNonQuery();
 
@@ -278,7 +278,7 @@ namespace print_helper.util
                     int minutes = (int)(timeoutMinutes * 60);
                     string cutoffTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
 
-                    using (SqliteCommand command = new SqliteCommand(new StringBuilder($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {cutoffTime} ORDER BY record_time DESC;").ToString(), connection))
+                    using (SqliteCommand command = new SqliteCommand($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {cutoffTime} ORDER BY record_time DESC;", connection))
                     {
                         command.Parameters.AddWithValue("@waybillNo", waybillNo);
                         using (SqliteDataReader reader = command.ExecuteReader())
@@ -525,7 +525,7 @@ namespace print_helper.util
             List<EquipmentVo> list = new List<EquipmentVo>();
             SqliteCommand command = connection.CreateCommand();
             command.CommandText = "SELECT port_number,equipment_type,equipment_number,equipment_name,baud_number FROM equipment_management where 1=1";
-            using (SqliteDataReader reader = command.ExecuteReader() as SqliteDataReader)
+            using (SqliteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -763,7 +763,7 @@ namespace print_helper.util
             BindableCollection<NotificationPojo> notifications = new BindableCollection<NotificationPojo>();
             InitConnection();
 
-            using (SqliteCommand command = new SqliteCommand(new StringBuilder("SELECT message_context,notify_time from notify_message ORDER BY notify_time DESC LIMIT 3;").ToString(), connection))
+            using (SqliteCommand command = new SqliteCommand("SELECT message_context,notify_time from notify_message ORDER BY notify_time DESC LIMIT 3;", connection))
             {
 
                 using (SqliteDataReader reader = command.ExecuteReader())
