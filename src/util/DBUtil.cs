@@ -129,7 +129,7 @@ namespace print_helper.util
                     command.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
                     command.Parameters.AddWithValue("@pid", PrintServer.pid);
                     command.Parameters.AddWithValue("@sid", PrintServer.sid);
-                    command.Parameters.AddWithValue("@helper_version", "3.0.0");
+                    command.Parameters.AddWithValue("@helper_version", Constant.version);
                     // The update matches only when this computer name equals the one stored by the
                     // insert below, which builds it from GetInfo's pc_disk_code. When the two
                     // differ, every call inserts a new row instead of adding to the existing one.
@@ -145,7 +145,7 @@ namespace print_helper.util
                             insertCommand.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
                             insertCommand.Parameters.AddWithValue("@pid", PrintServer.pid);
                             insertCommand.Parameters.AddWithValue("@sid", PrintServer.sid);
-                            insertCommand.Parameters.AddWithValue("@helper_version", "3.0.0");
+                            insertCommand.Parameters.AddWithValue("@helper_version", Constant.version);
                             insertCommand.Parameters.AddWithValue("@printer_name", task.printer);
                             insertCommand.Parameters.AddWithValue("@platform", task.backend.Name);
                             insertCommand.Parameters.AddWithValue("@document_count", documentCount);
@@ -485,7 +485,7 @@ namespace print_helper.util
                             { "pid", pid },
                             {"sid", sid },
                             { "computerName", CommonUtil.diskSerialNumber+"|"+ Environment.MachineName },
-                            { "helperVersion", "3.0.0" },
+                            { "helperVersion", Constant.version },
                             { "helperConfig", helperConfig },
 
                         });
@@ -867,7 +867,7 @@ namespace print_helper.util
             try
             {
                 TimeSpan timeout = TimeSpan.FromSeconds(5);
-                var getversionTask = BaseApi.GetVersion("3.0.0");
+                var getversionTask = BaseApi.GetVersion(Constant.version);
                 var timeoutTask= Task.Delay(timeout);
                 if (await Task.WhenAny(getversionTask, timeoutTask) == timeoutTask)
                 {
@@ -878,7 +878,7 @@ namespace print_helper.util
                     var response = await getversionTask;
                     if (response != null && response.data != null && response.data.MustUpgrade == 1)
                     {
-                        Logger.Log("版本检查不通过，当前版本是：3.0.0,最新版本是：" + response.data.Version);
+                        Logger.Log("版本检查不通过，当前版本是：" + Constant.version + ",最新版本是：" + response.data.Version);
                         CheckUpdateDialog checkUpdateDialog = new CheckUpdateDialog(response.data);
                         checkUpdateDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
@@ -897,7 +897,7 @@ namespace print_helper.util
                     }
                     // Only reached when no forced upgrade was needed; otherwise the kill above
                     // ends the process first.
-                    Logger.Log("版本检查通过，当前版本是：3.0.0");
+                    Logger.Log("版本检查通过，当前版本是：" + Constant.version);
                 }
             }
             catch (TimeoutException ex)

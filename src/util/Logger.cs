@@ -26,7 +26,7 @@ internal class Logger
             // once so entries survive a crash.
             lock (writerLock)
             {
-                streamWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
+                streamWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:" + Constant.version);
                 streamWriter.WriteLine(message);
                 streamWriter.WriteLine();
                 streamWriter.Flush();
@@ -147,7 +147,7 @@ internal class Logger
             {
                 lock (writerLock)
                 {
-                    streamWriterDetail.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:3.0.0");
+                    streamWriterDetail.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " version:" + Constant.version);
                     streamWriterDetail.WriteLine(log);
                     streamWriterDetail.WriteLine();
                     streamWriterDetail.Flush();
