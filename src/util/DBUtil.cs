@@ -23,7 +23,7 @@ namespace print_helper.util
 {
     /// <summary>
     /// Static store over one shared SQLite connection. InitConnection opens it lazily; Init must
-    /// run before methods that use the connection directly (addCfgEscale, addCloumn, selectPlants,
+    /// run before methods that use the connection directly (addCfgEscale, addColumn, selectPlants,
     /// addEquipment, updataEquipment, deleteEquipment, deleteLocalPath), because those never open
     /// it themselves. Get, Set, SetDouble, AddOmitStopTask and getOmitStopTask return quietly when
     /// the connection is still null.
@@ -54,18 +54,18 @@ namespace print_helper.util
             try
             {
                 InitConnection();
-                SqliteCommand command = connection.CreateCommand() as SqliteCommand;
+                SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "CREATE TABLE IF NOT EXISTS config(key VARCHAR(20) PRIMARY KEY, value TEXT);";
                 command.ExecuteNonQuery();
 
                 command.CommandText = "CREATE TABLE IF NOT EXISTS omit_task(printer VARCHAR(100), platform VARCHAR(20), task_id VARCHAR(100), document_id VARCHAR(100), waybill_no VARCHAR(60), order_no VARCHAR(60), print_data VARCHAR(3000), print_time DATETIME, status VARCHAR(10));";
                 command.ExecuteNonQuery();
 
-                // Columns added after the first release go through addCloumn, because CREATE TABLE
+                // Columns added after the first release go through addColumn, because CREATE TABLE
                 // IF NOT EXISTS leaves an existing table unchanged. Rows written before the change
                 // hold NULL in these columns, which is why the readers check IsDBNull on them.
-                addCloumn("omit_task", "error_msg", "VARCHAR(512)");
-                addCloumn("omit_task", "source", "VARCHAR(60)");
+                addColumn("omit_task", "error_msg", "VARCHAR(512)");
+                addColumn("omit_task", "source", "VARCHAR(60)");
 
                 // Pruning and listing both filter and sort on print_time.
                 command.CommandText = "CREATE INDEX IF NOT EXISTS idx_print_time ON omit_task(print_time);";
@@ -92,7 +92,7 @@ namespace print_helper.util
                 command.CommandText = "CREATE TABLE IF NOT EXISTS log_collect(collect_time VARCHAR(30), pid VARCHAR(10), sid VARCHAR(20), helper_version VARCHAR(10), computer_name VARCHAR(100), printer_name VARCHAR(100), printer_brand VARCHAR(100), printer_model VARCHAR(100), printer_driver VARCHAR(100), platform VARCHAR(20), document_count VARCHAR(10)); ";
                 command.ExecuteNonQuery();
                 //打印机驱动完整版本字段处理
-                addCloumn("log_collect", "printer_driver_version", "VARCHAR(100) DEFAULT ''");
+                addColumn("log_collect", "printer_driver_version", "VARCHAR(100) DEFAULT ''");
 
 
                 command.CommandText = "CREATE TABLE IF NOT EXISTS cfg_escale(type INT NOT NULL,`name` VARCHAR(50)  NOT NULL , `bandrate` INT  NOT NULL , `pattern` VARCHAR(255) NOT NULL, `capture_id` INT  NOT NULL, `sign_id` INT  NOT NULL, `negative_val` VARCHAR(255)  NOT NULL, `ratio` DECIMAL(10,4)  NOT NULL, `reversed` TINYINT  NOT NULL);";
@@ -129,7 +129,7 @@ namespace print_helper.util
                     command.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
                     command.Parameters.AddWithValue("@pid", PrintServer.pid);
                     command.Parameters.AddWithValue("@sid", PrintServer.sid);
-                    command.Parameters.AddWithValue("@helper_version", "3.0.0");
+                    command.Parameters.AddWithValue("@helper_version", Constant.version);
                     // The update matches only when this computer name equals the one stored by the
                     // insert below, which builds it from GetInfo's pc_disk_code. When the two
                     // differ, every call inserts a new row instead of adding to the existing one.
@@ -139,30 +139,30 @@ namespace print_helper.util
                     command.Parameters.AddWithValue("@document_count", documentCount);
                     if (command.ExecuteNonQuery() <= 0)
                     {
-                        using (SqliteCommand command2 = new SqliteCommand("INSERT INTO log_collect(collect_time,pid,sid,helper_version,computer_name,printer_name,printer_brand,printer_model,printer_driver,platform,document_count,printer_driver_version)" +
+                        using (SqliteCommand insertCommand = new SqliteCommand("INSERT INTO log_collect(collect_time,pid,sid,helper_version,computer_name,printer_name,printer_brand,printer_model,printer_driver,platform,document_count,printer_driver_version)" +
                                                 " VALUES(@collect_time,@pid,@sid,@helper_version,@computer_name,@printer_name,@printer_brand,@printer_model,@printer_driver,@platform,@document_count,@printer_driver_version)", connection))
                         {
-                            command2.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
-                            command2.Parameters.AddWithValue("@pid", PrintServer.pid);
-                            command2.Parameters.AddWithValue("@sid", PrintServer.sid);
-                            command2.Parameters.AddWithValue("@helper_version", "3.0.0");
-                            command2.Parameters.AddWithValue("@printer_name", task.printer);
-                            command2.Parameters.AddWithValue("@platform", task.backend.Name);
-                            command2.Parameters.AddWithValue("@document_count", documentCount);
+                            insertCommand.Parameters.AddWithValue("@collect_time", DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
+                            insertCommand.Parameters.AddWithValue("@pid", PrintServer.pid);
+                            insertCommand.Parameters.AddWithValue("@sid", PrintServer.sid);
+                            insertCommand.Parameters.AddWithValue("@helper_version", Constant.version);
+                            insertCommand.Parameters.AddWithValue("@printer_name", task.printer);
+                            insertCommand.Parameters.AddWithValue("@platform", task.backend.Name);
+                            insertCommand.Parameters.AddWithValue("@document_count", documentCount);
                             JToken info = CommonUtil.GetInfo(task.printer);
-                            command2.Parameters.AddWithValue("@computer_name", (info["pc_disk_code"]?.ToString() ?? string.Empty) + "|" + Environment.MachineName);
-                            command2.Parameters.AddWithValue("@printer_driver_version", info["printer_driver_version"]?.ToString() ?? string.Empty);
-                            string text = info["printer_brand"]?.ToString() ?? string.Empty;
-                            string text2 = info["printer_drive"]?.ToString() ?? string.Empty;
-                            string text3 = info["printer_model"]?.ToString() ?? string.Empty;
+                            insertCommand.Parameters.AddWithValue("@computer_name", (info["pc_disk_code"]?.ToString() ?? string.Empty) + "|" + Environment.MachineName);
+                            insertCommand.Parameters.AddWithValue("@printer_driver_version", info["printer_driver_version"]?.ToString() ?? string.Empty);
+                            string brand = info["printer_brand"]?.ToString() ?? string.Empty;
+                            string driver = info["printer_drive"]?.ToString() ?? string.Empty;
+                            string model = info["printer_model"]?.ToString() ?? string.Empty;
                             // When no model is reported, the model is the driver name with the
                             // brand text removed. Example: brand "Acme" and driver "Acme M1" give
                             // " M1", with the leading space kept; with no brand it is the driver name.
-                            text3 = (string.IsNullOrEmpty(text3) ? (string.IsNullOrEmpty(text) ? text2 : text2.Replace(text, "")) : text3);
-                            command2.Parameters.AddWithValue("@printer_brand", text);
-                            command2.Parameters.AddWithValue("@printer_model", text3);
-                            command2.Parameters.AddWithValue("@printer_driver", text2);
-                            command2.ExecuteNonQuery();
+                            model = (string.IsNullOrEmpty(model) ? (string.IsNullOrEmpty(brand) ? driver : driver.Replace(brand, "")) : model);
+                            insertCommand.Parameters.AddWithValue("@printer_brand", brand);
+                            insertCommand.Parameters.AddWithValue("@printer_model", model);
+                            insertCommand.Parameters.AddWithValue("@printer_driver", driver);
+                            insertCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -179,7 +179,7 @@ namespace print_helper.util
         /// time in "yyyy-MM-dd HH:mm:ss" form, or the comparisons misorder. waybillNo is the
         /// primary key, so a second insert for the same waybill fails and is only logged.
         /// </summary>
-        public static void insertWaybillRecord(string waibillNo, string printerName, string documentId, string orderNo, string platform,string taskId,string recordTime)
+        public static void insertWaybillRecord(string waybillNo, string printerName, string documentId, string orderNo, string platform,string taskId,string recordTime)
         {
             try
             {
@@ -187,7 +187,7 @@ namespace print_helper.util
                 // 使用参数化查询来插入数据
                 using (SqliteCommand command = new SqliteCommand("INSERT INTO waybill_record(waybillNo,order_no,printer_name,document_id,platform,task_id,record_time) VALUES(@waybillNo,@order_no,@printer_name,@document_id,@platform,@task_id,@record_time)", connection))
                 {
-                    command.Parameters.AddWithValue("@waybillNo", waibillNo);
+                    command.Parameters.AddWithValue("@waybillNo", waybillNo);
                     command.Parameters.AddWithValue("@order_no", orderNo);
                     command.Parameters.AddWithValue("@printer_name", printerName);
                     command.Parameters.AddWithValue("@document_id", documentId);
@@ -224,9 +224,9 @@ namespace print_helper.util
                     int minutes = (int)(timeoutMinutes * 60);
                     // The minutes count is an int, so only digits and a sign can reach the SQL
                     // text. A negative setting yields "--N minutes".
-                    string currentTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
+                    string cutoffTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
 
-                    using (SqliteCommand command = new SqliteCommand($"Delete FROM waybill_record WHERE record_time < {currentTime};" , connection))
+                    using (SqliteCommand command = new SqliteCommand($"Delete FROM waybill_record WHERE record_time < {cutoffTime};" , connection))
                     {
                         command.ExecuteNonQuery();
                     }
@@ -266,7 +266,7 @@ namespace print_helper.util
         /// setting is unparsable, when nothing matches, or on any failure. A NULL in any column
         /// makes GetString throw, and the list then holds only the rows read before it.
         /// </summary>
-        public static BindableCollection<TaskDocument> getRepeatPrint(string waibillNo)
+        public static BindableCollection<TaskDocument> getRepeatPrint(string waybillNo)
         {
             BindableCollection<TaskDocument> records = new BindableCollection<TaskDocument>();
             try
@@ -276,11 +276,11 @@ namespace print_helper.util
                 if (double.TryParse(GetValue("0.1", "reperPrintTimeout"), out timeoutMinutes))
                 {
                     int minutes = (int)(timeoutMinutes * 60);
-                    string currentTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
+                    string cutoffTime = $"DATETIME('now', 'localtime','-{minutes} minutes')";
 
-                    using (SqliteCommand command = new SqliteCommand(new StringBuilder($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {currentTime} ORDER BY record_time DESC;").ToString(), connection))
+                    using (SqliteCommand command = new SqliteCommand($"SELECT * FROM waybill_record WHERE waybillNo = @waybillNo AND record_time >= {cutoffTime} ORDER BY record_time DESC;", connection))
                     {
-                        command.Parameters.AddWithValue("@waybillNo", waibillNo);
+                        command.Parameters.AddWithValue("@waybillNo", waybillNo);
                         using (SqliteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())
@@ -420,30 +420,30 @@ namespace print_helper.util
                     {
                         // The field order must match the log_collect columns, with
                         // printer_driver_version last because it was added later.
-                        int num=0;
+                        int column=0;
                         collectLog.Add(new JObject
                         {
-                            { "collectTime", reader.GetString(num++) },
-                            { "pid", reader.GetString(num++) },
-                            { "sid", reader.GetString(num++) },
-                            { "helperVersion", reader.GetString(num++) },
-                            { "computerName", reader.GetString(num++) },
-                            { "printerName", reader.GetString(num++) },
-                            { "printerBrand", reader.GetString(num++) },
-                            { "printerModel", reader.GetString(num++) },
-                            { "printerDriverName", reader.GetString(num++) },
-                            { "platform", reader.GetString(num++) },
-                            { "documentCount", reader.GetString(num++) },
-                            { "printerDriverVersion", reader.GetString(num++) }
+                            { "collectTime", reader.GetString(column++) },
+                            { "pid", reader.GetString(column++) },
+                            { "sid", reader.GetString(column++) },
+                            { "helperVersion", reader.GetString(column++) },
+                            { "computerName", reader.GetString(column++) },
+                            { "printerName", reader.GetString(column++) },
+                            { "printerBrand", reader.GetString(column++) },
+                            { "printerModel", reader.GetString(column++) },
+                            { "printerDriverName", reader.GetString(column++) },
+                            { "platform", reader.GetString(column++) },
+                            { "documentCount", reader.GetString(column++) },
+                            { "printerDriverVersion", reader.GetString(column++) }
 
                         });
                     }
                     if (collectLog.Count > 0)
                     {
                         BaseApi.UploadLog(collectLog, "/openapi/uploadLogV2");
-                        using (var command2 = new SqliteCommand("delete from log_collect",DBUtil.connection))
+                        using (var deleteCommand = new SqliteCommand("delete from log_collect",DBUtil.connection))
                         {
-                            command2.ExecuteNonQuery();
+                            deleteCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -485,7 +485,7 @@ namespace print_helper.util
                             { "pid", pid },
                             {"sid", sid },
                             { "computerName", CommonUtil.diskSerialNumber+"|"+ Environment.MachineName },
-                            { "helperVersion", "3.0.0" },
+                            { "helperVersion", Constant.version },
                             { "helperConfig", helperConfig },
 
                         });
@@ -525,7 +525,7 @@ namespace print_helper.util
             List<EquipmentVo> list = new List<EquipmentVo>();
             SqliteCommand command = connection.CreateCommand();
             command.CommandText = "SELECT port_number,equipment_type,equipment_number,equipment_name,baud_number FROM equipment_management where 1=1";
-            using (SqliteDataReader reader = command.ExecuteReader() as SqliteDataReader)
+            using (SqliteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -543,17 +543,17 @@ namespace print_helper.util
             }
         }
 
-        public static void addCloumn(string tableName, string columnName, string typeName)
+        public static void addColumn(string tableName, string columnName, string typeName)
         {
             SqliteCommand command = connection.CreateCommand();
             command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('" + tableName + "') WHERE name='" + columnName + "';";
             SqliteDataReader reader = command.ExecuteReader();
             if (reader.Read() && reader.GetInt16(0) == 0)
             {
-                var command2 = connection.CreateCommand();
-                command2.CommandText = "ALTER TABLE " + tableName + " ADD COLUMN " + columnName + " " + typeName + ";";
-                command2.ExecuteNonQuery();
-                command2.Dispose();
+                var alterCommand = connection.CreateCommand();
+                alterCommand.CommandText = "ALTER TABLE " + tableName + " ADD COLUMN " + columnName + " " + typeName + ";";
+                alterCommand.ExecuteNonQuery();
+                alterCommand.Dispose();
             }
             reader.Close();
         }
@@ -763,7 +763,7 @@ namespace print_helper.util
             BindableCollection<NotificationPojo> notifications = new BindableCollection<NotificationPojo>();
             InitConnection();
 
-            using (SqliteCommand command = new SqliteCommand(new StringBuilder("SELECT message_context,notify_time from notify_message ORDER BY notify_time DESC LIMIT 3;").ToString(), connection))
+            using (SqliteCommand command = new SqliteCommand("SELECT message_context,notify_time from notify_message ORDER BY notify_time DESC LIMIT 3;", connection))
             {
 
                 using (SqliteDataReader reader = command.ExecuteReader())
@@ -867,7 +867,7 @@ namespace print_helper.util
             try
             {
                 TimeSpan timeout = TimeSpan.FromSeconds(5);
-                var getversionTask = BaseApi.GetVersion("3.0.0");
+                var getversionTask = BaseApi.GetVersion(Constant.version);
                 var timeoutTask= Task.Delay(timeout);
                 if (await Task.WhenAny(getversionTask, timeoutTask) == timeoutTask)
                 {
@@ -878,7 +878,7 @@ namespace print_helper.util
                     var response = await getversionTask;
                     if (response != null && response.data != null && response.data.MustUpgrade == 1)
                     {
-                        Logger.Log("版本检查不通过，当前版本是：3.0.0,最新版本是：" + response.data.Version);
+                        Logger.Log("版本检查不通过，当前版本是：" + Constant.version + ",最新版本是：" + response.data.Version);
                         CheckUpdateDialog checkUpdateDialog = new CheckUpdateDialog(response.data);
                         checkUpdateDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
@@ -897,7 +897,7 @@ namespace print_helper.util
                     }
                     // Only reached when no forced upgrade was needed; otherwise the kill above
                     // ends the process first.
-                    Logger.Log("版本检查通过，当前版本是：3.0.0");
+                    Logger.Log("版本检查通过，当前版本是：" + Constant.version);
                 }
             }
             catch (TimeoutException ex)
@@ -1118,16 +1118,16 @@ namespace print_helper.util
 
                 using var command = connection.CreateCommand();
                 command.CommandText = "SELECT * from config";
-                using SqliteDataReader cmm = command.ExecuteReader();
-                if (cmm.Read())
+                using SqliteDataReader firstRowReader = command.ExecuteReader();
+                if (firstRowReader.Read())
                 {
-                    Console.WriteLine(cmm.GetString(0) + "  " + cmm.GetString(1));
+                    Console.WriteLine(firstRowReader.GetString(0) + "  " + firstRowReader.GetString(1));
                 }
-                using var command1 = connection.CreateCommand();
-                command1.CommandText = "SELECT * from config WHERE key = @key";
-                command1.Parameters.AddWithValue("@key", key ?? string.Empty);
+                using var keyCommand = connection.CreateCommand();
+                keyCommand.CommandText = "SELECT * from config WHERE key = @key";
+                keyCommand.Parameters.AddWithValue("@key", key ?? string.Empty);
 
-                using SqliteDataReader reader = command1.ExecuteReader();
+                using SqliteDataReader reader = keyCommand.ExecuteReader();
                 if (reader.Read())
                 {
                     return reader.GetString(1);
