@@ -337,7 +337,7 @@ namespace print_helper
             CheckHelpRedDot.Visibility = Visibility.Collapsed;
             // The red dots are hidden first and shown only when the server reports success. A null
             // response, which is a failed request, leaves them hidden.
-            BaseResponse<PrintHelperVersion>? baseResponse = await BaseApi.GetVersion("3.0.0");
+            BaseResponse<PrintHelperVersion>? baseResponse = await BaseApi.GetVersion(Constant.version);
             if (baseResponse == null)
             {
                 return;
@@ -548,7 +548,7 @@ namespace print_helper
 
         private async void CheckUpdateAsync(bool showErrorTip = false)
         {
-            BaseResponse<PrintHelperVersion>? response = await BaseApi.GetVersion("3.0.0");
+            BaseResponse<PrintHelperVersion>? response = await BaseApi.GetVersion(Constant.version);
             if (response == null)
             {
                 return;
@@ -819,7 +819,7 @@ namespace print_helper
             Process.Start(new ProcessStartInfo
             {
                 FileName = "https://feedback.example/#/complaint_proposal2?sid=" + PrintServer.GetInstance().GetSID()
-                + "&uid=1987&version=3.0.0&key=" + CommonUtil.GetKey() + "&pl=tm&uname=user&timestamp=" + timestamp,
+                + "&uid=1987&version=" + Constant.version + "&key=" + CommonUtil.GetKey() + "&pl=tm&uname=user&timestamp=" + timestamp,
                 UseShellExecute = true
             });
         }

@@ -13,8 +13,8 @@ namespace print_helper.page.MainPage
         public AboutDialog()
         {
             InitializeComponent();
-            // The version string is fixed here rather than read from the assembly.
-            version.Text = "3.0.0";
+            // The version string is the fixed Constant.version rather than read from the assembly.
+            version.Text = Constant.version;
         }
 
         private void OnCloseDialog(object sender, RoutedEventArgs e)
