@@ -790,7 +790,7 @@ namespace print_helper
                 {
                     // With no stored device, the first detected camera is used. The count check
                     // above guarantees that index 0 exists.
-                    device = VedioUtil.GetVideoDevices()[0].MonikerString.ToString();
+                    device = VedioUtil.GetVideoDevices()[0].MonikerString;
                 }
 
                 new VedioDialog(device, int.Parse(deviceConfig), size, color, locate, 1)

@@ -137,7 +137,7 @@ namespace print_helper.page.MainPage
                 port_number = PortNameList?.SelectedValue?.ToString(),
                 equipment_type = ModelTypeList?.SelectedValue?.ToString(),
                 equipment_number = ModelNameList?.SelectedValue?.ToString(),
-                equipment_name = PlantName.Text.ToString(),
+                equipment_name = PlantName.Text,
                 baud_number = BaudRateList?.SelectedValue?.ToString()
             };
             try
