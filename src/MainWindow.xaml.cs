@@ -766,8 +766,8 @@ namespace print_helper
         {
             // The setting is read twice. A stored value other than "true" or "false" (in any
             // letter case) makes Convert.ToBoolean throw.
-            bool operation = Convert.ToBoolean(string.IsNullOrEmpty(DBUtil.GetValue("", "videoOpen")) ? "false" : DBUtil.GetValue("", "videoOpen"));
-            if (operation)
+            bool videoOpen = Convert.ToBoolean(string.IsNullOrEmpty(DBUtil.GetValue("", "videoOpen")) ? "false" : DBUtil.GetValue("", "videoOpen"));
+            if (videoOpen)
             {
                 var size = DBUtil.GetValue(null, "watermarkFontSize");
                 var color = DBUtil.GetValue(null, "watermarkFontColor");

@@ -158,21 +158,21 @@ namespace print_helper.page.MainPage
             }
             catch (Exception ex)
             {
-                string str = ex.Message;
-                string text = "";
+                string errorMessage = ex.Message;
+                string message = "";
                 // This exact message maps to missing fields and a constraint failure (the port is
                 // the key) to a duplicate port; any other failure shows its own message.
-                if (str.Equals("Value must be set."))
+                if (errorMessage.Equals("Value must be set."))
                 {
-                    text = "设备基础信息不可为空";
+                    message = "设备基础信息不可为空";
                 } else if (ex is Microsoft.Data.Sqlite.SqliteException { SqliteErrorCode: 19 })
                 {
-                    text = "串口不可重复添加";
+                    message = "串口不可重复添加";
                 } else
                 {
-                    text = str;
+                    message = errorMessage;
                 }
-                new CustomerMessageBox(this, "提示", text, MessageBoxButton.OK).ShowDialog();
+                new CustomerMessageBox(this, "提示", message, MessageBoxButton.OK).ShowDialog();
                 return;
             }
         }

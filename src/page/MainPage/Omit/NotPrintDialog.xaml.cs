@@ -71,8 +71,8 @@ namespace print_helper.page.MainPage.Omit
         {
             var printer = this.PrinterList?.SelectedValue?.ToString();
             var platform = this.PlatformList.SelectedValue?.ToString();
-            var statusObj = this.StatusList.SelectedValue?.ToString();
-            var status = statusObj == "漏单" ? "打印失败" : this.StatusList.SelectedValue?.ToString();
+            var selectedStatus = this.StatusList.SelectedValue?.ToString();
+            var status = selectedStatus == "漏单" ? "打印失败" : this.StatusList.SelectedValue?.ToString();
             viewModel.InitList(printer, platform, status);
             
             viewModel.Refresh();

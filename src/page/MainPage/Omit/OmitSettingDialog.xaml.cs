@@ -18,17 +18,17 @@ namespace print_helper.page.MainPage.Omit
         public void init(MainWindow mainWindow)
         {
             this.mainWindow = mainWindow;
-            string v = DBUtil.GetValue(omitNone.Name, omitSetting);
-            System.Windows.Controls.RadioButton check = omitNone;
-            if (omitCheck.Name.Equals(v))
+            string omitOpen = DBUtil.GetValue(omitNone.Name, omitSetting);
+            System.Windows.Controls.RadioButton omitRadio = omitNone;
+            if (omitCheck.Name.Equals(omitOpen))
             {
-                check = omitCheck;
+                omitRadio = omitCheck;
             }
-            else if (omitStop.Name.Equals(v))
+            else if (omitStop.Name.Equals(omitOpen))
             {
-                check = omitStop;
+                omitRadio = omitStop;
             }
-            check.IsChecked = true;
+            omitRadio.IsChecked = true;
         }
         
 
