@@ -414,10 +414,10 @@ namespace print_helper
         {
            
             var configDialog = new ConfigDialog();
-            double distanceToRight = 50; // Offset from the left edge of the main window
-            double distanceToBottom = 50; // Offset from the top edge of the main window
-            configDialog.Left = Instance.Left + distanceToRight;
-            configDialog.Top = Instance.Top + distanceToBottom;
+            double offsetX = 50; // Offset from the left edge of the main window
+            double offsetY = 50; // Offset from the top edge of the main window
+            configDialog.Left = Instance.Left + offsetX;
+            configDialog.Top = Instance.Top + offsetY;
             configDialog.Owner = Instance;
             configDialog.ShowDialog();
         }

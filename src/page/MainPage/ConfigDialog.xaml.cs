@@ -916,10 +916,10 @@ namespace print_helper.page.MainPage
             // SelectedIndex is -1 when nothing is selected; 0 is used only when the list itself is
             // null.
             int vedioDeviceConfig = VedioDeviceConfigList?.SelectedIndex ?? 0;
-            string vedioDeviceFrontsize = watermarkFontSize.SelectedValue?.ToString();
-            string vedioDeviceBackcolor = watermarkFontColor?.SelectedValue?.ToString();
-            string vedioDeviceLocation = watermarkLocation?.SelectedValue?.ToString();
-            VedioDialog vedioDialog = new VedioDialog(vedioDevice, vedioDeviceConfig, vedioDeviceFrontsize, vedioDeviceBackcolor, vedioDeviceLocation, 0);
+            string fontSize = watermarkFontSize.SelectedValue?.ToString();
+            string fontColor = watermarkFontColor?.SelectedValue?.ToString();
+            string location = watermarkLocation?.SelectedValue?.ToString();
+            VedioDialog vedioDialog = new VedioDialog(vedioDevice, vedioDeviceConfig, fontSize, fontColor, location, 0);
             // Width, MinWidth and MaxWidth are all pinned to the recording width, so the preview
             // window cannot be resized horizontally.
             vedioDialog.Width = VedioDelegate.VIDEO_REC_WIDTH;

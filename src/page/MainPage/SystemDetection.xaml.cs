@@ -400,11 +400,11 @@ public partial class SystemDetection : Window
                 {
                     ulong totalMemorySize = Convert.ToUInt64(mo["TotalVisibleMemorySize"]);
                     ulong freePhysicalMemory = Convert.ToUInt64(mo["FreePhysicalMemory"]);
-                    // The WMI values are in kilobytes, so dividing by 1048576 gives GB despite the
-                    // InMB names, for example 16777216 KB gives 16.00 GB.
-                    float totalMemorySizeInMB = (float)totalMemorySize / 1048576.0f;
-                    float freePhysicalMemoryInMB = (float)freePhysicalMemory / 1048576.0f;
-                    float memoryUsage = (1 - freePhysicalMemoryInMB / totalMemorySizeInMB) * 100;
+                    // The WMI values are in kilobytes, so dividing by 1048576 gives GB, for example
+                    // 16777216 KB gives 16.00 GB.
+                    float totalMemorySizeInGB = (float)totalMemorySize / 1048576.0f;
+                    float freePhysicalMemoryInGB = (float)freePhysicalMemory / 1048576.0f;
+                    float memoryUsage = (1 - freePhysicalMemoryInGB / totalMemorySizeInGB) * 100;
                     if (memoryUsage > 90)
                     {
                         updateColorNums.Add(2);
@@ -413,7 +413,7 @@ public partial class SystemDetection : Window
                     {
                         updateBlackNums.Add(2);
                     }
-                    return $"系统总内存：{totalMemorySizeInMB:F2} GB，可用内存：{freePhysicalMemoryInMB:F2} GB，使用率：{memoryUsage:F2}%";
+                    return $"系统总内存：{totalMemorySizeInGB:F2} GB，可用内存：{freePhysicalMemoryInGB:F2} GB，使用率：{memoryUsage:F2}%";
                 }
             }
         }

@@ -37,9 +37,9 @@ namespace print_helper.page.MainPage.Omit
 
         private void Query(object sender, RoutedEventArgs e)
         {
-            String printIP = PrinterList.SelectedValue != null ? PrinterList.SelectedValue.ToString() : "";
+            String printer = PrinterList.SelectedValue != null ? PrinterList.SelectedValue.ToString() : "";
             String platform = PlatformList.SelectedValue != null ? PlatformList.SelectedValue.ToString() : "";
-            this.viewModel.DataRecordList = DBUtil.getOmitStopTask(printIP, platform, "","");
+            this.viewModel.DataRecordList = DBUtil.getOmitStopTask(printer, platform, "","");
             this.viewModel.Refresh();
             this.DataContext = viewModel;
         }
