@@ -36,14 +36,14 @@ namespace FloatingBall
             InitializeComponent();
             // Set after InitializeComponent so the borderless ball never appears in the taskbar.
             ShowInTaskbar = false; // 在对象创建之后设置
-            Loaded += MainWindow_Loaded;
+            Loaded += FloatingBallWindow_Loaded;
         }
 
         /// <summary>
         /// The child window is positioned near the bottom-right of the work area and starts hidden.
         /// Owning it ties its lifetime and z-order to the ball.
         /// </summary>
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void FloatingBallWindow_Loaded(object sender, RoutedEventArgs e)
         {
             childWindow.Owner = this;
             childWindow.Left = SystemParameters.WorkArea.Width - 500;

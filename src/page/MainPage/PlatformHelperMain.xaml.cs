@@ -58,7 +58,7 @@ namespace print_helper.page.MainPage
         /// Counts this window's SelectionChanged events from its first load. Once it reaches the
         /// list count it stays there.
         /// </summary>
-        public int i = 0;
+        public int selectionChangedCount = 0;
 
         public void OnAutoBootChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -68,7 +68,7 @@ namespace print_helper.page.MainPage
                 // The first PlatformHelperLists.Count events (12 rows) are only counted, so the
                 // initial load is not saved as a user change. Only events after that are
                 // persisted.
-                if (i == PlatformHelperLists.Count)
+                if (selectionChangedCount == PlatformHelperLists.Count)
                 {
                     ComboBox comboBox = sender as ComboBox;
                     // Tag is the row index into PlatformHelperLists, so each ComboBox Tag must
@@ -86,7 +86,7 @@ namespace print_helper.page.MainPage
                 }
                 else
                 {
-                    i = i + 1;
+                    selectionChangedCount = selectionChangedCount + 1;
                 }
             }
             catch (Exception exception)
@@ -130,7 +130,7 @@ namespace print_helper.page.MainPage
                 SetEllipseColor(jingdongOpenColour, jingdongOpen, JdAutoBoots, PlatformHelperLists[3]);
                 SetEllipseColor(kuaishouOpenColour, kuaishouOpen, KsAutoBoots, PlatformHelperLists[4]);
                 SetEllipseColor(vipOpenColour, vipOpen, WphAutoBoots, PlatformHelperLists[5]);
-                SetEllipseColor(xiaohongshuOpenColourOpen, xiaohongshuOpen, XhsAutoBoots, PlatformHelperLists[6]);
+                SetEllipseColor(xiaohongshuOpenColour, xiaohongshuOpen, XhsAutoBoots, PlatformHelperLists[6]);
                 SetEllipseColor(txsphOpenColour, txsphOpen, VideoNoAutoBoots, PlatformHelperLists[7]);
                 SetEllipseColor(aikucunOpenColour, aikucunOpen, AikucunAutoBoots, PlatformHelperLists[8]);
                 SetEllipseColor(dewuOpenColour, dewuOpen, DeWuAutoBoots, PlatformHelperLists[9]);

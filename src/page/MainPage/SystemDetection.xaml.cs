@@ -78,7 +78,7 @@ public partial class SystemDetection : Window
             Task<string> memoryInfoTask = Task.Run(() => GetMemoryInfo());
             Task<string> driveInfoTask = Task.Run(() => GetDriveInfo());
             Task<string> cpuUsageTask = Task.Run(() => GetCPUUsage());
-            Task<string> systemTimeTask = Task.Run(() => getSystemTime());
+            Task<string> systemTimeTask = Task.Run(() => CheckSystemTime());
             
 
 
@@ -130,7 +130,7 @@ public partial class SystemDetection : Window
     /// Marks row 5 red if there is no network, the network time cannot be parsed, or the two clocks
     /// differ by 5 seconds or more.
     /// </summary>
-    private string getSystemTime()
+    private string CheckSystemTime()
     {
         Thread.Sleep(1000);
         string time = "";
@@ -167,7 +167,7 @@ public partial class SystemDetection : Window
 
     /// <summary>
     /// Returns the server's time as HH:mm:ss, the w32tm sample's local time plus its offset, or
-    /// "Unknown" or an error text; getSystemTime treats any text that fails TimeSpan parsing as a
+    /// "Unknown" or an error text; CheckSystemTime treats any text that fails TimeSpan parsing as a
     /// failure.
     /// </summary>
     private string GetBeijingTime()
