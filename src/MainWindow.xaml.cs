@@ -337,7 +337,7 @@ namespace print_helper
             CheckHelpRedDot.Visibility = Visibility.Collapsed;
             // The red dots are hidden first and shown only when the server reports success. A null
             // response, which is a failed request, leaves them hidden.
-            BaseResponse<PrintHelperVersion>? baseResponse = await BaseApi.GetVersion("3.0.0");
+            BaseResponse<PrintHelperVersion>? baseResponse = await BaseApi.GetVersion(Constant.version);
             if (baseResponse == null)
             {
                 return;
@@ -414,10 +414,10 @@ namespace print_helper
         {
            
             var configDialog = new ConfigDialog();
-            double distanceToRight = 50; // Offset from the left edge of the main window
-            double distanceToBottom = 50; // Offset from the top edge of the main window
-            configDialog.Left = Instance.Left + distanceToRight;
-            configDialog.Top = Instance.Top + distanceToBottom;
+            double offsetX = 50; // Offset from the left edge of the main window
+            double offsetY = 50; // Offset from the top edge of the main window
+            configDialog.Left = Instance.Left + offsetX;
+            configDialog.Top = Instance.Top + offsetY;
             configDialog.Owner = Instance;
             configDialog.ShowDialog();
         }
@@ -548,7 +548,7 @@ namespace print_helper
 
         private async void CheckUpdateAsync(bool showErrorTip = false)
         {
-            BaseResponse<PrintHelperVersion>? response = await BaseApi.GetVersion("3.0.0");
+            BaseResponse<PrintHelperVersion>? response = await BaseApi.GetVersion(Constant.version);
             if (response == null)
             {
                 return;
@@ -766,8 +766,8 @@ namespace print_helper
         {
             // The setting is read twice. A stored value other than "true" or "false" (in any
             // letter case) makes Convert.ToBoolean throw.
-            bool operation = Convert.ToBoolean(string.IsNullOrEmpty(DBUtil.GetValue("", "videoOpen")) ? "false" : DBUtil.GetValue("", "videoOpen"));
-            if (operation)
+            bool videoOpen = Convert.ToBoolean(string.IsNullOrEmpty(DBUtil.GetValue("", "videoOpen")) ? "false" : DBUtil.GetValue("", "videoOpen"));
+            if (videoOpen)
             {
                 var size = DBUtil.GetValue(null, "watermarkFontSize");
                 var color = DBUtil.GetValue(null, "watermarkFontColor");
@@ -790,7 +790,7 @@ namespace print_helper
                 {
                     // With no stored device, the first detected camera is used. The count check
                     // above guarantees that index 0 exists.
-                    device = VedioUtil.GetVideoDevices()[0].MonikerString.ToString();
+                    device = VedioUtil.GetVideoDevices()[0].MonikerString;
                 }
 
                 new VedioDialog(device, int.Parse(deviceConfig), size, color, locate, 1)
@@ -819,7 +819,7 @@ namespace print_helper
             Process.Start(new ProcessStartInfo
             {
                 FileName = "https://feedback.example/#/complaint_proposal2?sid=" + PrintServer.GetInstance().GetSID()
-                + "&uid=1987&version=3.0.0&key=" + CommonUtil.GetKey() + "&pl=tm&uname=user&timestamp=" + timestamp,
+                + "&uid=1987&version=" + Constant.version + "&key=" + CommonUtil.GetKey() + "&pl=tm&uname=user&timestamp=" + timestamp,
                 UseShellExecute = true
             });
         }

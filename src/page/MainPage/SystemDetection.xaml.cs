@@ -78,7 +78,7 @@ public partial class SystemDetection : Window
             Task<string> memoryInfoTask = Task.Run(() => GetMemoryInfo());
             Task<string> driveInfoTask = Task.Run(() => GetDriveInfo());
             Task<string> cpuUsageTask = Task.Run(() => GetCPUUsage());
-            Task<string> systemTimeTask = Task.Run(() => getSystemTime());
+            Task<string> systemTimeTask = Task.Run(() => CheckSystemTime());
             
 
 
@@ -130,7 +130,7 @@ public partial class SystemDetection : Window
     /// Marks row 5 red if there is no network, the network time cannot be parsed, or the two clocks
     /// differ by 5 seconds or more.
     /// </summary>
-    private string getSystemTime()
+    private string CheckSystemTime()
     {
         Thread.Sleep(1000);
         string time = "";
@@ -167,7 +167,7 @@ public partial class SystemDetection : Window
 
     /// <summary>
     /// Returns the server's time as HH:mm:ss, the w32tm sample's local time plus its offset, or
-    /// "Unknown" or an error text; getSystemTime treats any text that fails TimeSpan parsing as a
+    /// "Unknown" or an error text; CheckSystemTime treats any text that fails TimeSpan parsing as a
     /// failure.
     /// </summary>
     private string GetBeijingTime()
@@ -400,11 +400,11 @@ public partial class SystemDetection : Window
                 {
                     ulong totalMemorySize = Convert.ToUInt64(mo["TotalVisibleMemorySize"]);
                     ulong freePhysicalMemory = Convert.ToUInt64(mo["FreePhysicalMemory"]);
-                    // The WMI values are in kilobytes, so dividing by 1048576 gives GB despite the
-                    // InMB names, for example 16777216 KB gives 16.00 GB.
-                    float totalMemorySizeInMB = (float)totalMemorySize / 1048576.0f;
-                    float freePhysicalMemoryInMB = (float)freePhysicalMemory / 1048576.0f;
-                    float memoryUsage = (1 - freePhysicalMemoryInMB / totalMemorySizeInMB) * 100;
+                    // The WMI values are in kilobytes, so dividing by 1048576 gives GB, for example
+                    // 16777216 KB gives 16.00 GB.
+                    float totalMemorySizeInGB = (float)totalMemorySize / 1048576.0f;
+                    float freePhysicalMemoryInGB = (float)freePhysicalMemory / 1048576.0f;
+                    float memoryUsage = (1 - freePhysicalMemoryInGB / totalMemorySizeInGB) * 100;
                     if (memoryUsage > 90)
                     {
                         updateColorNums.Add(2);
@@ -413,7 +413,7 @@ public partial class SystemDetection : Window
                     {
                         updateBlackNums.Add(2);
                     }
-                    return $"系统总内存：{totalMemorySizeInMB:F2} GB，可用内存：{freePhysicalMemoryInMB:F2} GB，使用率：{memoryUsage:F2}%";
+                    return $"系统总内存：{totalMemorySizeInGB:F2} GB，可用内存：{freePhysicalMemoryInGB:F2} GB，使用率：{memoryUsage:F2}%";
                 }
             }
         }
