@@ -18,13 +18,13 @@ namespace print_helper.page.MainPage.Omit
         public void init(MainWindow mainWindow)
         {
             this.mainWindow = mainWindow;
-            string omitOpen = DBUtil.GetValue(omitNone.Name, omitSetting);
+            string storedMode = DBUtil.GetValue(omitNone.Name, omitSetting);
             System.Windows.Controls.RadioButton omitRadio = omitNone;
-            if (omitCheck.Name.Equals(omitOpen))
+            if (omitCheck.Name.Equals(storedMode))
             {
                 omitRadio = omitCheck;
             }
-            else if (omitStop.Name.Equals(omitOpen))
+            else if (omitStop.Name.Equals(storedMode))
             {
                 omitRadio = omitStop;
             }
